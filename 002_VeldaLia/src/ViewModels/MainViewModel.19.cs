@@ -1,0 +1,27 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using VeldaLia.Models;
+using VeldaLia.Services;
+
+namespace VeldaLia.ViewModels;
+
+public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
+{
+    public enum PqState { Active, Handshaking, Classical }
+    private async Task UpdateSetting(object update)
+    {
+        try
+        {
+            await _api.UpdateSettingsAsync(update).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            var msg = ex.Message;
+            // ConfigureAwait(false) lets this catch run off the UI thread, so logging goes through
+            // the dispatcher. It is skipped when there is no current Application.
+            Application.Current?.Dispatcher.Invoke(() => Log(msg));
+        }
+    }
+}
