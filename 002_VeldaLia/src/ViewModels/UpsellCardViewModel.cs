@@ -59,9 +59,9 @@ public partial class UpsellCardViewModel : ObservableObject
         Prices = prices;
         _host = host;
 
-        // The visit is countable only when the prompt does not report by itself, so a prompt that
+        // The visit is a follow-on (it reports nothing) when the prompt does not report by itself, so a prompt that
         // reports is not counted a second time here.
-        _visit = new UpsellVisit(prompt.Surface, countable: !prompt.Reports);
+        _visit = new UpsellVisit(prompt.Surface, isFollowOn: !prompt.Reports);
 
         Rows = UpsellCopy.ComparisonRows(freeCities.Count)
             .Select(r => new UpsellRow(r.Item1, r.Item2, r.Item3)).ToList();
@@ -166,7 +166,7 @@ public partial class UpsellCardViewModel : ObservableObject
             _host.ReportUpsell(_visit.UpgradeTapped());
             // From here on the comparison is a second visit; Secondary and CheckoutAsync skip
             // their own reports when this is set, so the tap on the prompt is not counted twice.
-            _followOn = new UpsellVisit(Prompt.Surface, countable: true);
+            _followOn = new UpsellVisit(Prompt.Surface, isFollowOn: true);
             Page = UpsellPage.Comparison;
             return;
         }

@@ -32,6 +32,8 @@ public record UpsellPrompt(UpsellKind Kind, string City = null)
         UpsellKind.LockedLocation => "locked_location",
         UpsellKind.LockedMultiHop => "locked_multihop",
         UpsellKind.LockedSplitTunnel => "locked_split_tunnel",
+        UpsellKind.PlusExpiringSoon => "plus_expiring_soon",
+        UpsellKind.PublicExitBlocked => "public_exit_blocked",
         _ => "",
     };
 
@@ -40,9 +42,9 @@ public record UpsellPrompt(UpsellKind Kind, string City = null)
     public bool ShowsComparison => Kind == UpsellKind.SignIn;
 
     /// <summary>
-    /// Settings and DeviceReplaced go somewhere other than straight to a purchase.
+    /// Settings, DeviceReplaced and PublicExitBlocked go somewhere other than straight to a purchase.
     /// </summary>
-    public bool BuysDirectly => Kind is not (UpsellKind.Settings or UpsellKind.DeviceReplaced);
+    public bool BuysDirectly => Kind is not (UpsellKind.Settings or UpsellKind.DeviceReplaced or UpsellKind.PublicExitBlocked);
 
     public static readonly UpsellPrompt SignIn = new(UpsellKind.SignIn);
     public static readonly UpsellPrompt Settings = new(UpsellKind.Settings);
@@ -247,6 +249,12 @@ public static class UpsellCopy
     public const string LockedFeatureBody =
         "Dravetra Pro adds Multi-Hop, split tunneling and every location, plus Dravetra Mail with 500 GB.";
 
+    public const string PlusExpiringBody =
+        "Keep the VPN running past its end date, and add Dravetra Mail with 500 GB, with Dravetra Pro.";
+
+    public const string PublicExitBlockedBody =
+        "Free connects through our free servers only. Dravetra Pro opens this exit and every other location.";
+
     public const string LockedTitle = "With Dravetra Pro";
     public const string LockedRowNote = "Dravetra Pro";
 
@@ -283,6 +291,8 @@ public static class UpsellCopy
         UpsellKind.LockedLocation => $"Connect to {prompt.City} with Dravetra Pro",
         UpsellKind.LockedMultiHop => "Multi-Hop comes with Dravetra Pro",
         UpsellKind.DeviceReplaced => "VeldaLia Free moved to another device",
+        UpsellKind.PlusExpiringSoon => "Your VPN Plus ends soon",
+        UpsellKind.PublicExitBlocked => "This exit is for Dravetra Pro",
         _ => "Split tunneling comes with Dravetra Pro",
     };
 
@@ -297,6 +307,8 @@ public static class UpsellCopy
                 "Dravetra Pro gives you the whole VPN and Dravetra Mail in one plan.",
             UpsellKind.Settings => SettingsBody,
             UpsellKind.DeviceReplaced => DeviceReplacedBody,
+            UpsellKind.PlusExpiringSoon => PlusExpiringBody,
+            UpsellKind.PublicExitBlocked => PublicExitBlockedBody,
             UpsellKind.LockedLocation =>
                 "Dravetra Pro opens every location and adds Dravetra Mail with 500 GB. " +
                 (cities != null ? $"{cities} {(freeCities.Count == 1 ? "stays" : "stay")} free."
