@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Serialization;
 using Konscious.Security.Cryptography;
 using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Digests;
@@ -427,17 +428,18 @@ public static class MailKeys
     /// <param name="RecoveryMlkemPriv">MlkemPriv wrapped under the recovery key.</param>
     /// <param name="RecoverySentKey">SentKey wrapped under the recovery key.</param>
     /// <param name="Mnemonic">The 12-word recovery phrase, shown once.</param>
+    /// <remarks>Sent as is to POST /account/keys/initialize; the phrase never leaves the machine.</remarks>
     public sealed record Generated(
-        string KeyId,
-        string DhPub,
-        string DhPriv,
-        string MlkemPub,
-        string MlkemPriv,
-        string SentKey,
-        string RecoveryDhPriv,
-        string RecoveryMlkemPriv,
-        string RecoverySentKey,
-        IReadOnlyList<string> Mnemonic);
+        [property: JsonPropertyName("key_id")] string KeyId,
+        [property: JsonPropertyName("dh_pub")] string DhPub,
+        [property: JsonPropertyName("dh_priv")] string DhPriv,
+        [property: JsonPropertyName("mlkem_pub")] string MlkemPub,
+        [property: JsonPropertyName("mlkem_priv")] string MlkemPriv,
+        [property: JsonPropertyName("sent_key")] string SentKey,
+        [property: JsonPropertyName("recovery_dh_priv")] string RecoveryDhPriv,
+        [property: JsonPropertyName("recovery_mlkem_priv")] string RecoveryMlkemPriv,
+        [property: JsonPropertyName("recovery_sent_key")] string RecoverySentKey,
+        [property: JsonIgnore] IReadOnlyList<string> Mnemonic);
 
     /// <summary>The stored account keys: wrapped private parts and public encodings.</summary>
     /// <param name="DhPriv">Wrapped X25519 private key (base64 IV||ct||tag).</param>
