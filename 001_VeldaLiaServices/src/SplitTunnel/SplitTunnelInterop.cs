@@ -298,3 +298,7 @@ internal static class SplitTunnelInterop
 }
 
 public record SplitTunnelStatus(bool Available, bool Loaded, bool Engaged, int AppCount, string? Error);
+
+public record SplitTunnelAddresses(IPAddress? TunnelV4, IPAddress? InternetV4, IPAddress? TunnelV6, IPAddress? InternetV6);
+
+public record SplitTunnelEvent(SplitTunnelEventId Id, uint ProcessId, SplitTunnelReason Reason, string ImageName, int Status);

@@ -56,11 +56,11 @@ public sealed class SplitTunnelManager : IAsyncDisposable
     /// paths, so it reads not engaged even with the driver loaded.
     /// </summary>
     public SplitTunnelStatus Status => new(
-        available: IsAvailable,
-        driverInstalled: SplitTunnelDriverInstaller.IsDriverLoaded,
-        engaged: _devicePaths.Count > 0 && _device is not null,
-        excludedProcessCount: _devicePaths.Count,
-        lastError: _lastError);
+        Available: IsAvailable,
+        Loaded: SplitTunnelDriverInstaller.IsDriverLoaded,
+        Engaged: _devicePaths.Count > 0 && _device is not null,
+        AppCount: _devicePaths.Count,
+        Error: _lastError);
 
     /// <summary>
     /// Drive the driver to "exactly these programs excluded". An empty list unloads the
@@ -127,13 +127,13 @@ public sealed class SplitTunnelManager : IAsyncDisposable
 
             ServiceDiagnostics.KillSwitchEvent(
                 $"SPLIT-TUNNEL apps={devicePaths.Count} state={device.GetState()} tunnel={tunnelAlias}",
-                isError: false);
+                warning: false);
             return true;
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException or ArgumentException)
         {
             _lastError = ex.Message;
-            ServiceDiagnostics.KillSwitchEvent($"SPLIT-TUNNEL-FAILED {ex.Message}", isError: true);
+            ServiceDiagnostics.KillSwitchEvent($"SPLIT-TUNNEL-FAILED {ex.Message}", warning: true);
             // Clears configuration but keeps the device and pump, so the next apply skips loading
             // and initializing.
             await SafeDisengageLockedAsync().ConfigureAwait(false);
@@ -285,7 +285,7 @@ public sealed class SplitTunnelManager : IAsyncDisposable
             // throws, the sublayers stay.
             SplitTunnelDriverInstaller.Uninstall();
             SplitTunnelSublayers.Remove();
-            ServiceDiagnostics.KillSwitchEvent("SPLIT-TUNNEL unloaded (feature off)", isError: false);
+            ServiceDiagnostics.KillSwitchEvent("SPLIT-TUNNEL unloaded (feature off)", warning: false);
         }
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
@@ -543,11 +543,11 @@ public sealed class SplitTunnelManager : IAsyncDisposable
             case SplitTunnelEventId.ErrorStartSplittingProcess:
             case SplitTunnelEventId.ErrorStopSplittingProcess:
                 ServiceDiagnostics.KillSwitchEvent(
-                    $"SPLIT-TUNNEL-LEAK pid={evt.ProcessId} op={evt.Id} image={dosPath}", isError: true);
+                    $"SPLIT-TUNNEL-LEAK pid={evt.ProcessId} op={evt.Id} image={dosPath}", warning: true);
                 break;
             case SplitTunnelEventId.ErrorMessage:
                 ServiceDiagnostics.KillSwitchEvent(
-                    $"SPLIT-TUNNEL-ERROR status=0x{evt.Status:X8} {evt.ImageName}", isError: true);
+                    $"SPLIT-TUNNEL-ERROR status=0x{evt.Status:X8} {evt.ImageName}", warning: true);
                 break;
         }
     }
