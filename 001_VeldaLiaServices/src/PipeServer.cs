@@ -1,0 +1,90 @@
+using System.IO.Pipes;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text.Json;
+using VeldaLia.Core.Ipc;
+
+namespace VeldaLia.Services;
+
+/// <summary>
+/// The control pipe "VeldaLia": each client connection brings one request and gets one reply.
+/// Connections are served side by side, so a cancel reaches the session while a connect runs.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal sealed class PipeServer : IAsyncDisposable
+{
+    public const string PipeName = "VeldaLia";
+
+    private readonly TunnelSession _session;
+    private readonly CancellationTokenSource _cts = new();
+    private Task _accepting = Task.CompletedTask;
+
+    public PipeServer(TunnelSession session) => _session = session;
+
+    public void Start() => _accepting = Task.Run(() => AcceptLoopAsync(_cts.Token));
+
+    private async Task AcceptLoopAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            var pipe = CreatePipe();
+            try { await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                if (ex is OperationCanceledException) break;
+                Logger.Warn("Pipe accept failed: " + ex.Message);
+                continue;
+            }
+            _ = ServeAsync(pipe, ct);
+        }
+    }
+
+    private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)
+    {
+        await using (pipe.ConfigureAwait(false))
+        {
+            try
+            {
+                var request = await IpcProtocol.ReadMessageAsync<IpcRequest>(pipe, ct).ConfigureAwait(false);
+                if (request is null) return;
+                var response = await _session.HandleAsync(request).ConfigureAwait(false);
+                await IpcProtocol.WriteMessageAsync(pipe, response, ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is IOException or JsonException or InvalidDataException or OperationCanceledException)
+            {
+                Logger.Warn("Pipe request dropped: " + ex.Message);
+            }
+        }
+    }
+
+    private static NamedPipeServerStream CreatePipe() => OperatingSystem.IsWindows()
+        ? CreateWindowsPipe()
+        : new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
+    /// <summary>
+    /// The service runs as SYSTEM, and a pipe's default ACL lets other users only read, so the
+    /// signed-in users are granted read and write.
+    /// </summary>
+    private static NamedPipeServerStream CreateWindowsPipe()
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await _cts.CancelAsync().ConfigureAwait(false);
+        await _accepting.ConfigureAwait(false);
+        _cts.Dispose();
+    }
+}
