@@ -135,8 +135,11 @@ public static class DiagnosticsCollector
         {
             try
             {
-                // Prefix with the owner so two users' UI logs don't collide.
-                var name = Path.GetFileName(Path.GetDirectoryName(file) ?? "logs") + "-" + Path.GetFileName(file);
+                // Prefix with the owner (the user's profile folder, or "service") so two users' UI
+                // logs and the service's don't collide.
+                var owner = file.StartsWith(Logger.ServiceLogDirectory, StringComparison.OrdinalIgnoreCase) ? "service"
+                    : Path.GetFileName(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", "..", "..", "..")));
+                var name = owner + "-" + Path.GetFileName(file);
                 // Scrub as we copy rather than shipping raw logs to the host.
                 File.WriteAllText(Path.Combine(dest, name), Logger.Scrub(ReadShared(file)));
             }
