@@ -26,19 +26,25 @@ internal sealed class PipeServer : IAsyncDisposable
 
     private async Task AcceptLoopAsync(CancellationToken ct)
     {
+        var pipe = CreatePipe();
         while (!ct.IsCancellationRequested)
         {
-            var pipe = CreatePipe();
             try { await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false); }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                await pipe.DisposeAsync().ConfigureAwait(false);
-                if (ex is OperationCanceledException) break;
                 Logger.Warn("Pipe accept failed: " + ex.Message);
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                pipe = CreatePipe();
                 continue;
             }
-            _ = ServeAsync(pipe, ct);
+            catch (OperationCanceledException) { break; }
+            // The next instance is there before this one is served and closed, so a client
+            // connecting meanwhile always finds the pipe.
+            var connected = pipe;
+            pipe = CreatePipe();
+            _ = Task.Run(() => ServeAsync(connected, ct));
         }
+        await pipe.DisposeAsync().ConfigureAwait(false);
     }
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)
