@@ -5,12 +5,15 @@ using Xunit;
 
 namespace VeldaLia.Tests.Service;
 
-public class TunnelRingLogTests
+public sealed class TunnelRingLogTests : IDisposable
 {
-    private static string WriteRing(uint magic, params (int Slot, long Ns, string Text)[] lines)
+    private readonly string _dir = Directory.CreateTempSubdirectory("ringlog-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private string WriteRing(uint magic, params (int Slot, long Ns, string Text)[] lines)
     {
-        var dir = Path.Combine(Path.GetTempPath(), "ringlog-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
+        var dir = _dir;
         var bytes = new byte[8 + 2048 * 520];
         BinaryPrimitives.WriteUInt32LittleEndian(bytes, magic);
         foreach (var (slot, ns, text) in lines)
