@@ -174,7 +174,9 @@ internal sealed class TunnelSession : IAsyncDisposable
         {
             Logger.Error("Connect failed", ex);
             TunnelRingLog.Capture(TunnelProvider.ConfigDirectory);
-            try { await TeardownLockedAsync(releaseKillSwitch: !req.HoldKillSwitchOnFailure).ConfigureAwait(false); }
+            // A cancelled connect leaves the kill switch to the CancelConnect that ended it.
+            var release = !req.HoldKillSwitchOnFailure && ex is not OperationCanceledException;
+            try { await TeardownLockedAsync(release).ConfigureAwait(false); }
             catch (Exception teardown) { Logger.Error("Teardown after the failed connect failed", teardown); }
             if (ex is OperationCanceledException) throw;
             return IpcResponse.Fail(ex.Message);
