@@ -1,0 +1,11 @@
+#!/usr/bin/env bash
+# Builds the native stand-ins (see README.md) with gcc into stubs/out/.
+# .NET on Linux looks a DllImport("x.dll") up as libx.dll.so (among other names), beside the app and on
+# LD_LIBRARY_PATH.
+set -euo pipefail
+cd "$(dirname "$0")"
+mkdir -p out
+for lib in fwpuclnt iphlpapi kernel32; do
+  [ -f "native/$lib.c" ] || continue
+  gcc -std=gnu11 -O2 -Wall -Wextra -Wno-format-truncation -shared -fPIC -o "out/lib$lib.dll.so" "native/$lib.c" -lpthread
+done
