@@ -3,7 +3,7 @@
  * (InterfaceInfo.cs, KillSwitchWfp.cs, SplitTunnel/SplitTunnelManager.cs). Answers from this
  * machine's interfaces (/sys/class/net) and IPv4 routes (/proc/net/route), plus the stand-in
  * WireGuard tunnel's adapter while it is up ($VELDALIA_STUB_DIR/tunnel-<name>, written by
- * stubs/bin/wireguard.exe): its index, its AllowedIPs routes and its byte counters.
+ * stubs/tools/wireguard.exe): its index, its AllowedIPs routes and its byte counters.
  * LUIDs are built the Windows way: interface type << 48 | index << 24.
  */
 #include "stub.h"
