@@ -6,6 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p out
 for lib in fwpuclnt iphlpapi kernel32; do
-  [ -f "native/$lib.c" ] || continue
-  gcc -std=gnu11 -O2 -Wall -Wextra -Wno-format-truncation -shared -fPIC -o "out/lib$lib.dll.so" "native/$lib.c" -lpthread
+  out="out/lib$lib.dll.so"
+  [ "$out" -nt "native/$lib.c" ] && [ "$out" -nt native/stub.h ] && continue
+  gcc -std=gnu11 -O2 -Wall -Wextra -Wno-format-truncation -shared -fPIC -o "$out" "native/$lib.c" -lpthread
 done
