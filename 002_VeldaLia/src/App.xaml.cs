@@ -12,7 +12,8 @@ using VeldaLia.Views.Tray;
 using VeldaLia.Controls;
 using System.Threading;
 using System.Threading.Tasks;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 using System.Windows.Interop;
 using IoPath = System.IO.Path;
 using IoDirectory = System.IO.Directory;
@@ -162,6 +163,9 @@ namespace VeldaLia
                 ContextMenu = menu,
                 Icon = VeldaLia.Services.TrayIconRenderer.ForStatus(VeldaLia.Models.VpnStatus.Disconnected, false)
             };
+            // An icon made in code is not in the visual tree, so it is created explicitly; the
+            // main window stays, so efficiency mode is left off.
+            _trayIcon.ForceCreate(false);
             // Hides the popover first so it doesn't stay open on top of the restored main window.
             _trayIcon.TrayMouseDoubleClick += (_, _) =>
             {
@@ -625,7 +629,7 @@ namespace VeldaLia
             {
                 // Failures are shown to the user rather than rethrown, because the caller discards
                 // this task.
-                Services.TunnelAlerts.Show(Services.TunnelAlertKind.ConnectRefused, "VeldaLia did not connect", "Auto-connect failed: " + ex.Message, BalloonIcon.Warning);
+                Services.TunnelAlerts.Show(Services.TunnelAlertKind.ConnectRefused, "VeldaLia did not connect", "Auto-connect failed: " + ex.Message, NotificationIcon.Warning);
             }
         }
 
@@ -633,10 +637,10 @@ namespace VeldaLia
         /// Shows a tray balloon notification if the user left notifications on
         /// in Settings (default).
         /// </summary>
-        public void ShowBalloon(string title, string message, BalloonIcon icon = BalloonIcon.Info)
+        public void ShowBalloon(string title, string message, NotificationIcon icon = NotificationIcon.Info)
         {
             if (!AreNotificationsEnabled()) return;
-            _trayIcon?.ShowBalloonTip(title, message, icon);
+            _trayIcon?.ShowNotification(title, message, icon);
         }
 
         private static bool AreNotificationsEnabled()

@@ -270,7 +270,7 @@ public class ApiClient : IDisposable
     /// <summary>
     /// Register a freshly generated mail key bundle with the server.
     /// </summary>
-    public Task InitializeMailKeysAsync(MailKeyBundle keys) =>
+    public Task InitializeMailKeysAsync(MailKeys.Generated keys) =>
         PostAsync<Dictionary<string, bool>>("/api/v1/account/keys/initialize", keys, auth: true);
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Runtime.Versioning;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 
 namespace VeldaLia.Services;

@@ -10,16 +10,12 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using QRCoder;
 using VeldaLia.Core;
-using VeldaLia.Core.Entitlement;
-using VeldaLia.Core.Xray;
 using VeldaLia.Services;
-using VpnConnectionStatus = VeldaLia.Core.VpnConnectionStatus;
 
 namespace VeldaLia.ViewModels;
 
@@ -83,13 +79,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     private bool _splitTunnelAdvancedExpanded;
 
     /// <summary>
-    /// The apps and routes sections start expanded, while the advanced section starts collapsed.
+    /// The apps, routes and advanced sections all start collapsed; at most one of apps and routes is open.
     /// </summary>
     [ObservableProperty]
-    private bool _splitTunnelAppsExpanded = true;
+    private bool _splitTunnelAppsExpanded;
 
     [ObservableProperty]
-    private bool _splitTunnelRoutesExpanded = true;
+    private bool _splitTunnelRoutesExpanded;
 
     [ObservableProperty]
     private bool _splitTunnelAppsAvailable;

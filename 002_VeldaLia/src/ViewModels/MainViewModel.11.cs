@@ -55,7 +55,7 @@ namespace VeldaLia.ViewModels
         private string? _adminError;
 
         [ObservableProperty]
-        private string _adminTab = "metrics";
+        private string _adminTab = "Abuse";
 
         [ObservableProperty]
         private int _adminDnsblChecked;
@@ -103,7 +103,7 @@ namespace VeldaLia.ViewModels
         private bool _isDnsEditorOpen;
 
         [ObservableProperty]
-        private string _dnsDraftProvider = "Cloudflare";
+        private string _dnsDraftProvider = "cloudflare";
 
         [ObservableProperty]
         private string _dnsDraftAddress = "";

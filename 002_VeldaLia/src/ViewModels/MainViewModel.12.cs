@@ -25,10 +25,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     /// selected if its entries match exactly.
     /// </summary>
     [ObservableProperty]
-    private string _serverFilterOption = "All Locations";
+    private string _serverFilterOption = "All";
 
     [ObservableProperty]
-    private string _serverSortOption = "⭐ Favorites first";
+    private string _serverSortOption = "Country";
 
     [ObservableProperty]
     private bool _isCancelling;
@@ -38,7 +38,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     /// empty until values arrive.
     /// </summary>
     [ObservableProperty]
-    private string _egressIP = "";
+    private string? _egressIP;
 
     [ObservableProperty]
     private string _uploadSpeed = "";

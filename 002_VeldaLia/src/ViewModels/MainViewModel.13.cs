@@ -50,7 +50,7 @@ public partial class MainViewModel : ObservableObject, System.IDisposable, IUpse
     [NotifyPropertyChangedFor(nameof(RecoveryPhraseNumbered))]
     [NotifyPropertyChangedFor(nameof(IsRecoveryDialogOpen))]
     [NotifyPropertyChangedFor(nameof(IsRecoveryPasswordStep))]
-    private IReadOnlyList<string> _recoveryPhrase = [];
+    private IReadOnlyList<string>? _recoveryPhrase;
 
     /// <summary>
     /// The dialog-open state depends on this flag as well as the phrase, so both must notify it.

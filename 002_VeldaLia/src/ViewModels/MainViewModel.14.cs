@@ -6,13 +6,10 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using VeldaLia.Controls;
-using VeldaLia.Explorer;
 using VeldaLia.Models;
 using VeldaLia.Services;
-using VPN = VeldaLia.Services.VpnService;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -24,7 +21,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     [ObservableProperty] private UpsellCardViewModel? _activeUpsell;
 
     [ObservableProperty] private string _activeView = "Connect";
-    [ObservableProperty] private string _sidebarView = "Connection";
+    [ObservableProperty] private string _sidebarView = "Connect";
     [ObservableProperty] private bool _isRecoverMode;
     [ObservableProperty] private int _recoverStep = 1;
     [ObservableProperty] private string _recoverUsername = "";
@@ -37,7 +34,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     [ObservableProperty] private string? _checkoutMessage;
     [ObservableProperty] private bool _isAwaitingCheckout;
     [ObservableProperty] private bool _isYearlyBilling;
-    [ObservableProperty] private string _selectedPlanType = "HighSpeedVeldaLia";
+    [ObservableProperty] private string _selectedPlanType = "vpn";
     [ObservableProperty] private ServerInfo? _connectedServer;
     [ObservableProperty] private bool _vpnServiceUnavailable;
     [ObservableProperty] private DeviceInfo? _pendingRemoveDevice;

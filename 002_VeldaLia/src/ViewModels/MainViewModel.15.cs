@@ -6,20 +6,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Win32;
 using VeldaLia.Models;
 using VeldaLia.Services;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon.Core;
 
 namespace VeldaLia.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 {
-    [ObservableProperty] private bool _recoveryCodeSent;
 
     partial void OnRecoveryCodeSentChanged(bool value)
     {
         NotifyRecoveryActions();
     }
 
-    [ObservableProperty] private bool _needsLostFactorRecovery;
 
     partial void OnNeedsLostFactorRecoveryChanged(bool value)
     {
@@ -28,21 +26,18 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(CanUsePasskey));
     }
 
-    [ObservableProperty] private string? _lostFactorCode;
 
     partial void OnLostFactorCodeChanged(string? value)
     {
         NotifyRecoveryActions();
     }
 
-    [ObservableProperty] private bool _lostFactorCodeSent;
 
     partial void OnLostFactorCodeSentChanged(bool value)
     {
         NotifyRecoveryActions();
     }
 
-    [ObservableProperty] private VpnStatus _vpnStatus = VpnStatus.Disconnected;
 
     /// <summary>
     /// Runs on every status change. Order matters: the generation bump must come before
@@ -120,7 +115,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         }
     }
 
-    [ObservableProperty] private ServerInfo? _selectedServer;
 
     partial void OnSelectedServerChanged(ServerInfo? value)
     {
@@ -133,7 +127,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         NotifyServerSelectionState();
     }
 
-    [ObservableProperty] private bool _isAutoSelectedServer;
 
     partial void OnIsAutoSelectedServerChanged(bool value)
     {
@@ -141,7 +134,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     }
 
     /// Optional multi-hop exit country, persisted as a plain registry value.
-    [ObservableProperty] private string? _exitCountry;
 
     partial void OnExitCountryChanged(string? value)
     {
@@ -153,7 +145,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     }
 
     /// Active multi-hop route details.
-    [ObservableProperty] private MultiHopResponse? _multiHopInfo;
 
     partial void OnMultiHopInfoChanged(MultiHopResponse? value)
     {
@@ -166,7 +157,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     }
 
     /// Optional multi-hop exit server, persisted like ExitCountry.
-    [ObservableProperty] private ServerInfo? _selectedExitServer;
 
     partial void OnSelectedExitServerChanged(ServerInfo? value)
     {
@@ -176,7 +166,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(ExitPickerGroups));
     }
 
-    [ObservableProperty] private bool _killSwitchActive;
 
     partial void OnKillSwitchActiveChanged(bool value)
     {
@@ -188,7 +177,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         NotifyBlockedState();
     }
 
-    [ObservableProperty] private bool _isReestablishing;
 
     partial void OnIsReestablishingChanged(bool value)
     {
@@ -196,13 +184,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private bool _killSwitchEnabled;
 
     partial void OnKillSwitchEnabledChanged(bool value)
     {
         // Goes to both the account and the local store. A failed account sync does not stop the
         // local write.
-        _ = SyncSettingsAsync(s => s.KillSwitchEnabled = value);
+        _ = UpdateSetting(s => s.KillSwitchEnabled = value);
         PersistSetting(nameof(KillSwitchEnabled), value);
         OnPropertyChanged(nameof(KillSwitchSubtitle));
         OnPropertyChanged(nameof(ShowSplitTunnelKillSwitchWarning));
@@ -216,29 +203,26 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         _tunnel.AllowLanAccess = value;
     }
 
-    [ObservableProperty] private bool _trafficPaddingEnabled;
 
     partial void OnTrafficPaddingEnabledChanged(bool value)
     {
         // While account values are being adopted, they are not echoed back to the account. The
         // local copy is still written.
-        if (!_adoptingServerSettings) _ = SyncSettingsAsync(s => s.TrafficPaddingEnabled = value);
+        if (!_adoptingServerSettings) _ = UpdateSetting(s => s.TrafficPaddingEnabled = value);
         PersistSetting(nameof(TrafficPaddingEnabled), value);
         OnPropertyChanged(nameof(IsTrafficPaddingActive));
         if (IsConnected) MarkTunnelSettingsChanged();
     }
 
-    [ObservableProperty] private bool _obfuscationEnabled;
 
     partial void OnObfuscationEnabledChanged(bool value)
     {
-        if (!_adoptingServerSettings) _ = SyncSettingsAsync(s => s.ObfuscationEnabled = value);
+        if (!_adoptingServerSettings) _ = UpdateSetting(s => s.ObfuscationEnabled = value);
         PersistSetting(nameof(ObfuscationEnabled), value);
         if (VpnStatus == VpnStatus.Connected) MarkTunnelSettingsChanged();
         OnPropertyChanged(nameof(IsObfuscationActive));
     }
 
-    [ObservableProperty] private string _customDnsServer = "";
 
     partial void OnCustomDnsServerChanged(string? value)
     {
@@ -257,7 +241,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             // committed values are synced and persisted.
             if (!_applyingDnsDraft)
             {
-                if (!_adoptingServerSettings) _ = SyncSettingsAsync(s => s.CustomDnsServer = trimmed ?? "");
+                if (!_adoptingServerSettings) _ = UpdateSetting(s => s.CustomDnsServer = trimmed ?? "");
                 PersistSetting(nameof(CustomDnsServer), trimmed ?? "");
             }
             if (VpnStatus == VpnStatus.Connected) MarkTunnelSettingsChanged();
@@ -268,7 +252,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(IsDnsBlockingOverridden));
     }
 
-    [ObservableProperty] private bool _splitTunnelEnabled;
 
     partial void OnSplitTunnelEnabledChanged(bool value)
     {
@@ -287,7 +270,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             _revertingSplitTunnelEnabled = false;
             return;
         }
-        _ = SyncSettingsAsync(s => s.SplitTunnelEnabled = value);
+        _ = UpdateSetting(s => s.SplitTunnelEnabled = value);
         PersistSetting(nameof(SplitTunnelEnabled), value);
         if (VpnStatus == VpnStatus.Connected) MarkTunnelSettingsChanged();
         OnPropertyChanged(nameof(IsSplitTunnelActive));
@@ -296,11 +279,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(CanPickSplitTunnelApps));
     }
 
-    [ObservableProperty] private string _splitTunnelMode = "include";
 
     partial void OnSplitTunnelModeChanged(string value)
     {
-        _ = SyncSettingsAsync(s => s.SplitTunnelMode = value);
+        _ = UpdateSetting(s => s.SplitTunnelMode = value);
         PersistSetting(nameof(SplitTunnelMode), value);
         // The mode is only part of the tunnel setup while split tunnelling is on, so a reconnect
         // is flagged only then.
@@ -308,7 +290,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(ShowSplitTunnelKillSwitchWarning));
     }
 
-    [ObservableProperty] private bool _splitTunnelAppsExpanded;
 
     partial void OnSplitTunnelAppsExpandedChanged(bool value)
     {
@@ -318,7 +299,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         RefreshVisibleSplitTunnelApps();
     }
 
-    [ObservableProperty] private bool _splitTunnelRoutesExpanded;
 
     partial void OnSplitTunnelRoutesExpandedChanged(bool value)
     {
@@ -326,7 +306,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         RefreshVisibleSplitTunnelRoutes();
     }
 
-    [ObservableProperty] private bool _splitTunnelAppsAvailable;
 
     partial void OnSplitTunnelAppsAvailableChanged(bool value)
     {
@@ -366,7 +345,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(IsSplitTunnelActive));
     }
 
-    [ObservableProperty] private bool _splitTunnelAppsEnabled;
 
     partial void OnSplitTunnelAppsEnabledChanged(bool value)
     {
@@ -399,7 +377,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(ShowSplitTunnelKillSwitchWarning));
     }
 
-    [ObservableProperty] private bool _dnsBlockingEnabled;
 
     partial void OnDnsBlockingEnabledChanged(bool value)
     {
@@ -412,7 +389,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(IsDnsBlockingActive));
     }
 
-    [ObservableProperty] private string _autoConnectMode = "Off";
 
     partial void OnAutoConnectModeChanged(string value)
     {
@@ -422,7 +398,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         // true with "always", and "Off" becomes false with "".
         var enabled = value != "Off";
         var modeKey = value == "Off" ? "" : value.ToLowerInvariant();
-        _ = SyncSettingsAsync(s => { s.AutoConnect = enabled; s.AutoConnectMode = modeKey; });
+        _ = UpdateSetting(s => { s.AutoConnect = enabled; s.AutoConnectMode = modeKey; });
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(VeldaLia.Services.LocalSettings.KeyPath);
@@ -432,7 +408,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(ShowTrustedNetworksSection));
     }
 
-    [ObservableProperty] private bool _launchAtLogin;
 
     partial void OnLaunchAtLoginChanged(bool value)
     {
@@ -447,7 +422,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         }
     }
 
-    [ObservableProperty] private bool _startMinimized;
 
     partial void OnStartMinimizedChanged(bool value)
     {
@@ -459,7 +433,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         catch { }
     }
 
-    [ObservableProperty] private bool _alertThroughFocusAssist;
 
     partial void OnAlertThroughFocusAssistChanged(bool value)
     {
@@ -474,7 +447,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         try { Process.Start(new ProcessStartInfo("ms-settings:quiethours") { UseShellExecute = true }); } catch { }
     }
 
-    [ObservableProperty] private bool _notificationsEnabled;
 
     partial void OnNotificationsEnabledChanged(bool value)
     {
@@ -486,7 +458,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         catch { }
     }
 
-    [ObservableProperty] private bool _isSidebarCollapsed;
 
     partial void OnIsSidebarCollapsedChanged(bool value)
     {
@@ -494,7 +465,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     }
 
     /// Tracks the window width. Leaving wide layout tucks the panel away.
-    [ObservableProperty] private bool _isWideLayout;
 
     partial void OnIsWideLayoutChanged(bool value)
     {
@@ -503,7 +473,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         if (!value && IsPanelOpen) IsSidebarCollapsed = true;
     }
 
-    [ObservableProperty] private string _themeMode = "Dark";
 
     partial void OnThemeModeChanged(string value)
     {
@@ -524,7 +493,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(StatusShadow));
     }
 
-    [ObservableProperty] private string _publicIpCountry = "Unknown";
 
     partial void OnPublicIpCountryChanged(string value)
     {
@@ -532,7 +500,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(IsMapVisible));
     }
 
-    [ObservableProperty] private bool _updateRequired;
 
     partial void OnUpdateRequiredChanged(bool value)
     {
@@ -549,14 +516,13 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             TunnelAlertKind.UpdateRequired,
             "Update VeldaLia",
             "This version is older than the minimum the service accepts. Connecting will stop working until you update.",
-            BalloonIcon.Warning);
+            NotificationIcon.Warning);
         if (_updateRequiredHandled) return;
         _updateRequiredHandled = true;
         Logger.Warn("UpdateRequired flipped, starting in-app update");
         _ = InstallUpdateCommand.ExecuteAsync(null);
     }
 
-    [ObservableProperty] private AccountInfo? _account;
 
     partial void OnAccountChanged(AccountInfo? value)
     {
@@ -583,7 +549,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             {
                 // Account values are taken as the source of truth. They are stored locally but not
                 // synced back.
-                _autoConnectMode = mode; // set backing field directly to skip the SyncSettingsAsync in setter
+                _autoConnectMode = mode; // set backing field directly to skip the UpdateSetting in setter
                 OnPropertyChanged(nameof(AutoConnectMode));
                 OnPropertyChanged(nameof(ShowTrustedNetworksSection));
                 PersistSetting(nameof(AutoConnectMode), mode);
@@ -604,7 +570,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         }
     }
 
-    [ObservableProperty] private BillingStatus? _billing;
 
     partial void OnBillingChanged(BillingStatus? value)
     {
@@ -613,35 +578,30 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         NotifySubscriptionChanged();
     }
 
-    [ObservableProperty] private bool _isLoadingServers;
 
     partial void OnIsLoadingServersChanged(bool value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private string _serverFilterOption;
 
     partial void OnServerFilterOptionChanged(string value)
     {
         PersistSetting(nameof(ServerFilterOption), value);
     }
 
-    [ObservableProperty] private string _serverSortOption;
 
     partial void OnServerSortOptionChanged(string value)
     {
         PersistSetting(nameof(ServerSortOption), value);
     }
 
-    [ObservableProperty] private bool _isCancelling;
 
     partial void OnIsCancellingChanged(bool value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private string? _egressIP;
 
     partial void OnEgressIPChanged(string? value)
     {
@@ -650,14 +610,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(IpRowValue));
     }
 
-    [ObservableProperty] private string? _tunnelIP;
 
     partial void OnTunnelIPChanged(string? value)
     {
         OnPropertyChanged(nameof(TunnelIpDisplay));
     }
 
-    [ObservableProperty] private bool _pqEnabled;
 
     partial void OnPqEnabledChanged(bool value)
     {
@@ -665,7 +623,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         RecomputePqStatus();
     }
 
-    [ObservableProperty] private bool _pqActive;
 
     partial void OnPqActiveChanged(bool value)
     {
@@ -674,7 +631,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         RecomputePqStatus();
     }
 
-    [ObservableProperty] private bool _needsReconnect;
 
     partial void OnNeedsReconnectChanged(bool value)
     {
@@ -682,14 +638,12 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private string? _totpSetupUri;
 
     partial void OnTotpSetupUriChanged(string? value)
     {
         OnPropertyChanged(nameof(TotpQrImage));
     }
 
-    [ObservableProperty] private string? _twoFAMessage;
 
     partial void OnTwoFAMessageChanged(string? value)
     {
@@ -709,28 +663,24 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         }
     }
 
-    [ObservableProperty] private bool _isLoadingPasskeys;
 
     partial void OnIsLoadingPasskeysChanged(bool value)
     {
         OnPropertyChanged(nameof(HasNoPasskeys));
     }
 
-    [ObservableProperty] private string? _error;
 
     partial void OnErrorChanged(string? value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private bool _isRecovering;
 
     partial void OnIsRecoveringChanged(bool value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private bool _isIpRevealed;
 
     partial void OnIsIpRevealedChanged(bool value)
     {
@@ -740,21 +690,18 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(EgressIpDisplay));
     }
 
-    [ObservableProperty] private ServerInfo? _detailServer;
 
     partial void OnDetailServerChanged(ServerInfo? value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private string? _serversError;
 
     partial void OnServersErrorChanged(string? value)
     {
         NotifyConnectionPresentation();
     }
 
-    [ObservableProperty] private bool _isEndingSession;
 
     partial void OnIsEndingSessionChanged(bool value)
     {

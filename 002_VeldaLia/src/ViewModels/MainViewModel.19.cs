@@ -24,4 +24,15 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             Application.Current?.Dispatcher.Invoke(() => Log(msg));
         }
     }
+
+    /// <summary>
+    /// Edits the loaded account's settings in place and sends them whole. Before the account has
+    /// loaded there is nothing to edit, so nothing is sent.
+    /// </summary>
+    private Task UpdateSetting(Action<AccountSettings> edit)
+    {
+        if (Account?.Settings is not { } settings) return Task.CompletedTask;
+        edit(settings);
+        return UpdateSetting((object)settings);
+    }
 }

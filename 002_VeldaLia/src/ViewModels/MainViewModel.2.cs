@@ -19,7 +19,7 @@ public partial class MainViewModel
     {
         try
         {
-            using var key = Registry.CurrentUser.CreateSubKey(@"Software\Dravetra\VeldaLia");
+            using var key = Registry.CurrentUser.CreateSubKey(LocalSettings.KeyPath);
             // The list is stored as a registry multi-string, one app per entry. A failure here is
             // only logged.
             key?.SetValue("SplitTunnelApps", apps.ToArray(), RegistryValueKind.MultiString);
@@ -83,7 +83,7 @@ public partial class MainViewModel
         TrustedSSIDs.Add(name);
         NewTrustedSSID = "";
         PersistTrustedSSIDs();
-        _ = SyncSettingsAsync(new { trustedSsids = TrustedSSIDs.ToList() });
+        _ = UpdateSetting(new { trustedSsids = TrustedSSIDs.ToList() });
         // Editing the SSID list does NOT need a reconnect, it only affects
         // the auto-connect monitor's future decisions.
     }
@@ -95,7 +95,7 @@ public partial class MainViewModel
         // A name not in the list is a no-op, so nothing is written or synced.
         if (!TrustedSSIDs.Remove(ssid)) return;
         PersistTrustedSSIDs();
-        _ = SyncSettingsAsync(new { trustedSsids = TrustedSSIDs.ToList() });
+        _ = UpdateSetting(new { trustedSsids = TrustedSSIDs.ToList() });
         // No NeedsReconnect, see AddTrustedSSID above.
     }
 
@@ -111,7 +111,7 @@ public partial class MainViewModel
         if (TrustedSSIDs.Contains(current)) return;
         TrustedSSIDs.Add(current);
         PersistTrustedSSIDs();
-        _ = SyncSettingsAsync(new { trustedSsids = TrustedSSIDs.ToList() });
+        _ = UpdateSetting(new { trustedSsids = TrustedSSIDs.ToList() });
         // No NeedsReconnect, see AddTrustedSSID above.
     }
 
@@ -567,7 +567,7 @@ public partial class MainViewModel
         // list is comma-joined, so an id containing a comma would split on reload.
         if (FavoriteServerIds.Contains(serverId)) FavoriteServerIds.Remove(serverId);
         else FavoriteServerIds.Add(serverId);
-        _ = SyncSettingsAsync(new { favouriteServerIds = FavoriteServerIds.ToList() });
+        _ = UpdateSetting(new { favouriteServerIds = FavoriteServerIds.ToList() });
         PersistFavorites();
     }
 

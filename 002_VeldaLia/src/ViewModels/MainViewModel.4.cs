@@ -538,7 +538,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             // Add only the recovery envelope by wrapping that same identity
             // with the phrase-derived recovery key. Replacing the whole bundle
             // here would make previously encrypted mail unreadable.
-            var sealed_ = await FetchSealedKeysAsync();
+            var sealed_ = await LoadSealedMailKeysAsync();
             if (!OwnsAccountData(generation)) return;
             IReadOnlyList<string> mnemonic;
             // Whether keys were fetched decides which path confirmation later takes. The rotation
@@ -669,10 +669,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             else
             {
                 var generated = keys!;
-                await _api.InitializeMailKeysAsync(new MailKeyBundle(
-                    generated.KeyId, generated.DhPub, generated.DhPriv,
-                    generated.MlkemPub, generated.MlkemPriv, generated.SentKey,
-                    generated.RecoveryDhPriv, generated.RecoveryMlkemPriv, generated.RecoverySentKey));
+                // The bundle's JSON leaves the phrase out.
+                await _api.InitializeMailKeysAsync(generated);
             }
             // The phrase and pending keys are cleared only after the upload succeeds. If it fails,
             // the user can retry the confirmation without generating a new phrase.

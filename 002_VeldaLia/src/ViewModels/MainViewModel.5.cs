@@ -9,12 +9,9 @@ using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VeldaLia.Bypass;
 using VeldaLia.Controls;
-using VeldaLia.Core.Models;
 using VeldaLia.Models;
 using VeldaLia.Services;
-using VeldaLia.Updater;
 
 namespace VeldaLia.ViewModels;
 
@@ -597,7 +594,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
                 // or replaced cannot change state. A null captcha ends the attempt quietly.
                 if (!OwnsAuthentication(work.Generation) || captcha == null) return;
                 await _api.RegisterAsync(
-                    pending.Email, pending.Password, captcha, proof: proof, ct: work.CancellationToken);
+                    pending.Email, pending.Password, captcha, recovery: proof, ct: work.CancellationToken);
                 if (!OwnsAuthentication(work.Generation)) return;
                 _pendingOnboardingFlow = OnboardingFlow.Free;
                 _pendingOnboardingAccount = pending.Email;
@@ -605,7 +602,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             else
             {
                 var resp = await _api.LoginAsync(
-                    pending.Email, pending.Password, proof: proof, ct: work.CancellationToken);
+                    pending.Email, pending.Password, recovery: proof, ct: work.CancellationToken);
                 if (!OwnsAuthentication(work.Generation)) return;
                 if (resp.Requires2fa)
                 {

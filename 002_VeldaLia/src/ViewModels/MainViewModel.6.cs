@@ -174,7 +174,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             _serverProbeCts?.Cancel();
             try
             {
-                await PrepareForExitCoreAsync(unwindingConnection);
+                await ExitSessionAsync(unwindingConnection);
             }
             catch (Exception ex)
             {

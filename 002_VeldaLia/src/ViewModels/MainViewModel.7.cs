@@ -46,7 +46,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         try
         {
             // Drop our own peer so the live session doesn't hold the one free slot while we check it.
-            await _tunnel.StopAsync(leaveFirewallForConnectingTunnel: !KillSwitchEnabled);
+            await _tunnel.StopAsync(releaseKillSwitch: !KillSwitchEnabled);
         }
         catch (Exception ex)
         {
@@ -87,9 +87,9 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         Error = reason;
         VpnStatus = VpnStatus.Disconnected;
         if (KillSwitchActive)
-            TunnelAlerts.Show(TunnelAlertKind.SessionEnded, "VeldaLia disconnected", reason, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Warning);
+            TunnelAlerts.Show(TunnelAlertKind.SessionEnded, "VeldaLia disconnected", reason, H.NotifyIcon.Core.NotificationIcon.Warning);
         else
-            TunnelAlerts.Show(TunnelAlertKind.Unprotected, "VeldaLia is off", reason + " Your traffic is no longer protected.", Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Warning);
+            TunnelAlerts.Show(TunnelAlertKind.Unprotected, "VeldaLia is off", reason + " Your traffic is no longer protected.", H.NotifyIcon.Core.NotificationIcon.Warning);
         if (replaced)
         {
             ShowUpsell(UpsellPrompt.DeviceReplaced);
@@ -531,7 +531,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             // A connect that starts while servers load replaces _connectTask. If that happens,
             // this quick connect yields to it.
             var reload = _connectTask;
-            await LoadServersAsync(silent: false);
+            await LoadServersAsync(isRefresh: false);
             if (!OwnsAccountData(generation) || intent != Volatile.Read(ref _quickConnectGeneration) ||
                 !IsConnected || IsConnectionBusy || !ReferenceEquals(reload, _connectTask))
                 return;

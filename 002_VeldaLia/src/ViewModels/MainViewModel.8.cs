@@ -72,7 +72,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         SplitTunnelCidrInput = "";
         PersistSplitTunnelRoutes();
         RefreshVisibleSplitTunnelRoutes();
-        _ = SyncSettingsAsync(new { SplitTunnelRoutes = SplitTunnelRoutes.ToList() });
+        _ = UpdateSetting(new { splitTunnelRoutes = SplitTunnelRoutes.ToList() });
 
         // A live tunnel only needs to be marked as changed when split tunnel is in use; otherwise
         // the new route takes effect on the next connect.
@@ -85,7 +85,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         SplitTunnelRoutes.Remove(route);
         PersistSplitTunnelRoutes();
         RefreshVisibleSplitTunnelRoutes();
-        _ = SyncSettingsAsync(new { SplitTunnelRoutes = SplitTunnelRoutes.ToList() });
+        _ = UpdateSetting(new { splitTunnelRoutes = SplitTunnelRoutes.ToList() });
 
         if (VpnStatus == VpnStatus.Connected && SplitTunnelEnabled) MarkTunnelSettingsChanged();
     }
@@ -468,7 +468,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             _disposed = true;
             AbandonAuthentication();
             Interlocked.Increment(ref _publicIpRefreshGeneration);
-            InvalidateServerLatencies(abortProbes: true);
+            InvalidateServerLatencies(clear: true);
             _tunnel.TunnelDied -= OnTunnelDied;
             InvalidateRecovery();
             // The token source may already be disposed by a finished connect, which is ignored

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Win32;
 using VeldaLia.Models;
 using VeldaLia.Services;
@@ -166,7 +165,7 @@ namespace VeldaLia.ViewModels
         }
 
         // ---- TOTP ----
-        private (long Version, CancellationToken Token) BeginAuthenticationWork()
+        private (long Generation, CancellationToken CancellationToken) BeginAuthenticationWork()
         {
             // Starting new work always cancels the previous attempt first, which bumps the
             // version; every earlier continuation then fails OwnsAuthentication and becomes a
@@ -351,38 +350,38 @@ namespace VeldaLia.ViewModels
             IsPasskeyBusy = true;
             try
             {
-                var options = await _api.WebAuthnBeginAsync(tempToken, work.Token);
+                var options = await _api.WebAuthnBeginAsync(tempToken, work.CancellationToken);
                 // Ownership is checked after every await, because sign-out or an edited email may
                 // have abandoned the challenge in the meantime.
-                if (!OwnsAuthentication(work.Version)) return;
+                if (!OwnsAuthentication(work.Generation)) return;
                 var assertion = await PasskeyService.GetAssertionAsync(options, MainWindowHandle());
-                if (!OwnsAuthentication(work.Version)) return;
-                await _api.WebAuthnFinishAsync(tempToken, assertion, work.Token);
-                if (OwnsAuthentication(work.Version)) await CompleteLoginAsync();
+                if (!OwnsAuthentication(work.Generation)) return;
+                await _api.WebAuthnFinishAsync(tempToken, assertion, work.CancellationToken);
+                if (OwnsAuthentication(work.Generation)) await CompleteLoginAsync();
             }
             catch (PasskeyException ex) when (ex.Cancelled)
             {
                 // Cancelar o diálogo do Windows Hello não é um erro: a pessoa pode usar
                 // o código do app ou tentar outra passkey sem abandonar a sessão.
             }
-            catch (OperationCanceledException) when (work.Token.IsCancellationRequested)
+            catch (OperationCanceledException) when (work.CancellationToken.IsCancellationRequested)
             {
                 // Sair ou mudar o e-mail cancelou uma verificação obsoleta.
             }
             catch (ApiException ex) when (IsExpiredTwoFactor(ex))
             {
-                if (OwnsAuthentication(work.Version)) ExpireAuthentication();
+                if (OwnsAuthentication(work.Generation)) ExpireAuthentication();
             }
             catch (Exception ex)
             {
-                if (OwnsAuthentication(work.Version)) AuthError = ex.Message;
+                if (OwnsAuthentication(work.Generation)) AuthError = ex.Message;
             }
             finally
             {
                 IsPasskeyBusy = false;
                 // Only the owning attempt clears the loading flag; a newer attempt may have set it
                 // and must keep it.
-                if (OwnsAuthentication(work.Version)) IsAuthLoading = false;
+                if (OwnsAuthentication(work.Generation)) IsAuthLoading = false;
             }
         }
 
@@ -671,7 +670,7 @@ namespace VeldaLia.ViewModels
             PersistSplitTunnelApps(list);
             // Persisting, syncing and applying are not awaited; failures to apply surface only
             // through SplitTunnelAppsError.
-            SyncSettingsAsync(new { SplitTunnelApps = list });
+            UpdateSetting(new { splitTunnelApps = list });
             _ = ApplySplitTunnelAppsAsync(list);
             OnPropertyChanged(nameof(IsSplitTunnelActive));
             OnPropertyChanged(nameof(CanPickSplitTunnelApps));

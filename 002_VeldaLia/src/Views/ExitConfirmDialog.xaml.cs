@@ -4,13 +4,6 @@ using System.Windows.Input;
 
 namespace VeldaLia.Views
 {
-    public enum ExitChoice
-    {
-        Cancel,
-        Quit,
-        MinimizeToTray
-    }
-
     // Close confirmation: quit, or keep the app running in the system tray.
     public partial class ExitConfirmDialog : Window
     {
