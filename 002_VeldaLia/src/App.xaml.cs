@@ -643,6 +643,9 @@ namespace VeldaLia
             _trayIcon?.ShowNotification(title, message, icon);
         }
 
+        /// <summary>Takes down the banner on show, if any.</summary>
+        public void ClearBalloon() => _trayIcon?.ClearNotifications();
+
         private static bool AreNotificationsEnabled()
         {
             try
