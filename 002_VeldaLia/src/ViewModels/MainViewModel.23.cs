@@ -1,0 +1,116 @@
+using System;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using Windows.Security.Credentials.UI;
+using VeldaLia.Models;
+using VeldaLia.Services;
+
+namespace VeldaLia.ViewModels;
+
+/// <summary>
+/// Settings sync with the account, onboarding, exit, Windows Hello availability and app links.
+/// </summary>
+public partial class MainViewModel
+{
+    /// <summary>A settings body for PUT /account/settings, sent as written.</summary>
+    private Task SyncSettingsAsync(object update) => UpdateSetting(update);
+
+    /// <summary>
+    /// A change to the account's settings: applied to the loaded account's copy, which is then
+    /// sent whole. Before the account has loaded there is nothing to apply it to; the local copy,
+    /// which every caller also writes, carries the value until the next change.
+    /// </summary>
+    private Task SyncSettingsAsync(Action<AccountSettings> change)
+    {
+        if (Account?.Settings is not { } settings) return Task.CompletedTask;
+        change(settings);
+        return UpdateSetting(settings);
+    }
+
+    /// <summary>
+    /// Takes the account's tunnel choices as the truth. The handlers of these four settings skip
+    /// echoing them back to the account while this runs; the local copy is still written.
+    /// </summary>
+    private void AdoptServerSettings(AccountSettings settings)
+    {
+        _adoptingServerSettings = true;
+        try
+        {
+            TrafficPaddingEnabled = settings.TrafficPaddingEnabled;
+            ObfuscationEnabled = settings.ObfuscationEnabled;
+            CustomDnsServer = settings.CustomDnsServer ?? "";
+            DnsBlockingEnabled = settings.DnsBlockingEnabled;
+        }
+        finally
+        {
+            _adoptingServerSettings = false;
+        }
+    }
+
+    /// <summary>
+    /// Starts the onboarding for the session that just began. A sign-up hands over the flow it
+    /// already knows; otherwise the onboarding asks the account. It clears itself when done.
+    /// </summary>
+    private void BeginOnboarding()
+    {
+        var flow = _pendingOnboardingFlow;
+        var account = _pendingOnboardingAccount;
+        _pendingOnboardingFlow = null;
+        _pendingOnboardingAccount = null;
+        OnboardingViewModel? onboarding = null;
+        onboarding = new OnboardingViewModel(
+            () => _api.GetAccountAsync(),
+            flow,
+            account,
+            () => { if (ReferenceEquals(Onboarding, onboarding)) Onboarding = null; });
+        Onboarding = onboarding;
+        _ = onboarding.StartAsync();
+    }
+
+    /// <summary>
+    /// The onboarding's step decides which screen shows and whether the paywall is embedded; the
+    /// intent it picked is carried to that paywall.
+    /// </summary>
+    private void OnOnboardingPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (!ReferenceEquals(sender, Onboarding) || Onboarding is not { } onboarding) return;
+        PaywallContext = onboarding.PaywallContext;
+        OnPropertyChanged(nameof(IsPaywallEmbedded));
+        OnPropertyChanged(nameof(ShowOnboarding));
+        OnPropertyChanged(nameof(ShowMainContent));
+    }
+
+    private static void Log(string message) => Logger.Warn(message);
+
+    /// <summary>
+    /// Called by the app before it quits or Windows ends the session: the whole session is torn
+    /// down and the service confirms nothing is left holding traffic.
+    /// </summary>
+    internal Task PrepareForExitAsync() => ExitSessionAsync(null);
+
+    /// <summary>Whether Windows Hello can verify the user on this PC right now.</summary>
+    internal async Task CheckBiometricAvailabilityAsync()
+    {
+        try
+        {
+            var availability = await UserConsentVerifier.CheckAvailabilityAsync();
+            BiometricAvailable = availability == UserConsentVerifierAvailability.Available;
+        }
+        catch (Exception ex)
+        {
+            Logger.Warn($"Windows Hello availability check failed: {ex.Message}");
+            BiometricAvailable = false;
+        }
+    }
+
+    /// <summary>A link handed over on the command line or by a second launch.</summary>
+    internal void OpenAppLink(AppLink link)
+    {
+        switch (link)
+        {
+            default:
+                Logger.Info($"App link {link} opened");
+                break;
+        }
+    }
+}
