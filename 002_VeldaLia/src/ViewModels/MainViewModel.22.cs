@@ -105,40 +105,35 @@ public partial class MainViewModel
             return;
         }
 
-        ServerInfo? server = null;
-        if (multiHop)
+        if (multiHop && (string.IsNullOrEmpty(ExitCountry) || !AvailableExitCountries.Contains(ExitCountry)))
         {
-            if (string.IsNullOrEmpty(ExitCountry) || !AvailableExitCountries.Contains(ExitCountry))
-            {
-                if (!silent) MultiHopError = "Choose an available exit location before connecting.";
-                return;
-            }
+            if (!silent) MultiHopError = "Choose an available exit location before connecting.";
+            return;
         }
-        else
+        // The server is the tunnel's only hop, or the circuit's entry.
+        if (Servers.Count == 0) await LoadServersAsync();
+        // An automatic selection (quick connect) is made afresh; a manual one is kept.
+        var server = serverOverride ?? (IsAutoSelectedServer ? null : SelectedServer);
+        if (server is null)
         {
-            if (Servers.Count == 0) await LoadServersAsync();
-            server = serverOverride ?? SelectedServer;
+            // No pick: the fastest server the tier may use.
+            server = FastestServer();
+            if (freeOnly && server is { Free: false })
+                server = Servers.Where(s => s.Online && s.Free)
+                    .OrderBy(s => s.LatencyMs ?? int.MaxValue).ThenBy(s => s.Load).FirstOrDefault();
             if (server is null)
             {
-                // No pick: the fastest server the tier may use.
-                server = FastestServer();
-                if (freeOnly && server is { Free: false })
-                    server = Servers.Where(s => s.Online && s.Free)
-                        .OrderBy(s => s.LatencyMs ?? int.MaxValue).ThenBy(s => s.Load).FirstOrDefault();
-                if (server is null)
-                {
-                    if (!silent) Error = "No servers available";
-                    return;
-                }
-                IsAutoSelectedServer = true;
-                SelectedServer = server;
-            }
-            // Locked locations: a free account is offered the upgrade instead of a paid server.
-            if (freeOnly && !server.Free)
-            {
-                if (!silent) ShowUpsell(UpsellPrompt.LockedLocation(server.City));
+                if (!silent) Error = "No servers available";
                 return;
             }
+            IsAutoSelectedServer = true;
+            SelectedServer = server;
+        }
+        // Locked locations: a free account is offered the upgrade instead of a paid server.
+        if (freeOnly && !server.Free)
+        {
+            if (!silent) ShowUpsell(UpsellPrompt.LockedLocation(server.City));
+            return;
         }
 
         var cts = new CancellationTokenSource();
@@ -158,7 +153,7 @@ public partial class MainViewModel
         }
     }
 
-    private async Task RunConnectionAsync(ConnectionOperation operation, ServerInfo? server, bool multiHop,
+    private async Task RunConnectionAsync(ConnectionOperation operation, ServerInfo server, bool multiHop,
         bool silent, bool clearAutoSelected, ServerInfo? previousServer, bool guardLost, bool switching,
         ServerInfo? retireSession)
     {
@@ -181,12 +176,12 @@ public partial class MainViewModel
             if (multiHop)
             {
                 circuit = await _api.ConnectMultiHopAsync(
-                    new MultiHopRequest(publicKey, ExitCountry, SelectedExitServer?.Id), operation.cts.Token);
+                    new MultiHopRequest(server.Id, publicKey, ExitCountry, SelectedExitServer?.Id), operation.cts.Token);
                 response = circuit;
             }
             else
             {
-                response = await _api.ConnectAsync(new ConnectRequest(publicKey, server!.Id), operation.cts.Token);
+                response = await _api.ConnectAsync(new ConnectRequest(server.Id, publicKey), operation.cts.Token);
             }
             newConnectionId = response.ConnectionId;
             // From here the server holds a session for this PC: a cancel releases it by this id.
@@ -207,7 +202,7 @@ public partial class MainViewModel
             var config = circuit is not null
                 ? WireGuardConfig.MultiHop(_tokens.ActivePrivateKey, circuit, splitTunnel)
                 : WireGuardConfig.SingleHop(_tokens.ActivePrivateKey, response, splitTunnel);
-            var obfuscationEndpoint = ObfuscationEnabled && server?.ObfuscationPort is { } port
+            var obfuscationEndpoint = ObfuscationEnabled && server.ObfuscationPort is { } port
                 ? $"{ExtractHost(response.ServerEndpoint)}:{port}"
                 : null;
             var appsEnabled = SplitTunnelEnabled && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
@@ -259,8 +254,8 @@ public partial class MainViewModel
             _multiHopExitPin = multiHop ? SelectedExitServer : null;
             MultiHopInfo = circuit;
             TunnelIP = response.TunnelIp;
-            EgressIP = multiHop ? null : server?.PublicIp ?? ExtractHost(response.ServerEndpoint);
-            PqEnabled = circuit?.PqEnabled ?? server?.PqEnabled ?? false;
+            EgressIP = multiHop ? null : server.PublicIp ?? ExtractHost(response.ServerEndpoint);
+            PqEnabled = circuit?.PqEnabled ?? server.PqEnabled;
             PqSealed = _api.LastPskSealed;
             PqActive = _api.LastPskSealed;
             KillSwitchActive = _tunnel.KillSwitchActive;

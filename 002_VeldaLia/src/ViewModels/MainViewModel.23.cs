@@ -8,25 +8,10 @@ using VeldaLia.Services;
 namespace VeldaLia.ViewModels;
 
 /// <summary>
-/// Settings sync with the account, onboarding, exit, Windows Hello availability and app links.
+/// Adopting the account's settings, onboarding, exit, Windows Hello availability and app links.
 /// </summary>
 public partial class MainViewModel
 {
-    /// <summary>A settings body for PUT /account/settings, sent as written.</summary>
-    private Task SyncSettingsAsync(object update) => UpdateSetting(update);
-
-    /// <summary>
-    /// A change to the account's settings: applied to the loaded account's copy, which is then
-    /// sent whole. Before the account has loaded there is nothing to apply it to; the local copy,
-    /// which every caller also writes, carries the value until the next change.
-    /// </summary>
-    private Task SyncSettingsAsync(Action<AccountSettings> change)
-    {
-        if (Account?.Settings is not { } settings) return Task.CompletedTask;
-        change(settings);
-        return UpdateSetting(settings);
-    }
-
     /// <summary>
     /// Takes the account's tunnel choices as the truth. The handlers of these four settings skip
     /// echoing them back to the account while this runs; the local copy is still written.
@@ -108,8 +93,14 @@ public partial class MainViewModel
     {
         switch (link)
         {
-            default:
-                Logger.Info($"App link {link} opened");
+            case AppLink.Connect:
+                if (IsLoggedIn && IsDisconnected) _ = ConnectAsync();
+                break;
+            case AppLink.Disconnect:
+                if (IsLoggedIn) _ = DisconnectAsync();
+                break;
+            case AppLink.Settings:
+                if (ShowMainContent) Navigate("Settings");
                 break;
         }
     }
