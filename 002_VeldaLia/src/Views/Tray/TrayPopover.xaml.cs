@@ -393,7 +393,7 @@ public partial class TrayPopover : UserControl
         if (EmptyState is not null)
             EmptyState.Visibility = hasFavorites || hasServers ? Visibility.Collapsed : Visibility.Visible;
         if (EmptyStateText is not null)
-            EmptyStateText.Text = string.IsNullOrEmpty(ServerSearch?.Text) ? "No servers match" : "No results";
+            EmptyStateText.Text = string.IsNullOrEmpty(ServerSearch?.Text) ? "No results" : "No servers match";
     }
 
     private void RefreshServerViews()
