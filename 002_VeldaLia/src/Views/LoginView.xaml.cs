@@ -155,9 +155,8 @@ public partial class LoginView : System.Windows.Controls.UserControl
         
         if (_passwordRevealed)
         {
-            // PasswordTextBox has no change handler, so the view model is not updated while the
-            // password is typed in revealed mode; only this hand-off back to PasswordBox raises
-            // PasswordChanged and syncs vm.Password.
+            // PasswordTextBox is bound to vm.Password, so edits in revealed mode reach the view
+            // model as typed; the hand-off back to PasswordBox keeps the hidden box in step.
             PasswordTextBox.Text = PasswordBox.Password;
             PasswordBox.Visibility = Visibility.Collapsed;
             PasswordTextBox.Visibility = Visibility.Visible;
@@ -178,8 +177,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
         
         if (_confirmPasswordRevealed)
         {
-            // Same rule as the main password: edits in ConfirmPasswordTextBox reach
-            // vm.ConfirmPassword only when the field is hidden again.
+            // Same rule as the main password: ConfirmPasswordTextBox is bound to vm.ConfirmPassword.
             ConfirmPasswordTextBox.Text = ConfirmPasswordBox.Password;
             ConfirmPasswordBox.Visibility = Visibility.Collapsed;
             ConfirmPasswordTextBox.Visibility = Visibility.Visible;

@@ -71,7 +71,7 @@ public record DeviceInfo(
     [property: JsonPropertyName("name")] string? Name = null,
     [property: JsonPropertyName("public_key")] string? PublicKey = null,
     [property: JsonPropertyName("is_connected")] bool IsConnected = false,
-    [property: JsonPropertyName("last_seen")] DateTimeOffset? LastSeen = null);
+    [property: JsonPropertyName("last_seen")] string? LastSeen = null);
 
 /// <summary>GET /account/devices. Limit is null when the plan sets none.</summary>
 public record DevicesResponse(
