@@ -5,6 +5,8 @@ using Xunit;
 
 namespace VeldaLia.Tests.Service;
 
+/// <summary>In the pipe's collection: a connect that fails in the service under test captures to the same file.</summary>
+[Collection("pipe")]
 public sealed class TunnelRingLogTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ringlog-").FullName;
@@ -28,7 +30,7 @@ public sealed class TunnelRingLogTests : IDisposable
     [Fact]
     public void CaptureWritesTheRingOldestFirst()
     {
-        File.Delete(TunnelRingLog.DestinationPath);
+        if (File.Exists(TunnelRingLog.DestinationPath)) File.Delete(TunnelRingLog.DestinationPath);
         var dir = WriteRing(0x0BAD_BABE,
             (0, 2_000_000_000_000_000_000, "newer"), (5, 1_000_000_123_456_789, "older"), (7, 0, "never written"));
 
@@ -43,7 +45,7 @@ public sealed class TunnelRingLogTests : IDisposable
     [Fact]
     public void ARingWithoutItsMagicLeavesNoCapture()
     {
-        File.Delete(TunnelRingLog.DestinationPath);
+        if (File.Exists(TunnelRingLog.DestinationPath)) File.Delete(TunnelRingLog.DestinationPath);
 
         TunnelRingLog.Capture(WriteRing(0x1234, (0, 1, "line")));
 
