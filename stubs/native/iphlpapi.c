@@ -8,7 +8,6 @@
  */
 #include "stub.h"
 #include <dirent.h>
-#include <signal.h>
 #include <stddef.h>
 #include <arpa/inet.h>
 
@@ -76,6 +75,20 @@ static uint64_t read_u64(const char *dir, const char *name)
 }
 
 /* The stand-in tunnel's adapter, from the state file the wireguard.exe stand-in keeps; 0 when down. */
+/* A process lives while /proc has it and it is no zombie: an orphan here may go unreaped. */
+static int process_alive(long pid)
+{
+    char path[64], buf[512];
+    snprintf(path, sizeof path, "/proc/%ld/stat", pid);
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    size_t n = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[n] = 0;
+    char *close = strrchr(buf, ')');
+    return close && close[1] == ' ' && close[2] != 'Z' && close[2] != 'X';
+}
+
 static int tunnel_iface(const char *file, iface *t)
 {
     char path[512], line[600];
@@ -101,7 +114,7 @@ static int tunnel_iface(const char *file, iface *t)
     }
     fclose(f);
     /* Up while its tunnel process lives. */
-    if (!t->name[0] || !t->index || pid <= 0 || kill((pid_t)pid, 0) != 0) return 0;
+    if (!t->name[0] || !t->index || pid <= 0 || !process_alive(pid)) return 0;
     t->type = IF_TYPE_PROP_VIRTUAL;
     t->up = 1;
     return 1;
