@@ -25,7 +25,10 @@ internal sealed class TunnelProvider
     {
         Directory.CreateDirectory(ConfigDirectory);
         await File.WriteAllTextAsync(ConfigPath, wgConfig, ct).ConfigureAwait(false);
-        await RunAsync("wireguard.exe", ct, "/installtunnelservice", ConfigPath).ConfigureAwait(false);
+        // An install once begun runs to its end: a tunnel service killed half-installed could come up
+        // after its removal. A cancel is seen once it is in place, for the caller to remove it.
+        await RunAsync("wireguard.exe", CancellationToken.None, "/installtunnelservice", ConfigPath).ConfigureAwait(false);
+        ct.ThrowIfCancellationRequested();
     }
 
     public Task StopAsync() => RunAsync("wireguard.exe", CancellationToken.None, "/uninstalltunnelservice", TunnelName);

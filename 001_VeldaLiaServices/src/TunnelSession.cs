@@ -84,16 +84,24 @@ internal sealed class TunnelSession : IAsyncDisposable
         return response;
     }
 
-    public IpcStatus Status() => new()
+    public IpcStatus Status()
     {
-        IsRunning = _tunnelUp,
-        KillSwitchActive = IsKillSwitchArmed(),
-        TunnelAddress = _config is null ? null
-            : Regex.Match(_config, @"^\s*Address\s*=\s*([^,/\s]+)", RegexOptions.Multiline) is { Success: true } m ? m.Groups[1].Value : null,
-        LatencyMs = _latencyMs,
-        SessionEndedReason = _endedReason,
-        SessionEndedByAnotherDevice = _endedByAnotherDevice,
-    };
+        var split = _splitTunnel.Status;
+        return new()
+        {
+            // The tunnel is running while its adapter is there; a tunnel that went away is reported down.
+            IsRunning = _tunnelUp && InterfaceInfo.TryGetLuid(TunnelAlias, out _),
+            KillSwitchActive = IsKillSwitchArmed(),
+            TunnelAddress = _config is null ? null
+                : Regex.Match(_config, @"^\s*Address\s*=\s*([^,/\s]+)", RegexOptions.Multiline) is { Success: true } m ? m.Groups[1].Value : null,
+            LatencyMs = _latencyMs,
+            SessionEndedReason = _endedReason,
+            SessionEndedByAnotherDevice = _endedByAnotherDevice,
+            SplitTunnelAvailable = split.Available,
+            SplitTunnelLoaded = split.Loaded,
+            SplitTunnelError = split.Error,
+        };
+    }
 
     // ------------------------------------------------------------------
     // Connect
@@ -156,12 +164,15 @@ internal sealed class TunnelSession : IAsyncDisposable
                 ArmKillSwitch();
             }
 
+            // Up from the install's start, so a cancel or failure tears down what the install began.
+            _tunnelUp = true;
             await _tunnel.StartAsync(config, ct).ConfigureAwait(false);
             _config = config;
-            _tunnelUp = true;
             _lastReceived = null;
-            // Armed again now that the adapter exists (a switch guard too), so the tunnel's own traffic is permitted.
-            if (_guard is not null) ArmKillSwitch();
+            // Armed again now that the adapter exists, so the tunnel's own traffic is permitted; a
+            // switch guard covered only the switch, and goes when this connect asked for no kill switch.
+            if (req.KillSwitch) ArmKillSwitch();
+            else if (_guard is not null) ReleaseKillSwitch();
             if (req.KillSwitch && KillSwitchWfp.NeedsDnsGuard(config)) KillSwitchWfp.EnableDnsGuard(TunnelAlias);
             if (apps.Count > 0 && HostIp(stealth ? req.ObfuscationEndpoint : _serverEndpoint) is { } serverIp
                 && !await _splitTunnel.ApplyAsync(apps, TunnelAlias, serverIp, ct).ConfigureAwait(false))

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Win32;
 using VeldaLia.Core;
+using VeldaLia.Core.Ipc;
 using VeldaLia.Crypto;
 using VeldaLia.Models;
 using VeldaLia.Services;
@@ -284,6 +285,7 @@ public partial class MainViewModel
             {
                 if (_disposed || VpnStatus != VpnStatus.Disconnected) return;
                 KillSwitchActive = status.KillSwitchActive;
+                ReadSplitTunnelDriver(status);
                 if (!status.IsRunning || _tokens.ActiveConnectionId is not { } connectionId) return;
                 _connectionIdBacking = connectionId;
                 _appliedTunnelSettings = TunnelSettingsKey();
@@ -296,6 +298,14 @@ public partial class MainViewModel
         {
             Logger.Info($"No running tunnel to adopt: {ex.Message}");
         }
+    }
+
+    /// <summary>The service's split-tunnel driver: app split tunnelling is offered while its package is there.</summary>
+    private void ReadSplitTunnelDriver(IpcStatus status)
+    {
+        SplitTunnelAppsAvailable = status.SplitTunnelAvailable;
+        SplitTunnelAppsLoaded = status.SplitTunnelLoaded;
+        SplitTunnelAppsError = status.SplitTunnelError ?? string.Empty;
     }
 
     /// <summary>Runs on the UI thread, inline when already there or when there is no dispatcher.</summary>

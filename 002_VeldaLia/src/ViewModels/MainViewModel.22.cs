@@ -457,6 +457,7 @@ public partial class MainViewModel
             {
                 if (_disposed || VpnStatus != VpnStatus.Connected) return;
                 KillSwitchActive = status.KillSwitchActive;
+                ReadSplitTunnelDriver(status);
                 if (!string.IsNullOrEmpty(status.TunnelAddress)) TunnelIP ??= status.TunnelAddress;
             });
         }

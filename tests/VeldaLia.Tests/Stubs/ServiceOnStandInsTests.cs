@@ -54,6 +54,7 @@ public sealed class ServiceOnStandInsTests : IClassFixture<StandInService>
         };
         try
         {
+            Assert.True((await tunnel.GetStatusAsync()).SplitTunnelAvailable);   // the driver package is here
             await tunnel.StartAsync(config, session.ServerEndpoint);
             var device = _host.Read("splittunnel.txt");
             Assert.Contains("state=4", device);   // engaged
@@ -98,6 +99,65 @@ public sealed class ServiceOnStandInsTests : IClassFixture<StandInService>
             .ContinueWith(t => t.Exception?.InnerExceptions.Select(e => e.Message).ToList() ?? new List<string>());
         Assert.Equal(new[] { "A connect is already in progress." }, results);
         await first.StopAsync();
+    }
+
+    /// <summary>A live tunnel process of the service's config (a zombie's cmdline is empty).</summary>
+    private static bool TunnelProcessLives() => Directory.GetDirectories("/proc").Any(d =>
+    {
+        try { return File.ReadAllText(d + "/cmdline").Contains("/tunnelservice\0" + TunnelProvider.ConfigPath); }
+        catch (IOException) { return false; }
+    });
+
+    [Fact]
+    public async Task ACancelledConnect_LeavesNoTunnel_AndTheNextConnectWorks()
+    {
+        var (session, config) = await _host.OpenSessionAsync("pc-1");
+        using var tunnel = new IpcTunnelController();
+        var connecting = tunnel.StartAsync(config, session.ServerEndpoint);
+        for (var i = 0; i < 1000 && !TunnelProcessLives(); i++)
+            await Task.Delay(1);   // cancelled while wireguard.exe waits for the tunnel it started
+        await tunnel.CancelConnectAsync();
+        await connecting.ContinueWith(_ => { });
+        for (var i = 0; i < 30 && TunnelProcessLives(); i++)
+            await Task.Delay(100);
+        Assert.False(TunnelProcessLives());
+
+        await tunnel.StartAsync(config, session.ServerEndpoint);
+        Assert.True(tunnel.IsRunning);
+        await tunnel.StopAsync();
+    }
+
+    [Fact]
+    public async Task ASwitchGuard_EndsWithTheConnect_ThatAsksForNoKillSwitch()
+    {
+        var (session, config) = await _host.OpenSessionAsync("pc-1");
+        using var tunnel = new IpcTunnelController();
+        await tunnel.ArmSwitchGuardAsync(session.ServerEndpoint, null!, allowLan: false);
+        Assert.True(tunnel.KillSwitchActive);
+        try
+        {
+            await tunnel.StartAsync(config, session.ServerEndpoint, killSwitch: false);
+            Assert.False(tunnel.KillSwitchActive);
+            Assert.Equal(0, Filters("Block"));
+        }
+        finally { await tunnel.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task ATunnelThatWentAway_IsReportedDown_AndTheClientToldItDied()
+    {
+        using var tunnel = await ConnectAsync();
+        var died = false;
+        tunnel.TunnelDied += () => died = true;
+        Process.GetProcessById(int.Parse(_host.Read("tunnel-VeldaLia").Single(l => l.StartsWith("pid="))[4..])).Kill();
+        try
+        {
+            for (var i = 0; i < 50 && !died; i++, await Task.Delay(100))
+                await tunnel.GetStatusAsync();
+            Assert.True(died);
+            Assert.False(tunnel.IsRunning);
+        }
+        finally { await tunnel.StopAsync(); }
     }
 
     /// <summary>The keepalive's first heartbeat goes out two minutes after the connect.</summary>

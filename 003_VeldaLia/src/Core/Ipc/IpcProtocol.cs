@@ -55,6 +55,10 @@ public sealed class IpcStatus
     public int? LatencyMs { get; set; }
     public string? SessionEndedReason { get; set; }
     public bool SessionEndedByAnotherDevice { get; set; }
+    /// <summary>The split-tunnel driver: its package present, the driver loaded, its last error.</summary>
+    public bool SplitTunnelAvailable { get; set; }
+    public bool SplitTunnelLoaded { get; set; }
+    public string? SplitTunnelError { get; set; }
 }
 
 /// <summary>
