@@ -79,6 +79,17 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         }
 
         Logger.Warn($"Free session ended ({reason}), not renegotiating");
+        ShowSessionEnded(reason, replaced);
+        return true;
+    }
+
+    /// <summary>
+    /// A session that ended for a reason is not renegotiated: the reason shows, the tray says
+    /// whether the kill switch still holds traffic, and a seat another device took offers the
+    /// upgrade.
+    /// </summary>
+    private void ShowSessionEnded(string reason, bool replaced)
+    {
         _currentConnectionId = null;
         StopStatsTimer();
         StopLatencyTimer();
@@ -94,8 +105,6 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         {
             ShowUpsell(UpsellPrompt.DeviceReplaced);
         }
-
-        return true;
     }
 
     private async Task ReconnectHoldingKillSwitchAsync(int delayMs = 0)
@@ -198,6 +207,14 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         var dispatcher = Application.Current?.Dispatcher;
         void HandleDeath()
         {
+            // A session the service ended (refused, expired, taken by another device) is not
+            // reconnected: it ends the way a free session whose slot is gone does.
+            if (_tunnel.SessionEndedReason is { Length: > 0 } reason)
+            {
+                Logger.Warn($"Session ended by the service ({reason}), not renegotiating");
+                ShowSessionEnded(reason, _tunnel.SessionEndedByAnotherDevice);
+                return;
+            }
             Logger.Warn($"Tunnel died unexpectedly, kill switch {(_tunnel.KillSwitchActive ? "held" : "off")}");
             StopStatsTimer();
             MultiHopInfo = null;
