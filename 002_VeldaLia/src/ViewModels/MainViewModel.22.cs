@@ -28,6 +28,8 @@ public partial class MainViewModel
     private bool _latencyTickBusy;
     private int _statsTicks;
     private DateTime _connectedAt;
+    /// <summary>The tunnel adapter's last counter reading, for the next tick's speeds.</summary>
+    private (long Received, long Sent, DateTime At)? _lastTransfer;
 
     [RelayCommand]
     private async Task ConnectAsync()
@@ -418,8 +420,9 @@ public partial class MainViewModel
     // ── Timers ──
 
     /// <summary>
-    /// While connected: the connection's duration every second, and every fifth second a status
-    /// poll, whose reply is also how the controller sees a tunnel die.
+    /// While connected: the connection's duration and the tunnel adapter's transfer figures every
+    /// second, and every fifth second a status poll, whose reply is also how the controller sees a
+    /// tunnel die.
     /// </summary>
     private void StartStatsTimer()
     {
@@ -439,12 +442,31 @@ public partial class MainViewModel
         timer?.Stop();
         timer?.Dispose();
         ConnectionDuration = "";
+        _lastTransfer = null;
+        DownloadSpeed = UploadSpeed = TotalDownloaded = TotalUploaded = "";
+    }
+
+    /// <summary>The adapter is named after the tunnel; the first reading only sets the base.</summary>
+    private void ShowTransfer()
+    {
+        if (TransferStats.Read("VeldaLia") is not { } now) return;
+        var at = DateTime.UtcNow;
+        if (_lastTransfer is { } last)
+        {
+            var seconds = (at - last.At).TotalSeconds;
+            // Ticks queued behind a busy UI thread arrive together; they wait for a wider window.
+            if (seconds < 0.5) return;
+            (DownloadSpeed, TotalDownloaded) = TransferStats.Figures(last.Received, now.Received, seconds);
+            (UploadSpeed, TotalUploaded) = TransferStats.Figures(last.Sent, now.Sent, seconds);
+        }
+        _lastTransfer = (now.Received, now.Sent, at);
     }
 
     private void OnStatsTick()
     {
         if (_disposed || _statusPollTimer is null || VpnStatus != VpnStatus.Connected) return;
         ConnectionDuration = (DateTime.UtcNow - _connectedAt).ToString(@"hh\:mm\:ss");
+        ShowTransfer();
         if (++_statsTicks % 5 == 0) _ = PollTunnelStatusAsync();
     }
 

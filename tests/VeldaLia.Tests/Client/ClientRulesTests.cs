@@ -105,6 +105,14 @@ public class ClientRulesTests
         Assert.Equal(new ReconnectPolicy.Step(next, giveUp, alert, TimeSpan.FromSeconds(delaySeconds)),
             ReconnectPolicy.Next(attempts, killSwitch));
 
+    [Theory]
+    [InlineData(1_928_331_264, 1_932_735_283, 1.0, "4.2 MB/s", "1.8 GB")]
+    [InlineData(250_404_864, 251_658_240, 2.0, "612 KB/s", "240 MB")]
+    [InlineData(251_658_240, 300, 1.0, "300 B/s", "300 B")]
+    public void TransferFiguresComeFromTwoCounterReadings(
+        long previous, long current, double seconds, string speed, string total) =>
+        Assert.Equal((speed, total), TransferStats.Figures(previous, current, seconds));
+
     private static readonly DateTime Now = new(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
 
     [Theory]
