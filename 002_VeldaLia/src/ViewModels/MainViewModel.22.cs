@@ -103,6 +103,8 @@ public partial class MainViewModel
         var multiHop = MultiHopEnabled && MultiHopFeatureEnabled;
         if (multiHop && freeOnly)
         {
+            // Multi-hop cannot be used on free: as on entering the free tier, it is switched off.
+            MultiHopEnabled = false;
             if (!silent) ShowUpsell(UpsellPrompt.LockedMultiHop);
             return;
         }

@@ -122,8 +122,16 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             return;
         }
 
+        // A circuit without an available exit is refused here, before multi-hop is switched on,
+        // so later connects stay single-hop.
+        if (!AvailableExitCountries.Contains(ExitCountry))
+        {
+            MultiHopError = "Choose an available exit location before connecting.";
+            return;
+        }
+
         // Multi-hop is switched on before connecting so ConnectAsync builds the circuit rather
-        // than a single hop.
+        // than a single hop. It stays on for later connects until the page switches it off.
         MultiHopEnabled = true;
         ActiveView = "Connect";
         await ConnectAsync();
