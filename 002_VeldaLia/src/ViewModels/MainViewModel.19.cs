@@ -27,7 +27,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 
     /// <summary>
     /// Edits the loaded account's settings in place and sends them whole. Before the account has
-    /// loaded there is nothing to edit, so nothing is sent.
+    /// loaded there is nothing to edit, so nothing is sent. The partial sends of settings this copy
+    /// holds (DNS blocking, the DNS server, favourites) update it too, so a send never undoes them.
     /// </summary>
     private Task UpdateSetting(Action<AccountSettings> edit)
     {

@@ -40,6 +40,9 @@ public partial class MainViewModel
         {
             await _api.UpdateSettingsAsync(new { dnsBlockingEnabled = value });
             PersistSetting("DnsBlockingEnabled", value);
+            // The account's copy follows, so the whole-settings sends of the other toggles carry it.
+            if (generation == System.Threading.Volatile.Read(ref _dataGeneration) && Account?.Settings is { } settings)
+                settings.DnsBlockingEnabled = value;
         }
         catch (Exception ex)
         {
@@ -492,6 +495,7 @@ public partial class MainViewModel
             // If the data generation changed or the view model was disposed while the server call
             // ran, the draft is not applied locally.
             if (generation != System.Threading.Volatile.Read(ref _dataGeneration) || _disposed) return;
+            if (Account?.Settings is { } settings) settings.CustomDnsServer = value;
 
             // The server already holds the new value at this point. A failure to write the
             // registry surfaces through the catch block as a save error, and the editor stays
@@ -567,6 +571,7 @@ public partial class MainViewModel
         // list is comma-joined, so an id containing a comma would split on reload.
         if (FavoriteServerIds.Contains(serverId)) FavoriteServerIds.Remove(serverId);
         else FavoriteServerIds.Add(serverId);
+        if (Account?.Settings is { } settings) settings.FavoriteServers = FavoriteServerIds.ToList();
         _ = UpdateSetting(new { favouriteServerIds = FavoriteServerIds.ToList() });
         PersistFavorites();
     }
