@@ -93,6 +93,12 @@ public partial class MainViewModel
     {
         if (_disposed || !IsLoggedIn || IsEndingSession) return;
 
+        // The rules below read the tier from the account, billing and the server list, so a
+        // connect right after start waits for them. The list also holds the server: the tunnel's
+        // only hop, or the circuit's entry.
+        if (!IsAccountLoaded) await Task.WhenAll(LoadAccountAsync(), LoadBillingAsync());
+        if (Servers.Count == 0) await LoadServersAsync();
+
         // Paid access: a loaded account with neither a plan nor the free tier goes to the paywall.
         if (IsAccountLoaded && !IsSubscriptionActive && !IsFreeTier)
         {
@@ -114,8 +120,6 @@ public partial class MainViewModel
             if (!silent) MultiHopError = "Choose an available exit location before connecting.";
             return;
         }
-        // The server is the tunnel's only hop, or the circuit's entry.
-        if (Servers.Count == 0) await LoadServersAsync();
         // An automatic selection (quick connect) is made afresh; a manual one is kept.
         var server = serverOverride ?? (IsAutoSelectedServer ? null : SelectedServer);
         if (server is null)
@@ -197,9 +201,11 @@ public partial class MainViewModel
                 return;
             }
 
+            // Split tunnelling is locked for the free tier, so a free-only account connects without it.
+            var splitTunnelEnabled = SplitTunnelEnabled && !(IsFreeTier && !IsSubscriptionActive);
             var splitTunnel = new SplitTunnelOptions
             {
-                Enabled = SplitTunnelEnabled,
+                Enabled = splitTunnelEnabled,
                 Mode = SplitTunnelMode,
                 Routes = SplitTunnelRoutes.ToList(),
             };
@@ -209,7 +215,7 @@ public partial class MainViewModel
             var obfuscationEndpoint = ObfuscationEnabled && server.ObfuscationPort is { } port
                 ? $"{ExtractHost(response.ServerEndpoint)}:{port}"
                 : null;
-            var appsEnabled = SplitTunnelEnabled && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
+            var appsEnabled = splitTunnelEnabled && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
             _tunnel.ObfuscationEnabled = ObfuscationEnabled;
             _tunnel.TrafficPaddingEnabled = TrafficPaddingEnabled;
             _tunnel.AllowLanAccess = AllowLanAccess;
