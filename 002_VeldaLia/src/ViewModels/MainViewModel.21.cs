@@ -212,7 +212,8 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// Reads back every value the other parts write under LocalSettings.KeyPath. Backing fields
+    /// Reads back every value the other parts write under LocalSettings.KeyPath, and the
+    /// launch-at-login entry AutoConnectService writes under the Run key. Backing fields
     /// are set directly, as OnAccountChanged does for the auto-connect mode, so restoring a value
     /// neither echoes it to the account nor re-runs what its handler does for a user's change.
     /// </summary>
@@ -253,6 +254,7 @@ public partial class MainViewModel
             _splitTunnelAppsOffForMissingDriver = Flag("SplitTunnelAppsEnabled", false);
             if (Text("AutoConnectMode") is { Length: > 0 } autoConnect) _autoConnectMode = autoConnect;
             _biometricLoginEnabled = Flag("BiometricLoginEnabled", false);
+            _launchAtLogin = AutoConnectService.IsEnabled();
             _startMinimized = Flag("StartMinimized", false);
             _notificationsEnabled = Flag("NotificationsEnabled", true);
             _alertThroughFocusAssist = Flag("AlertThroughFocusAssist", false);
