@@ -28,6 +28,8 @@ public partial class MainViewModel
     private bool _latencyTickBusy;
     private int _statsTicks;
     private DateTime _connectedAt;
+    /// <summary>The tunnel adapter's last counter reading, for the next tick's speeds.</summary>
+    private (long Received, long Sent, DateTime At)? _lastTransfer;
 
     [RelayCommand]
     private async Task ConnectAsync()
@@ -91,6 +93,12 @@ public partial class MainViewModel
     {
         if (_disposed || !IsLoggedIn || IsEndingSession) return;
 
+        // The rules below read the tier from the account, billing and the server list, so a
+        // connect right after start waits for them. The list also holds the server: the tunnel's
+        // only hop, or the circuit's entry.
+        if (!IsAccountLoaded) await Task.WhenAll(LoadAccountAsync(), LoadBillingAsync());
+        if (Servers.Count == 0) await LoadServersAsync();
+
         // Paid access: a loaded account with neither a plan nor the free tier goes to the paywall.
         if (IsAccountLoaded && !IsSubscriptionActive && !IsFreeTier)
         {
@@ -101,6 +109,8 @@ public partial class MainViewModel
         var multiHop = MultiHopEnabled && MultiHopFeatureEnabled;
         if (multiHop && freeOnly)
         {
+            // Multi-hop cannot be used on free: as on entering the free tier, it is switched off.
+            MultiHopEnabled = false;
             if (!silent) ShowUpsell(UpsellPrompt.LockedMultiHop);
             return;
         }
@@ -110,8 +120,6 @@ public partial class MainViewModel
             if (!silent) MultiHopError = "Choose an available exit location before connecting.";
             return;
         }
-        // The server is the tunnel's only hop, or the circuit's entry.
-        if (Servers.Count == 0) await LoadServersAsync();
         // An automatic selection (quick connect) is made afresh; a manual one is kept.
         var server = serverOverride ?? (IsAutoSelectedServer ? null : SelectedServer);
         if (server is null)
@@ -193,9 +201,11 @@ public partial class MainViewModel
                 return;
             }
 
+            // Split tunnelling is locked for the free tier, so a free-only account connects without it.
+            var splitTunnelEnabled = SplitTunnelEnabled && !(IsFreeTier && !IsSubscriptionActive);
             var splitTunnel = new SplitTunnelOptions
             {
-                Enabled = SplitTunnelEnabled,
+                Enabled = splitTunnelEnabled,
                 Mode = SplitTunnelMode,
                 Routes = SplitTunnelRoutes.ToList(),
             };
@@ -205,7 +215,7 @@ public partial class MainViewModel
             var obfuscationEndpoint = ObfuscationEnabled && server.ObfuscationPort is { } port
                 ? $"{ExtractHost(response.ServerEndpoint)}:{port}"
                 : null;
-            var appsEnabled = SplitTunnelEnabled && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
+            var appsEnabled = splitTunnelEnabled && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
             _tunnel.ObfuscationEnabled = ObfuscationEnabled;
             _tunnel.TrafficPaddingEnabled = TrafficPaddingEnabled;
             _tunnel.AllowLanAccess = AllowLanAccess;
@@ -418,8 +428,9 @@ public partial class MainViewModel
     // ── Timers ──
 
     /// <summary>
-    /// While connected: the connection's duration every second, and every fifth second a status
-    /// poll, whose reply is also how the controller sees a tunnel die.
+    /// While connected: the connection's duration and the tunnel adapter's transfer figures every
+    /// second, and every fifth second a status poll, whose reply is also how the controller sees a
+    /// tunnel die.
     /// </summary>
     private void StartStatsTimer()
     {
@@ -439,12 +450,31 @@ public partial class MainViewModel
         timer?.Stop();
         timer?.Dispose();
         ConnectionDuration = "";
+        _lastTransfer = null;
+        DownloadSpeed = UploadSpeed = TotalDownloaded = TotalUploaded = "";
+    }
+
+    /// <summary>The adapter is named after the tunnel; the first reading only sets the base.</summary>
+    private void ShowTransfer()
+    {
+        if (TransferStats.Read("VeldaLia") is not { } now) return;
+        var at = DateTime.UtcNow;
+        if (_lastTransfer is { } last)
+        {
+            var seconds = (at - last.At).TotalSeconds;
+            // Ticks queued behind a busy UI thread arrive together; they wait for a wider window.
+            if (seconds < 0.5) return;
+            (DownloadSpeed, TotalDownloaded) = TransferStats.Figures(last.Received, now.Received, seconds);
+            (UploadSpeed, TotalUploaded) = TransferStats.Figures(last.Sent, now.Sent, seconds);
+        }
+        _lastTransfer = (now.Received, now.Sent, at);
     }
 
     private void OnStatsTick()
     {
         if (_disposed || _statusPollTimer is null || VpnStatus != VpnStatus.Connected) return;
         ConnectionDuration = (DateTime.UtcNow - _connectedAt).ToString(@"hh\:mm\:ss");
+        ShowTransfer();
         if (++_statsTicks % 5 == 0) _ = PollTunnelStatusAsync();
     }
 
