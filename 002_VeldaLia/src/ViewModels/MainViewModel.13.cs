@@ -113,7 +113,7 @@ public partial class MainViewModel : ObservableObject, System.IDisposable, IUpse
     private ServerInfo? _detailServer;
 
     [ObservableProperty]
-    private string? _settingsTab;
+    private string? _settingsTab = "Connection";
 
     [ObservableProperty]
     private string? _serversError;

@@ -794,6 +794,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 
         try { _biometricCreds.Save(email, password); }
         catch (Exception ex) { Logger.Warn($"Could not save biometric credentials: {ex.Message}"); }
+        OnPropertyChanged(nameof(CanSignInWithBiometric));
     }
 
     /// <summary>

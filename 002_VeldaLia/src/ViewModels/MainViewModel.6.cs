@@ -60,6 +60,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         OnPropertyChanged(nameof(CurrentDevicePublicKey));
         NotifyDeviceCounts();
         try { _biometricCreds.Clear(); } catch (Exception ex) { Logger.Warn("Biometric cred clear on logout failed: " + ex.Message); }
+        OnPropertyChanged(nameof(CanSignInWithBiometric));
         IsLoggedIn = false;
         Account = null;
         Billing = null;

@@ -30,7 +30,7 @@ namespace VeldaLia.ViewModels
 
         /// <summary>
         /// Needs both OS support and stored credentials; a raw property, so callers raise change
-        /// notifications for it by hand after clearing credentials.
+        /// notifications for it by hand after saving or clearing credentials.
         /// </summary>
         public bool CanSignInWithBiometric => BiometricAvailable && _biometricCreds.HasCredentials;
 
