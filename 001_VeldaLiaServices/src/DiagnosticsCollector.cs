@@ -34,16 +34,15 @@ public static class DiagnosticsCollector
             "Dravetra", "VeldaLia", "diagnostics");
 
     /// <summary>
-    /// Builds the bundle and returns the zip path. The stamp names both the staging folder and the
-    /// zip, so two calls made within the same second share a folder and an output name.
+    /// Builds the bundle and returns the zip path. The stamp names the zip, so two calls made
+    /// within the same second share an output name.
     /// </summary>
     public static async Task<string> CollectAsync(DateTime stamp)
     {
         Directory.CreateDirectory(BundleDirectory);
-        // Staging lives in the service's temp folder, and only the finished zip is placed in
-        // BundleDirectory.
-        var staging = Path.Combine(Path.GetTempPath(), $"dravetra-diag-{stamp:yyyyMMdd-HHmmss}");
-        Directory.CreateDirectory(staging);
+        // Staging lives in a new folder of its own, with a random name in the temp folder that no
+        // one can have made beforehand, and only the finished zip is placed in BundleDirectory.
+        var staging = Directory.CreateTempSubdirectory($"dravetra-diag-{stamp:yyyyMMdd-HHmmss}-").FullName;
         try
         {
             // Sections run in a fixed order and each writes its own file. Every section except the
@@ -124,7 +123,10 @@ public static class DiagnosticsCollector
         {
             foreach (var userDir in Directory.EnumerateDirectories(Path.GetFullPath(usersDir)))
             {
-                sources.AddRange(SafeEnumerate(Path.Combine(userDir, "AppData", "Local", "VeldaLia", "logs")));
+                // The folders below a profile are its user's, so a link on the way to the logs is
+                // not followed: it could lead this privileged read to files the user cannot open.
+                var logs = Path.Combine(userDir, "AppData", "Local", "VeldaLia", "logs");
+                if (!LinkOnTheWay(userDir, logs)) sources.AddRange(SafeEnumerate(logs));
             }
         }
         catch (Exception) { /* ProgramData layout differs; service logs are enough */ }
@@ -224,9 +226,9 @@ public static class DiagnosticsCollector
                 using var reader = new EventLogReader(query);
 
                 var written = 0;
-                // The cap is checked before each further read, so at most max records are
-                // formatted. A skipped record still counts toward the cap.
-                for (var rec = reader.ReadEvent(); rec != null && written < max; rec = reader.ReadEvent())
+                // The cap is checked before each further read, so at most max records are read
+                // and formatted. A skipped record still counts toward the cap.
+                for (var rec = reader.ReadEvent(); rec != null && written < max; rec = written < max ? reader.ReadEvent() : null)
                 {
                     using (rec)
                     {
@@ -316,12 +318,20 @@ public static class DiagnosticsCollector
         {
             // The files are materialised with ToList inside the try, so enumeration errors are
             // caught here instead of later in CopyLogs. The "*.log*" pattern also picks up rotated
-            // files such as app.log.1.
+            // files such as app.log.1; a file that is a link is left out.
             return Directory.Exists(dir)
-                ? Directory.EnumerateFiles(dir, "*.log*").ToList()
+                ? Directory.EnumerateFiles(dir, "*.log*").Where(f => !LinkOnTheWay(dir, f)).ToList()
                 : Enumerable.Empty<string>();
         }
         catch (Exception) { return Enumerable.Empty<string>(); }
+    }
+
+    /// <summary>True when <paramref name="path"/> or a folder between it and <paramref name="root"/> is a link.</summary>
+    private static bool LinkOnTheWay(string root, string path)
+    {
+        for (var p = path; p.Length > root.Length; p = Path.GetDirectoryName(p)!)
+            if (Path.Exists(p) && File.GetAttributes(p).HasFlag(FileAttributes.ReparsePoint)) return true;
+        return false;
     }
 
     /// <summary>

@@ -220,6 +220,7 @@ public static class KillSwitchWfp
         }
 
         lock (Sync) {
+            var guarded = DnsGuardArmed;
             // Sweep our filters first so a repeat enable doesn't leak filters.
             TeardownLocked(tolerateForeign: true);
             try { ArmLocked(plan, tunnelLuid); }
@@ -230,6 +231,11 @@ public static class KillSwitchWfp
                 // failure propagates. An aborted transaction leaves no slot filters behind.
                 CloseEngineLocked();        // a dead dynamic handle: reopen and retry once
                 ArmLocked(plan, tunnelLuid);
+            }
+            finally
+            {
+                // A closed dynamic session took the DNS guard's filters with it; they go back on the new one.
+                if (guarded && !DnsGuardArmed && tunnelLuid != 0) EnableDnsGuard(tunnelAlias);
             }
         }
         int lanPermits = plan.Rules.Count(r => r.Action == KillSwitchAction.PermitLan);
@@ -487,6 +493,7 @@ public static class KillSwitchWfp
         catch { }
         // Cleared even if the close throws, so the next AcquireEngineLocked opens a new session.
         _dynamicEngine = nint.Zero;
+        DnsGuardArmed = false;   // its filters went with the session
     }
 
     static void AddFilter(nint engine, KillSwitchRule rule, IPAddress serverIp, ulong tunnelLuid, Guid filterKey)

@@ -42,6 +42,23 @@ public sealed class ServiceOnStandInsTests : IClassFixture<StandInService>
     }
 
     [Fact]
+    public async Task TheDnsGuard_StaysThroughAKillSwitchReArmThatFails()
+    {
+        var (session, config) = await _host.OpenSessionAsync("pc-1");
+        using var tunnel = new IpcTunnelController { ConnectionId = session.ConnectionId, ControlToken = session.ControlToken };
+        // Only routes of the tunnel's own network, its DNS server among them: the guard holds DNS to the tunnel.
+        await tunnel.StartAsync(config.Replace("0.0.0.0/0, ::/0", "10.66.0.0/16"), session.ServerEndpoint, killSwitch: true);
+        try
+        {
+            Assert.Equal(2, Filters("BlockDns"));
+            // An app that isn't there fails both arming attempts, the second on a new WFP session.
+            await tunnel.SetSplitTunnelAppsAsync(new[] { @"C:\missing\app.exe" }, enabled: true);
+            Assert.Equal(2, Filters("BlockDns"));
+        }
+        finally { await tunnel.StopAsync(releaseKillSwitch: true); }
+    }
+
+    [Fact]
     public async Task SplitTunnelApps_ReachTheDriver_WhichSplitsTheirRunningProcess()
     {
         using var app = Process.Start("sleep", "60");
