@@ -37,10 +37,10 @@ internal sealed class StealthRelay : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly SemaphoreSlim _writeGate = new(1, 1);
     /// <summary>
-    /// Shared by every frame writer, so it may only be touched while holding _writeGate. The ten
-    /// extra bytes leave room for the frame header on top of the largest payload.
+    /// Shared by every frame writer, so it may only be touched while holding _writeGate. The
+    /// extra bytes leave room for the longest frame header on top of the largest payload.
     /// </summary>
-    private readonly byte[] _sendScratch = new byte[BufferSize + 10];
+    private readonly byte[] _sendScratch = new byte[BufferSize + WebSocketFrame.MaxHeaderLength];
     private readonly string _describe;
     private readonly Func<bool> _networkAvailable;
     private readonly TimeSpan _probeIdle;

@@ -1,13 +1,14 @@
 using System.Buffers.Binary;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace VeldaLia.Core;
 
 /// <summary>
 /// Minimal RFC 6455 frame encoding for the client's binary byte pump.
 ///
-/// Outgoing frames are written without a mask key. Incoming frames are unmasked when the peer set
-/// the mask bit. The class covers the narrow case it is used in: after a handshake, carry opaque
+/// Outgoing frames are masked with a fresh key, as a client's must be. Incoming frames are unmasked
+/// when the peer set the mask bit. The class covers the narrow case it is used in: after a handshake, carry opaque
 /// binary payload, in either direction, without fragmentation.
 /// </summary>
 public static class WebSocketFrame
@@ -28,13 +29,14 @@ public static class WebSocketFrame
     public const int MaxPayloadLength = 16 * 1024 * 1024;
 
     /// <summary>
-    /// Two fixed bytes plus the eight-byte extended length, which is the longest unmasked header.
+    /// Two fixed bytes, the eight-byte extended length and the four-byte mask key, which is the
+    /// longest header.
     /// </summary>
-    public const int MaxHeaderLength = 10;
+    public const int MaxHeaderLength = 14;
 
     /// <summary>
-    /// Writes an unmasked frame header into <paramref name="destination"/>.
-    /// Returns the number of bytes written; the caller copies the payload right after it.
+    /// Writes a masked frame header, its mask key last, into <paramref name="destination"/>.
+    /// Returns the number of bytes written; the caller copies the payload right after it and masks it.
     /// </summary>
     public static int WriteHeader(Span<byte> destination, byte opcode, int payloadLength)
     {
@@ -50,7 +52,7 @@ public static class WebSocketFrame
         if (payloadLength <= 125)
         {
             destination[1] = (byte)payloadLength;
-            return 2;
+            return Mask(destination, 2);
         }
         // Example: 300 bytes gives 126, 0x01, 0x2C and a 4-byte header, while 70000 bytes takes
         // the 10-byte form.
@@ -59,13 +61,21 @@ public static class WebSocketFrame
             destination[1] = 126;
             destination[2] = (byte)(payloadLength >> 8);
             destination[3] = (byte)payloadLength;
-            return 4;
+            return Mask(destination, 4);
         }
         destination[1] = 127;
         long payload64 = payloadLength;
         for (int i = 0; i < 8; i++)
             destination[2 + i] = (byte)(payload64 >> (8 * (7 - i)));
-        return MaxHeaderLength;
+        return Mask(destination, 10);
+    }
+
+    /// <summary>Sets the mask bit and puts a random mask key after the length.</summary>
+    private static int Mask(Span<byte> header, int length)
+    {
+        header[1] |= 0x80;
+        RandomNumberGenerator.Fill(header.Slice(length, 4));
+        return length + 4;
     }
 
     /// <summary>Writes a single frame containing <paramref name="payload"/> to
@@ -82,6 +92,8 @@ public static class WebSocketFrame
 
         int headerLength = WriteHeader(scratch, opcode, payload.Length);
         payload.CopyTo(scratch.AsMemory(headerLength));
+        for (int i = 0; i < payload.Length; i++)
+            scratch[headerLength + i] ^= scratch[headerLength - 4 + i % 4];
 
         await stream.WriteAsync(scratch.AsMemory(0, headerLength + payload.Length), ct);
     }

@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using VeldaLia.Core;
 using Xunit;
 
@@ -6,15 +7,15 @@ namespace VeldaLia.Tests.Core;
 public class WebSocketFrameTests
 {
     [Theory]
-    [InlineData(125, 2)]
-    [InlineData(300, 4)]
-    [InlineData(70000, 10)]
+    [InlineData(125, 6)]
+    [InlineData(300, 8)]
+    [InlineData(70000, 14)]
     public async Task FrameWrittenIsFrameRead(int length, int headerLength)
     {
         var payload = Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
         using var stream = new MemoryStream();
 
-        await WebSocketFrame.WriteAsync(stream, WebSocketFrame.OpcodeBinary, payload, new byte[length + 10], default);
+        await WebSocketFrame.WriteAsync(stream, WebSocketFrame.OpcodeBinary, payload, new byte[length + WebSocketFrame.MaxHeaderLength], default);
         Assert.Equal(headerLength + length, stream.Length);
         stream.Position = 0;
         var buffer = new byte[length];
@@ -22,6 +23,21 @@ public class WebSocketFrameTests
 
         Assert.Equal(new WebSocketFrame.FrameRead(WebSocketFrame.OpcodeBinary, length), read);
         Assert.Equal(payload, buffer);
+    }
+
+    [Fact]
+    public async Task AServerTakesTheFrame_WhichAClientMustMask()
+    {
+        using var stream = new MemoryStream();
+        await WebSocketFrame.WriteAsync(stream, WebSocketFrame.OpcodeBinary, "abc"u8.ToArray(), new byte[20], default);
+        stream.Position = 0;
+        using var server = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true });
+        var buffer = new byte[3];
+
+        var read = await server.ReceiveAsync(buffer, default);
+
+        Assert.Equal((WebSocketMessageType.Binary, 3), (read.MessageType, read.Count));
+        Assert.Equal("abc"u8.ToArray(), buffer);
     }
 
     [Fact]
