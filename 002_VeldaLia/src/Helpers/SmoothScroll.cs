@@ -120,6 +120,10 @@ public static class SmoothScroll
         // An inner scroller that already handled the wheel keeps the outer one still. Handling it
         // here stops the default scroll from also moving the view.
         if (sender is not ScrollViewer sv || e.Handled) return;
+        // The preview reaches the outer scroller first, so a scrollable inner one under the mouse
+        // is left the wheel.
+        for (var d = e.OriginalSource as DependencyObject; d is not null && d != sv; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
+            if (d is ScrollViewer { ScrollableHeight: > 0 }) return;
         Scroll(sv, e.Delta);
         e.Handled = true;
     }

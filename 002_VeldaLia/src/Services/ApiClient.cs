@@ -457,15 +457,15 @@ public class ApiClient : IDisposable
         Func<CancellationToken, Task<T>> send)
     {
         // The linked source fires on either the caller's token or the deadline. The filter below
-        // tells them apart: the caller's own cancellation propagates unchanged, while an expired
-        // deadline becomes a timeout with a TimeoutException inner.
+        // tells them apart: the caller's own cancellation, or a session change, propagates
+        // unchanged, while an expired deadline becomes a timeout with a TimeoutException inner.
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
         deadline.CancelAfter(limit);
         try
         {
             return await send(deadline.Token);
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (deadline.IsCancellationRequested && !ct.IsCancellationRequested)
         {
             throw new TaskCanceledException("The request timed out.", new TimeoutException());
         }

@@ -36,6 +36,7 @@ public sealed class IpcTunnelController : ITunnelController, IDisposable {
     /// because teardown calls write it while a connect on the other gate may read it.
     /// </summary>
     private volatile bool _suppressDeathMonitoring;
+    private readonly object _statusSync = new();
 
     public event Action? TunnelDied;
 
@@ -215,23 +216,26 @@ public sealed class IpcTunnelController : ITunnelController, IDisposable {
 
     /// <summary>
     /// TunnelDied fires only on a running-to-stopped change while connected was believed. The flag
-    /// is cleared first, so it fires once, on whichever thread finished the pipe read.
+    /// is cleared first, under a lock that replies on both gates take, so it fires once, on
+    /// whichever thread finished the pipe read.
     /// </summary>
     private void UpdateStatus(IpcStatus next)
     {
-        var previous = _status;
-        _status = next;
-
-        if (next.IsRunning && !_suppressDeathMonitoring)
+        bool died;
+        lock (_statusSync)
         {
-            _believeConnected = true;
-        }
+            var previous = _status;
+            _status = next;
 
-        if (_believeConnected && previous.IsRunning && !next.IsRunning)
-        {
-            _believeConnected = false;
-            TunnelDied?.Invoke();
+            if (next.IsRunning && !_suppressDeathMonitoring)
+            {
+                _believeConnected = true;
+            }
+
+            died = _believeConnected && previous.IsRunning && !next.IsRunning;
+            if (died) _believeConnected = false;
         }
+        if (died) TunnelDied?.Invoke();
     }
 
     public void Dispose()

@@ -139,7 +139,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     {
         // Best effort. A registry failure is swallowed and the in-memory value still applies for
         // this session.
-        try { using var key = Registry.CurrentUser.CreateSubKey(VeldaLia.Services.LocalSettings.KeyPath); key?.SetValue("ExitCountry", value!, RegistryValueKind.String); } catch { }
+        try { using var key = Registry.CurrentUser.CreateSubKey(VeldaLia.Services.LocalSettings.KeyPath); key?.SetValue("ExitCountry", value ?? "", RegistryValueKind.String); } catch { }
         ResolveExitPin(null);
         OnPropertyChanged(nameof(ExitSelectionDisplay));
     }

@@ -228,7 +228,7 @@ public partial class MainViewModel
     }
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
-    private void CollectDiagnostics()
+    private async Task CollectDiagnostics()
     {
         try
         {
@@ -245,7 +245,8 @@ public partial class MainViewModel
             using var proc = System.Diagnostics.Process.Start(psi);
             // The wait is bounded at 60 s, and the folder opens even if the helper is still
             // running or was declined at the UAC prompt.
-            proc?.WaitForExit(60_000);
+            // It is waited for off the UI thread, so the window stays responsive meanwhile.
+            if (proc is not null) await Task.Run(() => proc.WaitForExit(60_000));
 
             var outDir = System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

@@ -507,7 +507,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         Application.Current?.Dispatcher.BeginInvoke(async () =>
         {
             try { await QuickConnectAsync(); }
-            catch (Exception) { }
+            catch (Exception ex) { TunnelAlerts.Show(TunnelAlertKind.ConnectRefused, "VeldaLia did not connect", "Auto-connect failed: " + ex.Message, H.NotifyIcon.Core.NotificationIcon.Warning); }
         });
     }
 

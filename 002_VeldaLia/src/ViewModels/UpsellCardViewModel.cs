@@ -275,7 +275,10 @@ public partial class UpsellCardViewModel : ObservableObject
 
                 // RefreshPaidAsync and Succeed touch the host and bound properties, so they run on
                 // the UI thread through OnUi.
-                bool paid = await OnUi(_host.RefreshPaidAsync);
+                // A check that fails counts as unpaid, so one network error does not end the polling.
+                bool paid;
+                try { paid = await OnUi(_host.RefreshPaidAsync); }
+                catch (Exception) { continue; }
                 // Cancellation is checked again after the refresh, because the card may have been
                 // closed while the check ran.
                 if (!paid || cts.IsCancellationRequested) continue;

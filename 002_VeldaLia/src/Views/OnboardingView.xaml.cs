@@ -40,7 +40,10 @@ public partial class OnboardingView : UserControl
         viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         // Starting values are set directly rather than animated, so a new context does not sweep
-        // from stale values.
+        // from stale values; an earlier animation goes first, since its held end value would hide them.
+        Bar.BeginAnimation(RangeBase.ValueProperty, null);
+        Haze.BeginAnimation(OpacityProperty, null);
+        Wash.BeginAnimation(OpacityProperty, null);
         Bar.Value = viewModel.Progress;
         Haze.Opacity = viewModel.HazeOpacity;
         Wash.Opacity = viewModel.WashOpacity;

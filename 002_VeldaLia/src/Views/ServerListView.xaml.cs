@@ -318,11 +318,12 @@ public partial class ServerListView : System.Windows.Controls.UserControl
     /// <summary>Visual/logical-tree ancestor walk.</summary>
     private static bool IsWithin(DependencyObject? source, DependencyObject ancestor)
     {
-        // The walk goes up the visual parent for visuals, then falls back to content and logical
-        // parents. Popup content is not a visual child of the window, so the logical hop is what
-        // reaches SortMenuPopup.
+        // The walk takes a framework element's logical parent where it has one, else the visual
+        // parent for visuals, then content and logical parents. Popup content is not a visual child
+        // of the window, so the logical hop from the popup's child is what reaches SortMenuPopup.
         for (var current = source; current is not null; current = current switch
             {
+                FrameworkElement { Parent: { } logical } => logical,
                 System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D => System.Windows.Media.VisualTreeHelper.GetParent(current),
                 FrameworkContentElement frameworkContent => (DependencyObject?)frameworkContent.Parent
                     ?? System.Windows.ContentOperations.GetParent(frameworkContent),
