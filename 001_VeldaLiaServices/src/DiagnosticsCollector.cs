@@ -234,7 +234,7 @@ public static class DiagnosticsCollector
                     {
                         try
                         {
-                            sb.AppendLine($"{rec.TimeCreated:u} id={rec.Id} level={SafeLevel(rec)} " +
+                            sb.AppendLine($"{rec.TimeCreated?.ToUniversalTime():u} id={rec.Id} level={SafeLevel(rec)} " +
                                           $"src={rec.ProviderName}");
                             sb.AppendLine("    " + OneLine(SafeDescription(rec)));
                         }

@@ -67,16 +67,17 @@ public sealed class IpcTunnelController : ITunnelController, IDisposable {
     /// Local values change before the send and stay for the next Connect even if this request
     /// fails.
     /// </summary>
-    public Task SetSplitTunnelAppsAsync(IReadOnlyList<string> apps, bool enabled)
+    public async Task SetSplitTunnelAppsAsync(IReadOnlyList<string> apps, bool enabled)
     {
         SplitTunnelApps = apps;
         SplitTunnelAppsEnabled = enabled;
-        return SendAsync(new IpcRequest
+        var res = await SendAsync(new IpcRequest
         {
             Op = IpcOp.SetSplitTunnelApps,
             SplitTunnelApps = _splitTunnelApps,
             SplitTunnelAppsEnabled = enabled
-        }, _gate, QuickOpTimeoutMs);
+        }, _gate, QuickOpTimeoutMs).ConfigureAwait(false);
+        if (!res.Ok) throw new TunnelException(res.Error ?? "Split tunnel could not be applied.");
     }
 
     public async Task StartAsync(string wgConfig, string? wgEndpoint = null,

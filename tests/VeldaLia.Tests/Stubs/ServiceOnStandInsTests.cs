@@ -42,7 +42,7 @@ public sealed class ServiceOnStandInsTests : IClassFixture<StandInService>
     }
 
     [Fact]
-    public async Task TheDnsGuard_StaysThroughAKillSwitchReArmThatFails()
+    public async Task AKillSwitchReArmThatFails_KeepsTheDnsGuard_AndTheClientIsTold()
     {
         var (session, config) = await _host.OpenSessionAsync("pc-1");
         using var tunnel = new IpcTunnelController { ConnectionId = session.ConnectionId, ControlToken = session.ControlToken };
@@ -51,8 +51,8 @@ public sealed class ServiceOnStandInsTests : IClassFixture<StandInService>
         try
         {
             Assert.Equal(2, Filters("BlockDns"));
-            // An app that isn't there fails both arming attempts, the second on a new WFP session.
-            await tunnel.SetSplitTunnelAppsAsync(new[] { @"C:\missing\app.exe" }, enabled: true);
+            // An app that isn't there fails both arming attempts, the second on a new WFP session, and the client is told.
+            await Assert.ThrowsAsync<TunnelException>(() => tunnel.SetSplitTunnelAppsAsync(new[] { @"C:\missing\app.exe" }, enabled: true));
             Assert.Equal(2, Filters("BlockDns"));
         }
         finally { await tunnel.StopAsync(releaseKillSwitch: true); }
