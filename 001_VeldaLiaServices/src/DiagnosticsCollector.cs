@@ -228,7 +228,7 @@ public static class DiagnosticsCollector
                 var written = 0;
                 // The cap is checked before each further read, so at most max records are read
                 // and formatted. A skipped record still counts toward the cap.
-                for (var rec = reader.ReadEvent(); rec != null && written < max; rec = written < max ? reader.ReadEvent() : null)
+                for (var rec = reader.ReadEvent(); rec != null; rec = written < max ? reader.ReadEvent() : null)
                 {
                     using (rec)
                     {

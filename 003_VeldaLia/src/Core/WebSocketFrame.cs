@@ -8,8 +8,8 @@ namespace VeldaLia.Core;
 /// Minimal RFC 6455 frame encoding for the client's binary byte pump.
 ///
 /// Outgoing frames are masked with a fresh key, as a client's must be. Incoming frames are unmasked
-/// when the peer set the mask bit. The class covers the narrow case it is used in: after a handshake, carry opaque
-/// binary payload, in either direction, without fragmentation.
+/// when the peer set the mask bit. The class covers the narrow case it is used in: after a
+/// handshake, carry opaque binary payload, in either direction, without fragmentation.
 /// </summary>
 public static class WebSocketFrame
 {
@@ -41,8 +41,8 @@ public static class WebSocketFrame
     public static int WriteHeader(Span<byte> destination, byte opcode, int payloadLength)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(payloadLength);
-        // The full ten bytes are required even for short frames, so callers can size the buffer
-        // before they know the length.
+        // The full fourteen bytes are required even for short frames, so callers can size the
+        // buffer before they know the length.
         if (destination.Length < MaxHeaderLength)
             throw new ArgumentException($"header buffer must be at least {MaxHeaderLength} bytes.", nameof(destination));
 
@@ -54,8 +54,8 @@ public static class WebSocketFrame
             destination[1] = (byte)payloadLength;
             return Mask(destination, 2);
         }
-        // Example: 300 bytes gives 126, 0x01, 0x2C and a 4-byte header, while 70000 bytes takes
-        // the 10-byte form.
+        // Example: 300 bytes gives 126, 0x01, 0x2C and, with the mask key, an 8-byte header, while
+        // 70000 bytes takes the 14-byte form.
         if (payloadLength <= 0xFFFF)
         {
             destination[1] = 126;
