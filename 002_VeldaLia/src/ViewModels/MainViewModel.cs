@@ -1,687 +1,353 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
-using System.IO.Pipes;
+using System.Linq;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Windows;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
+using VeldaLia.Core;
+using VeldaLia.Core.Ipc;
+using VeldaLia.Crypto;
 using VeldaLia.Models;
 using VeldaLia.Services;
 using VeldaLia.Views;
 
-namespace VeldaLia.ViewModels
+namespace VeldaLia.ViewModels;
+
+/// <summary>
+/// The view model's core: the services it owns, the state the other parts share, and its
+/// construction from the saved session and the local settings.
+/// </summary>
+public partial class MainViewModel
 {
-    public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
+    // ── Services ──
+    private readonly TokenStore _tokens;
+    private readonly ApiClient _api;
+    private readonly ITunnelController _tunnel;
+    private readonly BiometricCredentialStore _biometricCreds;
+    private readonly UpsellPrompts _upsellPrompts;
+    private readonly UpdateService _updateService;
+
+    /// <summary>Opens the captcha before a sign-up; null when the person closed it.</summary>
+    private readonly Func<Task<string?>> _requestCaptcha;
+
+    /// <summary>Measures each server's round trip; the answer holds only the servers that replied.</summary>
+    private readonly Func<List<(string Id, string? PublicIp, int? ObfuscationPort)>, CancellationToken,
+        Task<IReadOnlyDictionary<string, int>>> _measureServerLatencies;
+
+    /// <summary>Polls the underlay while it is offline; OnNetworkRecheck stops it once it is back.</summary>
+    private readonly DispatcherTimer _networkRecheck;
+
+    // ── Constants ──
+    private const string EmailDomain = "@dravetra.me";
+    private const string DefaultTwoFactorPrompt = "Enter the 6-digit code from your authenticator app";
+    private const string PasskeyOnlyPrompt = "Use the passkey saved for this account to finish signing in";
+    private const string PasskeyUnavailablePrompt =
+        "This account's second factor is a passkey, which this PC cannot use. Use your recovery email instead.";
+    private const int RecoveryPhraseWords = 12;
+    /// <summary>The characters a username may hold, matching UsernameRegex.</summary>
+    private const string UsernameAllowed = "abcdefghijklmnopqrstuvwxyz0123456789._-";
+
+    // ── Collections ──
+    public ObservableCollection<ServerInfo> Servers { get; } = new();
+    public ObservableCollection<string> FavoriteServerIds { get; } = new();
+    public ObservableCollection<string> RecentServerIds { get; } = new();
+    public ObservableCollection<LockedLocation> LockedLocations { get; } = new();
+    public ObservableCollection<string> TrustedSSIDs { get; } = new();
+    public ObservableCollection<string> SplitTunnelApps { get; } = new();
+    public ObservableCollection<string> SplitTunnelRoutes { get; } = new();
+    public ObservableCollection<string> VisibleSplitTunnelApps { get; } = new();
+    public ObservableCollection<string> VisibleSplitTunnelRoutes { get; } = new();
+    public ObservableCollection<string> AvailableExitCountries { get; } = new();
+    public ObservableCollection<DeviceInfo> Devices { get; } = new();
+    public ObservableCollection<PasskeyRow> Passkeys { get; } = new();
+    public ObservableCollection<RecoveryWordEntry> RecoverWords { get; } = CreateRecoveryWords();
+    public ObservableCollection<ServerInfo> AdminServers { get; } = new();
+    public ObservableCollection<AbuseEvent> AdminAbuseEvents { get; } = new();
+    public ObservableCollection<DnsblIpStatus> AdminDnsblAll { get; } = new();
+    public ObservableCollection<DnsblIpStatus> AdminDnsblListed { get; } = new();
+    public ObservableCollection<DnsblIpStatus> AdminDnsblBlocked { get; } = new();
+    public ObservableCollection<AdminConnection> AdminConnections { get; } = new();
+    public ObservableCollection<AdminAuditLog> AdminAuditLogs { get; } = new();
+    public ObservableCollection<MetricsPlatformStat> AdminMetricsPlatforms { get; } = new();
+    public ObservableCollection<MetricsDayStat> AdminMetricsDays { get; } = new();
+
+    // ── Screens ──
+    [ObservableProperty] private bool _hasSeenWelcome;
+    [ObservableProperty] private OnboardingViewModel? _onboarding;
+    [ObservableProperty] private bool _isLocked;
+    /// <summary>The intent the onboarding picked, shown on the paywall it embeds.</summary>
+    [ObservableProperty] private string? _paywallContext;
+
+    public bool IsPaywallEmbedded => Onboarding?.ShowPaywall == true;
+    public bool ShowWelcome => !IsLoggedIn && !IsLocked && !HasSeenWelcome;
+    public bool ShowLogin => !IsLoggedIn && !IsLocked && HasSeenWelcome && !IsRecoverMode;
+    public bool IsSessionLocked => IsLoggedIn && IsLocked;
+    /// <summary>Onboarding shows once it has chosen its path; while it decides, the shell stays.</summary>
+    public bool ShowOnboarding => IsLoggedIn && !IsLocked && Onboarding is { Phase: not OnboardingPhase.Deciding };
+    public bool ShowMainContent => IsLoggedIn && Onboarding is not { Phase: not OnboardingPhase.Deciding };
+
+    // ── Generations: work that captured an older value drops its result ──
+    private int _dataGeneration;
+    private int _connectionGeneration;
+    private int _quickConnectGeneration;
+    private int _publicIpRefreshGeneration;
+    private int _networkGeneration;
+    private int _latencyGeneration;
+    private int _latencySweepGeneration;
+    private int _latencySweepNetworkGeneration;
+    private int _serverLoadGeneration;
+    private int _deviceLoadGeneration;
+    private long _authenticationVersion;
+
+    // ── Flags and counters ──
+    private bool _disposed;
+    private int _sessionRevokedHandled;
+    private int _sessionExitDepth;
+    private int _powerResumeInFlight;
+    private int _heartbeatNotFoundStreak;
+    private int _wdStallCount;
+    private int _visibleServerLists;
+    private bool _switchInFlight;
+    private bool _originConfirmed;
+    private bool _adoptingServerSettings;
+    private bool _applyingDnsDraft;
+    private bool _revertingDnsBlocking;
+    private bool _revertingSplitTunnelApps;
+    private bool _revertingSplitTunnelEnabled;
+    private bool _splitTunnelAppsOffForMissingDriver;
+    private bool _splitTunnelDriverNoticeAcknowledged;
+    private bool _updateRequiredHandled;
+    private bool _recoveryWordsHooked;
+    private bool _dnsBlockingNotApplied;
+    private bool _activeDnsBlocking;
+    private bool _activeObfuscation;
+    private bool _activeTrafficPadding;
+    private readonly object _recentServersLock = new();
+
+    // ── Cancellation, tasks and timers ──
+    private CancellationTokenSource? _authenticationCts;
+    private CancellationTokenSource? _connectCts;
+    private CancellationTokenSource? _recoveryCts;
+    private CancellationTokenSource? _autoReconnectCts;
+    private CancellationTokenSource? _serverProbeCts;
+    private Task? _connectTask;
+    private Task? _latencySweepTask;
+    private System.Timers.Timer? _statusPollTimer;
+    private System.Timers.Timer? _exportMessageTimer;
+    private System.Timers.Timer? _twoFAMessageTimer;
+
+    // ── Pending and remembered state ──
+    private PendingAuthentication? _pendingAuthentication;
+    private string? _pendingTempToken;
+    private OnboardingFlow? _pendingOnboardingFlow;
+    private string? _pendingOnboardingAccount;
+    private int? _pendingRecoveryGeneration;
+    private MailKeys.Generated? _pendingRecoveryKeys;
+    private MailKeys.RegeneratedRecovery? _pendingRecoveryRotation;
+    private RecoveryEnvelope? _recoverEnvelope;
+    private string _recoverEmail = "";
+    private ServerInfo? _connectingServer;
+    private ServerInfo? _lastMapServer;
+    private ServerInfo? _multiHopExitPin;
+    private string? _savedConnectedServerId;
+    private string? _savedExitServerId;
+    private string? _appliedTunnelSettings;
+    private string? _dnsProviderChoice;
+    private string? _physicalPath;
+    private DateTime _lastNetworkAddressChange;
+    private long _lastPublicIpRefreshMs;
+    private int? _deviceLimit;
+    private UpsellVisit? _paywallVisit;
+    private Dictionary<string, string>? _planPrices;
+    private string? _latestClientVersion;
+    private string? _latestInstallerSha256;
+
+    /// <summary>A public IP lookup and the generations it started under.</summary>
+    private struct PublicIpSnapshotTarget(int dataGeneration, int generation, int networkGeneration)
     {
-        // ---- AUTH ACTIONS ----
-        [RelayCommand]
-        private void SignInWithPassword()
+        public readonly int dataGeneration = dataGeneration;
+        public readonly int generation = generation;
+        public readonly int networkGeneration = networkGeneration;
+    }
+
+    /// <summary>One connect attempt: its cancellation and the connection generation it owns.</summary>
+    private struct ConnectionOperation(CancellationTokenSource cts, int generation)
+    {
+        public readonly CancellationTokenSource cts = cts;
+        public readonly int generation = generation;
+    }
+
+    public MainViewModel()
+    {
+        _tokens = new TokenStore();
+        _api = new ApiClient(AppConfig.ApiUrl, _tokens);
+        _api.SessionRevoked += OnSessionRevoked;
+        _tunnel = new IpcTunnelController();
+        _tunnel.TunnelDied += OnTunnelDied;
+        _biometricCreds = new BiometricCredentialStore();
+        _upsellPrompts = new UpsellPrompts();
+        _updateService = new UpdateService();
+        _requestCaptcha = HCaptchaWindow.ShowChallengeAsync;
+        _measureServerLatencies = PingServersAsync;
+        _networkRecheck = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        _networkRecheck.Tick += OnNetworkRecheck;
+
+        LoadLocalSettings();
+        _physicalPath = PhysicalPathFingerprint();
+
+        NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+        NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+        global::Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += OnNetworkStatusChanged;
+        SystemEvents.PowerModeChanged += OnPowerModeChanged;
+
+        // A session saved by an earlier run signs in without asking again; its data loads
+        // in the background.
+        IsLoggedIn = _tokens.HasTokens;
+        if (IsLoggedIn) _ = LoadDataAsync();
+        _ = AdoptRunningTunnelAsync();
+    }
+
+    /// <summary>
+    /// Reads back every value the other parts write under LocalSettings.KeyPath, and the
+    /// launch-at-login entry AutoConnectService writes under the Run key. Backing fields
+    /// are set directly, as OnAccountChanged does for the auto-connect mode, so restoring a value
+    /// neither echoes it to the account nor re-runs what its handler does for a user's change.
+    /// </summary>
+#pragma warning disable MVVMTK0034 // the backing fields are set on purpose, see above
+    private void LoadLocalSettings()
+    {
+        RegistryKey? key = null;
+        try { key = Registry.CurrentUser.OpenSubKey(LocalSettings.KeyPath); }
+        catch (Exception ex) { Logger.Warn($"Reading local settings failed: {ex.Message}"); }
+        using (key)
         {
-            // Sair do modo biométrico explicitamente: a próxima entrada volta a
-            // exigir e-mail + senha.
-            _tokens.Clear();
-            IsLocked = false;
-            IsLoggedIn = false;
-            BiometricError = null;
+            bool Flag(string name, bool fallback) => key?.GetValue(name) is int v ? v != 0 : fallback;
+            string? Text(string name) => key?.GetValue(name) as string;
+            IEnumerable<string> List(string name, char separator) =>
+                (Text(name) ?? "").Split(separator, StringSplitOptions.RemoveEmptyEntries);
+
+            _hasSeenWelcome = Flag("HasSeenWelcome", false);
+            _exitCountry = Text("ExitCountry") ?? "";
+            _savedExitServerId = Text("ExitServerId");
+            _savedConnectedServerId = Text("ConnectedServerId");
+            foreach (var id in List("RecentServerIds", ',')) RecentServerIds.Add(id);
+            foreach (var id in List("FavoriteServerIds", ',')) FavoriteServerIds.Add(id);
+            foreach (var ssid in List("TrustedSSIDs", '\n')) TrustedSSIDs.Add(ssid);
+            foreach (var path in key?.GetValue("SplitTunnelApps") as string[] ?? []) SplitTunnelApps.Add(path);
+            foreach (var route in List("SplitTunnelRoutes", ',')) SplitTunnelRoutes.Add(route);
+
+            // The kill switch defaults to on, as the sign-out reset does; the rest default to off.
+            _killSwitchEnabled = Flag("KillSwitchEnabled", true);
+            _allowLanAccess = Flag("AllowLanAccess", false);
+            _trafficPaddingEnabled = Flag("TrafficPaddingEnabled", false);
+            _obfuscationEnabled = Flag("ObfuscationEnabled", false);
+            _customDnsServer = Text("CustomDnsServer") ?? "";
+            _dnsBlockingEnabled = Flag("DnsBlockingEnabled", false);
+            _splitTunnelEnabled = Flag("SplitTunnelEnabled", false);
+            if (Text("SplitTunnelMode") is ("include" or "exclude") and var mode) _splitTunnelMode = mode;
+            // App tunnelling needs the driver, which is not known to be there yet; a saved "on"
+            // is kept as switched off by the missing driver, so its return restores it.
+            _splitTunnelAppsOffForMissingDriver = Flag("SplitTunnelAppsEnabled", false);
+            if (Text("AutoConnectMode") is { Length: > 0 } autoConnect) _autoConnectMode = autoConnect;
+            _biometricLoginEnabled = Flag("BiometricLoginEnabled", false);
+            _launchAtLogin = AutoConnectService.IsEnabled();
+            _startMinimized = Flag("StartMinimized", false);
+            _notificationsEnabled = Flag("NotificationsEnabled", true);
+            _alertThroughFocusAssist = Flag("AlertThroughFocusAssist", false);
+            _isSidebarCollapsed = Flag("SidebarCollapsed", false);
+            if (Text("OriginCountry") is { Length: > 0 } origin) _publicIpCountry = origin;
+            if (Text("ServerFilterOption") is { Length: > 0 } filter) _serverFilterOption = filter;
+            if (Text("ServerSortOption") is { Length: > 0 } sort) _serverSortOption = sort;
+            _serverP2POnly = Flag("ServerP2POnly", false);
+            if (Text("ThemeMode") is { Length: > 0 } theme) _themeMode = theme;
         }
+        // The stored or default theme is applied once here; later changes go through its setter.
+        if (System.Windows.Application.Current is App app) app.SetTheme(ThemeMode);
+        _tunnel.AllowLanAccess = AllowLanAccess;
+        RefreshVisibleSplitTunnelApps();
+        RefreshVisibleSplitTunnelRoutes();
+    }
+#pragma warning restore MVVMTK0034
 
-        /// <summary>
-        /// Needs both OS support and stored credentials; a raw property, so callers raise change
-        /// notifications for it by hand after saving or clearing credentials.
-        /// </summary>
-        public bool CanSignInWithBiometric => BiometricAvailable && _biometricCreds.HasCredentials;
-
-        [RelayCommand]
-        private async Task SignInWithBiometricAsync()
+    /// <summary>
+    /// A tunnel the service kept up while no window existed is shown as connected again;
+    /// AdoptSavedConnectedServer then names its server once the list loads.
+    /// </summary>
+    private async Task AdoptRunningTunnelAsync()
+    {
+        try
         {
-            // Ignored while any other auth step is running or a challenge is open, so a second
-            // submission cannot race the first.
-            if (IsBiometricBusy || IsAuthLoading || NeedsRecoveryEmail || Needs2FA || IsRegisterMode) return;
-            if (!_biometricCreds.HasCredentials)
+            var status = await _tunnel.GetStatusAsync();
+            OnUiThread(() =>
             {
-                AuthError = "No saved credentials. Sign in once with email and password to enable Windows Hello.";
-                return;
-            }
-            // Snapshot of the attempt version and typed fields, compared after the await to detect
-            // that the user moved on.
-            var version = _authenticationVersion;
-            var initialEmail = Email;
-            var initialPassword = Password;
-            IsBiometricBusy = true;
-            BiometricError = null;
-            AuthError = null;
+                if (_disposed || VpnStatus != VpnStatus.Disconnected) return;
+                KillSwitchActive = status.KillSwitchActive;
+                ReadSplitTunnelDriver(status);
+                if (!status.IsRunning || _tokens.ActiveConnectionId is not { } connectionId) return;
+                _connectionIdBacking = connectionId;
+                _appliedTunnelSettings = TunnelSettingsKey();
+                VpnStatus = VpnStatus.Connected;
+                StartLatencyTimer();
+                AdoptSavedConnectedServer();
+            });
+        }
+        catch (Exception ex)
+        {
+            Logger.Info($"No running tunnel to adopt: {ex.Message}");
+        }
+    }
+
+    /// <summary>The service's split-tunnel driver: app split tunnelling is offered while its package is there.</summary>
+    private void ReadSplitTunnelDriver(IpcStatus status)
+    {
+        SplitTunnelAppsAvailable = status.SplitTunnelAvailable;
+        SplitTunnelAppsLoaded = status.SplitTunnelLoaded;
+        SplitTunnelAppsError = status.SplitTunnelError ?? string.Empty;
+    }
+
+    /// <summary>Runs on the UI thread, inline when already there or when there is no dispatcher.</summary>
+    private static void OnUiThread(Action action)
+    {
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        if (dispatcher is null || dispatcher.CheckAccess()) action();
+        else dispatcher.Invoke(action);
+    }
+
+    /// <summary>
+    /// Account work that also depends on this PC's key: the key must be the one the work started
+    /// with.
+    /// </summary>
+    private bool OwnsAccountData(int generation, string? publicKey) =>
+        OwnsAccountData(generation) && publicKey == CurrentDevicePublicKey;
+
+    /// <summary>
+    /// An ICMP echo to each server's public address, all at once; servers that do not answer
+    /// within the timeout are left out.
+    /// </summary>
+    private static async Task<IReadOnlyDictionary<string, int>> PingServersAsync(
+        List<(string Id, string? PublicIp, int? ObfuscationPort)> targets, CancellationToken ct)
+    {
+        var replies = await Task.WhenAll(targets.Select(async target =>
+        {
             try
             {
-                var ok = await BiometricAuthService.AuthenticateAsync("Sign in to VeldaLia");
-                // Biometric verification awaits user interaction; if sign-in work was restarted or
-                // cancelled meanwhile, or the email or password fields were edited, the result
-                // belongs to a stale attempt and is dropped without touching state.
-                if (!OwnsAuthentication(version) || initialEmail != Email || initialPassword != Password) return;
-                if (!ok)
-                {
-                    BiometricError = "Verification was cancelled or failed.";
-                    return;
-                }
-
-                var email = _biometricCreds.Email;
-                var password = _biometricCreds.Password;
-                if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(password))
-                {
-                    AuthError = "Saved credentials are unreadable. Please sign in with email and password.";
-                    _biometricCreds.Clear();
-                    OnPropertyChanged(nameof(CanSignInWithBiometric));
-                    return;
-                }
-
-                // Fresh string copies are taken so the pending authentication and the bound fields
-                // hold their own instances rather than the ones returned by the credential store.
-                var emailCopy = new string(email.AsSpan());
-                var passwordCopy = new string(password.AsSpan());
-                Email = UsernameFromEmail(emailCopy);
-                Password = passwordCopy;
-                _pendingAuthentication = new PendingAuthentication(emailCopy, passwordCopy, false);
-                await SubmitPendingAuthenticationAsync();
-                // A failure that only asks for a recovery email keeps the saved credentials, since
-                // the password was accepted; any other error means they no longer work and they
-                // are erased so the Hello button disappears.
-                if (AuthError is not null && !NeedsRecoveryEmail)
-                {
-                    _biometricCreds.Clear();
-                    OnPropertyChanged(nameof(CanSignInWithBiometric));
-                }
+                using var ping = new Ping();
+                var reply = await ping.SendPingAsync(target.PublicIp!, TimeSpan.FromSeconds(2), cancellationToken: ct);
+                return reply.Status == IPStatus.Success ? (target.Id, (int?)reply.RoundtripTime) : (target.Id, null);
             }
-            finally
+            catch (PingException)
             {
-                IsBiometricBusy = false;
+                return (target.Id, (int?)null);
             }
-        }
-
-        [RelayCommand]
-        private void MarkWelcomeSeen()
-        {
-            HasSeenWelcome = true;
-            try
-            {
-                // Also persisted in the registry so the welcome screen stays dismissed across
-                // launches; failures are ignored and only the in-memory flag applies.
-                using var key = Registry.CurrentUser.CreateSubKey(LocalSettings.KeyPath);
-                key?.SetValue("HasSeenWelcome", 1, RegistryValueKind.DWord);
-            }
-            catch { /* falha ao persistir não deve travar */ }
-        }
-
-        // ---- RECOVERY EMAIL ----
-        public bool CanSendRecoveryEmailCode => NeedsRecoveryEmail && !IsAuthLoading && IsRecoveryEmailValid &&
-            !string.IsNullOrWhiteSpace(RecoveryReference);
-
-        public bool CanVerifyRecoveryEmail => NeedsRecoveryEmail && !IsAuthLoading && RecoveryCodeSent &&
-            IsRecoveryEmailValid && IsSixDigitCode(RecoveryEmailCode);
-
-        public string RecoveryVerifyButtonText => _pendingAuthentication?.Register == true
-            ? "Verify and sign up" : "Verify and sign in";
-
-        public string RecoverySendButtonText => RecoveryCodeSent ? "Resend code" : "Send code";
-
-        public string? RecoveryCodeHint => RecoveryCodeSent && !IsSixDigitCode(RecoveryEmailCode)
-            ? "Enter the 6-digit code from your recovery email." : null;
-
-        /// <summary>
-        /// The trimmed input must parse to exactly itself, have a dotted host, and not be on the
-        /// account domain, since a recovery address there would sit inside the same account system.
-        /// </summary>
-        public bool IsRecoveryEmailValid =>
-            System.Net.Mail.MailAddress.TryCreate(RecoveryEmail.Trim(), out var recoveryEmail) &&
-            recoveryEmail.Address == RecoveryEmail.Trim() && recoveryEmail.Host.Contains('.') &&
-            !recoveryEmail.Host.Equals("dravetra.me", StringComparison.OrdinalIgnoreCase);
-
-        // ---- LOST AUTHENTICATOR / RECOVERY PHRASE ----
-        public bool CanSendLostFactorCode => NeedsLostFactorRecovery && !IsAuthLoading &&
-            !string.IsNullOrEmpty(_pendingTempToken);
-
-        public bool CanVerifyLostFactorCode => CanSendLostFactorCode && LostFactorCodeSent && IsSixDigitCode(LostFactorCode);
-
-        public string LostFactorSendButtonText => LostFactorCodeSent ? "Resend code" : "Send code";
-
-        public string? LostFactorCodeHint => LostFactorCodeSent && !IsSixDigitCode(LostFactorCode)
-            ? "Enter the 6-digit code sent to your recovery email." : null;
-
-        private static bool IsSixDigitCode(string code) =>
-            code.Length == 6 && code.All(c => c is >= '0' and <= '9');
-
-        private void NotifyRecoveryActions()
-        {
-            OnPropertyChanged(nameof(CanSendRecoveryEmailCode));
-            OnPropertyChanged(nameof(CanVerifyRecoveryEmail));
-            OnPropertyChanged(nameof(RecoveryCodeHint));
-            OnPropertyChanged(nameof(RecoverySendButtonText));
-            OnPropertyChanged(nameof(RecoveryVerifyButtonText));
-            OnPropertyChanged(nameof(CanSendLostFactorCode));
-            OnPropertyChanged(nameof(CanVerifyLostFactorCode));
-            OnPropertyChanged(nameof(LostFactorCodeHint));
-            OnPropertyChanged(nameof(LostFactorSendButtonText));
-        }
-
-        // ---- TOTP ----
-        private (long Generation, CancellationToken CancellationToken) BeginAuthenticationWork()
-        {
-            // Starting new work always cancels the previous attempt first, which bumps the
-            // version; every earlier continuation then fails OwnsAuthentication and becomes a
-            // no-op.
-            CancelAuthenticationWork();
-            _authenticationCts = new CancellationTokenSource();
-            IsAuthLoading = true;
-            AuthError = null;
-            return (_authenticationVersion, _authenticationCts.Token);
-        }
-
-        /// <summary>
-        /// An attempt owns the auth state only while its version is current and the view model is
-        /// not disposed.
-        /// </summary>
-        private bool OwnsAuthentication(long version) => !_disposed && version == _authenticationVersion;
-
-        private void CancelAuthenticationWork()
-        {
-            // The version is bumped before cancelling so continuations woken by the cancellation
-            // already see themselves as stale.
-            _authenticationVersion++;
-            _authenticationCts?.Cancel();
-            _authenticationCts?.Dispose();
-            _authenticationCts = null;
-            IsAuthLoading = false;
-        }
-
-        private void ResetRecoveryEmail()
-        {
-            NeedsRecoveryEmail = false;
-            RecoveryEmail = RecoveryEmailCode = "";
-            RecoveryReference = null;
-            RecoveryCodeSent = false;
-            RecoveryStatus = null;
-        }
-
-        private void ResetLostFactorRecovery()
-        {
-            NeedsLostFactorRecovery = false;
-            LostFactorCode = "";
-            LostFactorCodeSent = false;
-            LostFactorStatus = null;
-        }
-
-        private void AbandonAuthentication()
-        {
-            CancelAuthenticationWork();
-            _pendingAuthentication = null;
-            ResetRecoveryEmail();
-            ResetLostFactorRecovery();
-            ResetTwoFactorChallenge();
-        }
-
-        private void InvalidateEditedAuthentication()
-        {
-            // A sessão temporária pode enviar um código real. Se a pessoa mudar
-            // e-mail/modo antes do desafio terminar, descarta antes de aceitar outra entrada.
-            var pending = _pendingAuthentication;
-            // Once logged in, field edits no longer relate to a challenge, so nothing is
-            // abandoned.
-            if (pending is null || IsLoggedIn) return;
-            var fullEmail = $"{Email.Trim()}{EmailDomain}";
-            // Any difference between the typed fields and what was submitted, including
-            // registration consent or confirmation, invalidates the challenge. For example typing
-            // "ana" after submitting "ana@…" for "anab" abandons the session.
-            if (pending.Email != fullEmail || pending.Password != Password ||
-                pending.Register != IsRegisterMode ||
-                (pending.Register && (ConfirmPassword != pending.Password || !AgreedToTerms)))
-                AbandonAuthentication();
-        }
-
-        public string FullEmail => $"{Email.Trim()}{EmailDomain}";
-
-        /// <summary>Inverso de <see cref="FullEmail"/>: "fulano@dravetra.me" ->
-        /// "fulano". E-mails de outro domínio (não deverão acontecer, já que a
-        /// API só cria contas @dravetra.me) voltam para o campo por inteiro.</summary>
-        private static string UsernameFromEmail(string email) =>
-            email.EndsWith(EmailDomain, StringComparison.OrdinalIgnoreCase)
-                ? email[..^EmailDomain.Length]
-                : email;
-
-        public string? EmailError => string.IsNullOrEmpty(Email) || UsernameRegex.IsMatch(Email)
-            ? null
-            : "2-20 chars: lowercase letters, numbers, . _ -";
-
-        public string? PasswordHint => IsRegisterMode && !string.IsNullOrEmpty(Password) && Password.Length < 8
-            ? "Password must be at least 8 characters"
-            : null;
-
-        public string? ConfirmPasswordError => IsRegisterMode && !string.IsNullOrEmpty(ConfirmPassword) &&
-            Password != ConfirmPassword
-            ? "Passwords don't match"
-            : null;
-
-        public bool HasPassword => !string.IsNullOrEmpty(Password);
-        public bool HasConfirmPassword => !string.IsNullOrEmpty(ConfirmPassword);
-
-        public bool IsAuthActionEnabled => !IsAuthLoading && !IsBiometricBusy &&
-                                          !NeedsRecoveryEmail && !Needs2FA &&
-            (IsRegisterMode
-                ? IsEmailValid && Password.Length >= 8 && Password == ConfirmPassword && AgreedToTerms
-                : IsEmailValid && !string.IsNullOrEmpty(Password));
-
-        public bool IsEmailValid => UsernameRegex.IsMatch(Email);   // só usuário (sem @)
-
-        public bool CanVerify2FA => !IsAuthLoading && !IsPasskeyBusy &&
-            !NeedsLostFactorRecovery && IsSixDigitCode(TotpCode);
-
-        private void BeginTwoFactor(LoginResponse response, string prompt = "Enter the 6-digit code from your authenticator app")
-        {
-            // Without a temp token neither TOTP nor passkey verification can proceed, so this is
-            // treated as a failed sign-in rather than opening an empty challenge.
-            if (string.IsNullOrWhiteSpace(response.TempToken))
-                throw new InvalidOperationException("Verification session is missing. Please sign in again.");
-            ResetRecoveryEmail(); ResetLostFactorRecovery(); _pendingTempToken = response.TempToken;
-            TotpCode = "";
-            HasPasskey = response.HasPasskey;
-            HasTotp = response.HasTotp;
-            // Prompt priority: TOTP if the account has it, else the passkey prompt if passkeys are
-            // usable here, else a message that no supported factor is available.
-            TwoFactorPrompt = HasTotp ? prompt : ShowPasskeyOption ? PasskeyOnlyPrompt : PasskeyUnavailablePrompt;
-            Needs2FA = true;
-            // With passkey as the only factor, the passkey dialog opens on its own; it is queued
-            // on the dispatcher so it runs after the challenge UI has been shown.
-            if (!HasTotp && ShowPasskeyOption)
-                Application.Current?.Dispatcher.BeginInvoke(() => SignInWithPasskeyCommand.Execute(null));
-        }
-
-        private async Task CompleteLoginAsync()
-        {
-            // The data generation increments first so loads started under a previous session can
-            // recognise their results as outdated.
-            Interlocked.Increment(ref _dataGeneration);
-            _pendingTempToken = null;
-            Needs2FA = false;
-            HasPasskey = false;
-            HasTotp = true;
-            TotpCode = "";
-            TwoFactorPrompt = DefaultTwoFactorPrompt;
-            // The pending authentication carries the exact submitted email and password; the bound
-            // fields are only a fallback.
-            var email = _pendingAuthentication?.Email ?? FullEmail;
-            _tokens.SaveAccountEmail(email);
-            var pwdForBiometric = _pendingAuthentication?.Password ?? Password;
-            _pendingAuthentication = null;
-            ResetRecoveryEmail(); ResetLostFactorRecovery();
-            Email = UsernameFromEmail(email);
-            ConfirmPassword = "";
-            AgreedToTerms = false;
-            // Re-arms revoked-session handling for the new session.
-            Interlocked.Exchange(ref _sessionRevokedHandled, 0);
-            _upsellPrompts.NoteSignIn(_tokens.SessionGeneration);
-            IsLoggedIn = true;
-            // Password is cleared only after IsLoggedIn is true, so InvalidateEditedAuthentication
-            // sees a logged-in state and does not abandon anything.
-            Password = "";
-            var generation = _tokens.SessionGeneration;
-            await LoadDataAsync();
-            // Credentials are saved for Windows Hello only if the session that just started is
-            // still the current one after loading data; a sign-out or new session during the load
-            // skips saving.
-            if (IsLoggedIn && _tokens.SessionGeneration == generation)
-                TrySaveBiometricCredentials(email, pwdForBiometric);
-
-            await OfferSignInUpsellAsync();
-        }
-
-        // ---- PASSKEYS ----
-        public bool ShowPasskeyOption => HasPasskey && PasskeyService.IsAvailable;
-
-        public bool CanUsePasskey => !IsPasskeyBusy && !IsAuthLoading && !NeedsLostFactorRecovery;
-
-        [RelayCommand]
-        private async Task SignInWithPasskeyAsync()
-        {
-            // The temp token is captured up front because later steps may clear the field while
-            // the requests are in flight.
-            if (!CanUsePasskey || _pendingTempToken is null) return;
-            var tempToken = _pendingTempToken;
-            var work = BeginAuthenticationWork();
-            IsPasskeyBusy = true;
-            try
-            {
-                var options = await _api.WebAuthnBeginAsync(tempToken, work.CancellationToken);
-                // Ownership is checked after every await, because sign-out or an edited email may
-                // have abandoned the challenge in the meantime.
-                if (!OwnsAuthentication(work.Generation)) return;
-                var assertion = await PasskeyService.GetAssertionAsync(options, MainWindowHandle());
-                if (!OwnsAuthentication(work.Generation)) return;
-                await _api.WebAuthnFinishAsync(tempToken, assertion, work.CancellationToken);
-                if (OwnsAuthentication(work.Generation)) await CompleteLoginAsync();
-            }
-            catch (PasskeyException ex) when (ex.Cancelled)
-            {
-                // Cancelar o diálogo do Windows Hello não é um erro: a pessoa pode usar
-                // o código do app ou tentar outra passkey sem abandonar a sessão.
-            }
-            catch (OperationCanceledException) when (work.CancellationToken.IsCancellationRequested)
-            {
-                // Sair ou mudar o e-mail cancelou uma verificação obsoleta.
-            }
-            catch (ApiException ex) when (IsExpiredTwoFactor(ex))
-            {
-                if (OwnsAuthentication(work.Generation)) ExpireAuthentication();
-            }
-            catch (Exception ex)
-            {
-                if (OwnsAuthentication(work.Generation)) AuthError = ex.Message;
-            }
-            finally
-            {
-                IsPasskeyBusy = false;
-                // Only the owning attempt clears the loading flag; a newer attempt may have set it
-                // and must keep it.
-                if (OwnsAuthentication(work.Generation)) IsAuthLoading = false;
-            }
-        }
-
-        /// <summary>O diálogo da passkey é associado à janela principal, para não
-        /// aparecer como um prompt solto fora do fluxo.</summary>
-        private static nint MainWindowHandle() =>
-            Application.Current?.MainWindow is { } main
-                ? new System.Windows.Interop.WindowInteropHelper(main).Handle : nint.Zero;
-
-        // ---- PASSWORD STRENGTH ----
-        public bool ShowPasswordStrengthMeter => IsRegisterMode && PasswordStrengthLevel != PasswordStrengthLevel.Empty;
-
-        public PasswordStrengthLevel PasswordStrengthLevel
-        {
-            get
-            {
-                if (string.IsNullOrEmpty(Password)) return PasswordStrengthLevel.Empty;
-                var score = 0;
-                if (Password.Length >= 8) score++;
-                // The length bonus reuses RecoveryPhraseWords as its threshold. Score ranges 0 to
-                // 5: "abcdefgh" scores 1 (Weak), "Abcdefg1" scores 3 (Strong), and all five
-                // criteria give Excellent.
-                if (Password.Length >= RecoveryPhraseWords) score++;
-                if (Password.Any(char.IsUpper)) score++;
-                if (Password.Any(char.IsDigit)) score++;
-                if (Password.Any(c => !char.IsLetterOrDigit(c))) score++;
-
-                return score switch
-                {
-                    <= 1 => PasswordStrengthLevel.Weak,
-                    2 => PasswordStrengthLevel.Fair,
-                    <= 4 => PasswordStrengthLevel.Strong,
-                    _ => PasswordStrengthLevel.Excellent
-                };
-            }
-        }
-
-        public string PasswordStrengthLabel => PasswordStrengthLevel switch
-        {
-            PasswordStrengthLevel.Weak => "Weak",
-            PasswordStrengthLevel.Fair => "Fair",
-            PasswordStrengthLevel.Strong => "Strong",
-            PasswordStrengthLevel.Excellent => "Excellent",
-            _ => ""
-        };
-
-        public double PasswordStrengthProgress => PasswordStrengthLevel switch
-        {
-            PasswordStrengthLevel.Weak => 0.25,
-            PasswordStrengthLevel.Fair => 0.5,
-            PasswordStrengthLevel.Strong => 0.75,
-            PasswordStrengthLevel.Excellent => 1,
-            _ => 0
-        };
-
-        /// <summary>
-        /// Countries with no online server are left out. A country is marked selected only when it
-        /// is in Auto mode, with no specific server pinned.
-        /// </summary>
-        public IReadOnlyList<ExitCountryGroup> ExitPickerGroups => AvailableExitCountries
-            .Select(c => (Country: c, Servers: ExitServersIn(c).ToList()))
-            .Where(g => g.Servers.Count > 0)
-            .Select(g => new ExitCountryGroup(
-                g.Country,
-                g.Servers.Count > 1,
-                SelectedExitServer is null && ExitCountry == g.Country,
-                g.Servers))
-            .ToList();
-
-        public string ExitSelectionDisplay => SelectedExitServer is null
-            ? $"Auto · {CountryName(ExitCountry)}"
-            : $"{SelectedExitServer.City}, {CountryName(ExitCountry)}";
-
-        private static string CountryName(string? code) => CountryCodeToNameConverter.DisplayName(code);
-
-        private IEnumerable<ServerInfo> ExitServersIn(string country) =>
-            Servers.Where(s => s.Online && s.Location == country).OrderBy(s => s.City);
-
-        public bool IsMultiHopConnected => IsConnected && MultiHopInfo is not null;
-
-        public string? MultiHopCircuitDisplay =>
-            MultiHopInfo is null
-                ? null
-                : string.Join(" → ", new[] { MultiHopInfo.EntryCountry, MultiHopInfo.RelayCountry, MultiHopInfo.ExitCountry }.Select(CountryName));
-
-        /// <summary>Saída efetiva: pin do picker ou, se nenhum estiver fixado, uma
-        /// saída "Auto" no país de saída do preflight. Só existe enquanto o
-        /// encadeamento está ativo.</summary>
-        private ServerInfo? MultiHopExit
-        {
-            get
-            {
-                if (MultiHopInfo is not { } info) return null;
-                // Without a pin, a synthetic "Auto" entry is built from the preflight exit country
-                // so the UI always has an exit to show while chaining is active.
-                return _multiHopExitPin ?? new ServerInfo(
-                    "multihop-auto",
-                    info.ExitCountry.ToUpperInvariant(),
-                    "Auto",
-                    0,
-                    0,
-                    info.PqEnabled,
-                    false,
-                    true);
-            }
-        }
-
-        /// <summary>Nome da saída do encadeamento: a cidade do pin ou, sem pin, o país
-        /// de saída do preflight. Sem encadeamento, a cidade do servidor conectado.</summary>
-        private string? LiveLocationName
-        {
-            get
-            {
-                if (MultiHopInfo is not { } info) return ConnectedServer?.City;
-                return _multiHopExitPin?.City ?? CountryName(info.ExitCountry);
-            }
-        }
-
-        private void ResolveExitPin(string? pinnedId = null)
-        {
-            // Re-resolves the pinned server against the current server list; if it went offline or
-            // changed country, the pin falls back to null (Auto).
-            pinnedId ??= SelectedExitServer?.Id;
-            SelectedExitServer = ExitServersIn(ExitCountry)
-                .FirstOrDefault(s => s.Id == pinnedId);
-            OnPropertyChanged(nameof(ExitPickerGroups));
-        }
-
-        [RelayCommand]
-        private void OpenExitPicker() => IsExitPickerOpen = true;
-
-        [RelayCommand]
-        private void CloseExitPicker() => IsExitPickerOpen = false;
-
-        [RelayCommand]
-        private void PickExitNode(ServerInfo? node)
-        {
-            if (node is null) return;
-            ExitCountry = node.Location;
-            SelectedExitServer = node;
-            IsExitPickerOpen = false;
-        }
-
-        [RelayCommand]
-        private void PickExitAuto(string? country)
-        {
-            if (string.IsNullOrEmpty(country)) return;
-            ExitCountry = country;
-            SelectedExitServer = null;
-            IsExitPickerOpen = false;
-        }
-
-        /// <summary>
-        /// Shown while the kill switch holds traffic and no tunnel is up, so the user has a way out
-        /// of the blocked state.
-        /// </summary>
-        public bool ShowKillSwitchRecovery => KillSwitchActive && !IsConnected;
-
-        public bool IsBlocked => KillSwitchActive && VpnStatus == VpnStatus.Disconnected;
-
-        private void NotifyBlockedState()
-        {
-            OnPropertyChanged(nameof(IsBlocked));
-            OnPropertyChanged(nameof(ConnectionStatusTitle));
-            OnPropertyChanged(nameof(ConnectionStatusDescription));
-            OnPropertyChanged(nameof(ShieldBrush));
-            OnPropertyChanged(nameof(StatusPillText));
-            OnPropertyChanged(nameof(StatusPillBrush));
-            OnPropertyChanged(nameof(StatusPillBgBrush));
-            OnPropertyChanged(nameof(MapLocationLabel));
-            OnPropertyChanged(nameof(MapLocationCode));
-            OnPropertyChanged(nameof(IsMapVisible));
-            OnPropertyChanged(nameof(PrimaryActionTitle));
-            OnPropertyChanged(nameof(StatusBrush));
-            OnPropertyChanged(nameof(WidgetIdleHint));
-            OnPropertyChanged(nameof(WidgetIdleHintBrush));
-            OnPropertyChanged(nameof(KillSwitchSubtitle));
-            OnPropertyChanged(nameof(MapInfoTitle));
-            OnPropertyChanged(nameof(MapInfoTitleBrush));
-        }
-
-        /// <summary>
-        /// The kill switch can only be changed while fully disconnected and not busy, which keeps
-        /// it from changing under a live or connecting tunnel.
-        /// </summary>
-        public bool CanChangeKillSwitch => VpnStatus == VpnStatus.Disconnected && !IsConnectionBusy;
-
-        public string KillSwitchSubtitle => CanChangeKillSwitch
-            ? KillSwitchEnabled
-                ? IsBlocked
-                    ? "On — blocking all traffic until you reconnect"
-                    : "On — a dropped tunnel blocks traffic instead of leaking it"
-                : "Off — if the tunnel drops, traffic leaves in the clear"
-            : "Disconnect the VPN to change Kill Switch";
-
-        // ---- SPLIT TUNNEL ADVANCED ----
-        [RelayCommand]
-        private void ToggleSplitTunnelAdvanced() => SplitTunnelAdvancedExpanded = !SplitTunnelAdvancedExpanded;
-
-        public bool HasMoreSplitTunnelApps => SplitTunnelAppsAvailable && SplitTunnelApps.Count > 5;
-        public bool HasMoreSplitTunnelRoutes => SplitTunnelRoutes.Count > 5;
-
-        public string SplitTunnelAppsToggleText => SplitTunnelAppsExpanded
-            ? "Show fewer"
-            : $"Show all {SplitTunnelApps.Count}";
-
-        public string SplitTunnelRoutesToggleText => SplitTunnelRoutesExpanded
-            ? "Show fewer"
-            : $"Show all {SplitTunnelRoutes.Count}";
-
-        [RelayCommand]
-        private void ToggleSplitTunnelAppsList() => SplitTunnelAppsExpanded = !SplitTunnelAppsExpanded;
-
-        [RelayCommand]
-        private void ToggleSplitTunnelRoutesList() => SplitTunnelRoutesExpanded = !SplitTunnelRoutesExpanded;
-
-        private void RefreshVisibleSplitTunnelApps()
-        {
-            // When the driver is unavailable the app list is hidden even if entries exist; at most
-            // five entries are shown unless the list is expanded.
-            var visible = SplitTunnelAppsAvailable
-                ? SplitTunnelAppsExpanded ? SplitTunnelApps : SplitTunnelApps.Take(5)
-                : Enumerable.Empty<string>();
-            VisibleSplitTunnelApps.Clear();
-            foreach (var app in visible) VisibleSplitTunnelApps.Add(app);
-            OnPropertyChanged(nameof(HasMoreSplitTunnelApps));
-            OnPropertyChanged(nameof(SplitTunnelAppsToggleText));
-        }
-
-        private void RefreshVisibleSplitTunnelRoutes()
-        {
-            var visible = SplitTunnelRoutesExpanded ? SplitTunnelRoutes : SplitTunnelRoutes.Take(5);
-            VisibleSplitTunnelRoutes.Clear();
-            foreach (var route in visible) VisibleSplitTunnelRoutes.Add(route);
-            OnPropertyChanged(nameof(HasMoreSplitTunnelRoutes));
-            OnPropertyChanged(nameof(SplitTunnelRoutesToggleText));
-        }
-
-        /// <summary>
-        /// Setting false does nothing to the mode, since the radio pair is driven by whichever side
-        /// is set true; the opposite property is still notified so both buttons refresh.
-        /// </summary>
-        public bool IsSplitModeExclude { get => SplitTunnelMode == "exclude"; set { if (value) SplitTunnelMode = "exclude"; OnPropertyChanged(nameof(IsSplitModeInclude)); } }
-        public bool IsSplitModeInclude { get => SplitTunnelMode == "include"; set { if (value) SplitTunnelMode = "include"; OnPropertyChanged(nameof(IsSplitModeExclude)); } }
-
-        /// <summary>
-        /// The warning shows when the kill switch is on and traffic can leave the tunnel: app
-        /// bypass is active with the driver available, or the route list is in exclude mode.
-        /// </summary>
-        public bool ShowSplitTunnelKillSwitchWarning => SplitTunnelEnabled && KillSwitchEnabled &&
-            ((SplitTunnelAppsEnabled && SplitTunnelAppsAvailable) || SplitTunnelMode == "exclude");
-
-        public bool ShowSplitTunnelApps => SplitTunnelEnabled;
-        public bool HasSplitTunnelApps => SplitTunnelAppsAvailable && SplitTunnelApps.Count > 0;
-        public bool CanPickSplitTunnelApps => ShowSplitTunnelApps && SplitTunnelAppsEnabled && SplitTunnelAppsAvailable;
-
-        public string SplitTunnelToggleCaption => SplitTunnelAppsAvailable
-            ? "Loads the VeldaLia system driver so chosen apps can skip the tunnel"
-            : "Sends the IP addresses and ranges you choose outside the tunnel";
-
-        [RelayCommand]
-        private void AddSplitTunnelApps()
-        {
-            var owner = Application.Current?.MainWindow;
-            if (owner == null) return;
-            var paths = AppPickerDialog.Ask(owner, SplitTunnelApps);
-            // The comparison ignores case to match Windows paths, so the same executable picked
-            // with different casing is not added twice.
-            foreach (var p in paths)
-                if (!SplitTunnelApps.Contains(p, StringComparer.OrdinalIgnoreCase)) SplitTunnelApps.Add(p);
-            PushSplitTunnelApps();
-        }
-
-        [RelayCommand]
-        private void RemoveSplitTunnelApp(string path)
-        {
-            SplitTunnelApps.Remove(path);
-            PushSplitTunnelApps();
-        }
-
-        /// <summary>Lista de apps do split tunnel: grava no perfil, envia ao servidor
-        /// e aplica no service, sem esperar resposta.</summary>
-        private void PushSplitTunnelApps()
-        {
-            var list = SplitTunnelApps.ToList();
-            PersistSplitTunnelApps(list);
-            // Persisting, syncing and applying are not awaited; failures to apply surface only
-            // through SplitTunnelAppsError.
-            UpdateSetting(new { splitTunnelApps = list });
-            _ = ApplySplitTunnelAppsAsync(list);
-            OnPropertyChanged(nameof(IsSplitTunnelActive));
-            OnPropertyChanged(nameof(CanPickSplitTunnelApps));
-            OnPropertyChanged(nameof(HasSplitTunnelApps));
-            RefreshVisibleSplitTunnelApps();
-        }
-
-        private async Task ApplySplitTunnelAppsAsync(List<string> apps)
-        {
-            try { await _tunnel.SetSplitTunnelAppsAsync(apps, SplitTunnelAppsEnabled); SplitTunnelAppsError = null; }
-            catch (Exception ex) { SplitTunnelAppsError = ex.Message; }
-        }
+        }));
+        ct.ThrowIfCancellationRequested();
+        return replies.Where(r => r.Item2 is not null)
+            .GroupBy(r => r.Id)
+            .ToDictionary(g => g.Key, g => g.First().Item2!.Value);
     }
 }
