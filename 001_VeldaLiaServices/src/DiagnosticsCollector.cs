@@ -87,8 +87,8 @@ public static class DiagnosticsCollector
         sb.AppendLine($"os             : {Environment.OSVersion.VersionString} ({RuntimeInformation.OSArchitecture})");
         sb.AppendLine($"service version: {FileVersion(Path.Combine(AppContext.BaseDirectory, "VeldaLia.Service.exe"))}");
         sb.AppendLine($"ui version     : {FileVersion(UiExePath())}");
-        sb.AppendLine($"service state  : {ServiceState("VeldaLiaService")}");
-        sb.AppendLine($"tunnel service : {ServiceState("WireGuardTunnel$VeldaLia")}");
+        sb.AppendLine($"service state  : {ServiceState(VeldaLiaService.Name)}");
+        sb.AppendLine($"tunnel service : {ServiceState("WireGuardTunnel$" + TunnelProvider.TunnelName)}");
         string armed;
         // A failure while probing the kill switch is written into the summary as its message
         // rather than aborting the bundle.
@@ -158,7 +158,7 @@ public static class DiagnosticsCollector
             ("firewall-rules.txt", "netsh.exe", "advfirewall firewall show rule name=all dir=out"),
             ("ipconfig.txt", "ipconfig.exe", "/all"),
             ("routes.txt", "route.exe", "print"),
-            ("services.txt", "sc.exe", "query VeldaLiaService")
+            ("services.txt", "sc.exe", "query " + VeldaLiaService.Name)
         };
         foreach (var (file, exe, args) in commands)
         {
@@ -194,7 +194,7 @@ public static class DiagnosticsCollector
         {
             sb.AppendLine();
             sb.AppendLine("-- on-link subnets the kill switch would permit with Allow LAN Access --");
-            foreach (var lan in KillSwitchWfp.ResolveOnLinkSubnets("VeldaLia"))
+            foreach (var lan in KillSwitchWfp.ResolveOnLinkSubnets(TunnelProvider.TunnelName))
                 sb.AppendLine($"    {lan.Network}/{lan.PrefixLength}");
         }
         catch (Exception ex) { sb.AppendLine($"on-link enumeration failed: {ex.Message}"); }

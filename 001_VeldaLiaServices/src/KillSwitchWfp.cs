@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -172,15 +173,15 @@ public static class KillSwitchWfp
         if (controlPlaneIps is not null) {
             // Only IPv4 addresses get permits. Duplicates count once, and anything past the first
             // 32 is logged and dropped.
-            var cp = controlPlaneIps
+            var controlPlaneV4 = controlPlaneIps
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                 .Distinct()
                 .ToList();
-            foreach (var ip in cp.Take(MaxControlPlanePermits))
+            foreach (var ip in controlPlaneV4.Take(MaxControlPlanePermits))
                 rules.Add(new KillSwitchRule(KillSwitchAction.PermitServer, true, false, ip, 32, null));
-            if (cp.Count > MaxControlPlanePermits)
-                Logger.Warn($"Kill switch: {cp.Count - MaxControlPlanePermits} control-plane IP(s) dropped " +
-                            $"(cap {MaxControlPlanePermits}): {string.Join(", ", cp.Skip(MaxControlPlanePermits))}");
+            if (controlPlaneV4.Count > MaxControlPlanePermits)
+                Logger.Warn($"Kill switch: {controlPlaneV4.Count - MaxControlPlanePermits} control-plane IP(s) dropped " +
+                            $"(cap {MaxControlPlanePermits}): {string.Join(", ", controlPlaneV4.Skip(MaxControlPlanePermits))}");
         }
         // DNS reachability for the physical adapters' IPv4 resolvers.
         foreach (var ip in (dnsResolvers ?? Array.Empty<IPAddress>()).Where(a => a.AddressFamily == AddressFamily.InterNetwork).Distinct().Take(MaxControlPlanePermits))
@@ -198,7 +199,7 @@ public static class KillSwitchWfp
         IReadOnlyList<IPAddress>? controlPlaneIps = null, bool allowLan = false,
         IReadOnlyList<string>? permitApps = null)
     {
-        // Disable and CleanupStaleSublayer don't check this flag.
+        // Disable and CleanupStaleFilters don't check this flag.
         if (!UseWfp)
             return;
         // Runs outside the lock and throws on a bad endpoint or a slot overflow before any filter
@@ -241,11 +242,11 @@ public static class KillSwitchWfp
         int lanPermits = plan.Rules.Count(r => r.Action == KillSwitchAction.PermitLan);
         // The server's own rule is also PermitServer, e.g. three control-plane IPs give four
         // PermitServer rules and controlPermits=3.
-        int cpPermits = plan.Rules.Count(r => r.Action == KillSwitchAction.PermitServer) - 1; // minus server rule
+        int controlPermits = plan.Rules.Count(r => r.Action == KillSwitchAction.PermitServer) - 1; // minus server rule
         int dnsPermits = plan.Rules.Count(r => r.Action == KillSwitchAction.PermitDns);
         ServiceDiagnostics.KillSwitchEvent(
             $"ARM backend=wfp session=dynamic server={plan.ServerIp} filters={plan.Rules.Count} " +
-            $"allowLan={allowLan} lanPermits={lanPermits} controlPermits={cpPermits} dnsPermits={dnsPermits}");
+            $"allowLan={allowLan} lanPermits={lanPermits} controlPermits={controlPermits} dnsPermits={dnsPermits}");
     }
 
     /// <summary>Dedicated DNS-guard filter keys, same family as the kill-switch slots.</summary>
@@ -325,7 +326,7 @@ public static class KillSwitchWfp
     }
 
     /// <summary>Startup recovery: teardown only, never arms.</summary>
-    public static void CleanupStaleSublayer()
+    public static void CleanupStaleFilters()
     {
         lock (Sync) { TeardownLocked(tolerateForeign: true); }
     }
@@ -365,7 +366,7 @@ public static class KillSwitchWfp
             throw new InvalidOperationException("Kill switch is armed, refusing to run the interop self-test.");
         var plan = BuildPlan("203.0.113.5:51820",
             new[] { IPAddress.Parse("9.9.9.9") }, allowLan: true,
-            lanSubnets: ResolveOnLinkSubnets("VeldaLia"),
+            lanSubnets: ResolveOnLinkSubnets(TunnelProvider.TunnelName),
             permitApps: null, dnsResolvers: null);
         // Blocks are left out so the test never cuts traffic; tunnel permits are left out because
         // tunnelLuid is 0 here.
@@ -505,9 +506,9 @@ public static class KillSwitchWfp
         // guarded DNS traffic is dropped even when a permit would match it.
         byte weight = rule.Action switch
         {
-            KillSwitchAction.Block => (byte)0,
-            KillSwitchAction.BlockDns => (byte)15,
-            _ => (byte)14
+            KillSwitchAction.Block => 0,
+            KillSwitchAction.BlockDns => 15,
+            _ => 14
         };
         // Every unmanaged buffer a condition points to is tracked here and freed once the add
         // returns, whether it succeeded or threw.
@@ -707,7 +708,7 @@ public static class KillSwitchWfp
 
     static FWP_VALUE0 MakeV4AddrMaskValue(IPAddress network, byte prefix, List<nint> allocs)
     {
-        uint addr = BinaryPrimitivesReadUInt32BigEndian(network.GetAddressBytes());
+        uint addr = BinaryPrimitives.ReadUInt32BigEndian(network.GetAddressBytes());
         uint mask = prefix == 0 ? 0u : uint.MaxValue << (32 - prefix);
         nint p = Marshal.AllocHGlobal(8);
         allocs.Add(p);
@@ -730,9 +731,6 @@ public static class KillSwitchWfp
         Marshal.WriteByte(p, 16, prefix);
         return new FWP_VALUE0 { type = FWP_V6_ADDR_MASK, value = (ulong)p };
     }
-
-    static uint BinaryPrimitivesReadUInt32BigEndian(byte[] b) =>
-        (uint)b[0] << 24 | (uint)b[1] << 16 | (uint)b[2] << 8 | b[3];
 
     internal static List<LanSubnet> ResolveOnLinkSubnets(string tunnelAlias)
     {

@@ -5,9 +5,7 @@ using VeldaLia.Core.Services;
 
 namespace VeldaLia.Services;
 
-// Event Log and log-directory bootstrap. Split out of HostingExtensions so
-// the logging setup has no reason to change when the WFP rules or the
-// named-pipe transport change.
+// Event Log and log-directory bootstrap.
 [SupportedOSPlatform("windows")]
 public static class ServiceDiagnostics
 {

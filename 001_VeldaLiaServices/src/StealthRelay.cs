@@ -21,8 +21,7 @@ namespace VeldaLia.Services;
 internal sealed class StealthRelay : IAsyncDisposable
 {
     /// <summary>
-    /// One below the largest port number, so TryParseAuthority also uses it as the upper bound for
-    /// ports.
+    /// Size of the pumps' buffers, room for the largest datagram.
     /// </summary>
     private const int BufferSize = 65535;
     private const int HandshakeTimeoutMs = 8000;
@@ -41,7 +40,7 @@ internal sealed class StealthRelay : IAsyncDisposable
     /// extra bytes leave room for the longest frame header on top of the largest payload.
     /// </summary>
     private readonly byte[] _sendScratch = new byte[BufferSize + WebSocketFrame.MaxHeaderLength];
-    private readonly string _describe;
+    private readonly string _description;
     private readonly Func<bool> _networkAvailable;
     private readonly TimeSpan _probeIdle;
     private readonly TimeSpan _probeResponse;
@@ -63,7 +62,7 @@ internal sealed class StealthRelay : IAsyncDisposable
         _tcp = tcp;
         _tls = tls;
         LocalEndpoint = $"127.0.0.1:{localPort}";
-        _describe = describe;
+        _description = describe;
         _networkAvailable = networkAvailable;
         _probeIdle = probeIdle;
         _probeResponse = probeResponse;
@@ -280,7 +279,7 @@ internal sealed class StealthRelay : IAsyncDisposable
         // leaves StoppedByUs false.
         if (Volatile.Read(ref _stopped) != 0 || _cts.IsCancellationRequested)
             return;
-        Logger.Warn($"Stealth: {_describe} stopped responding, {reason}");
+        Logger.Warn($"Stealth: {_description} stopped responding, {reason}");
         Release();
     }
 
@@ -316,7 +315,7 @@ internal sealed class StealthRelay : IAsyncDisposable
         }
         catch (Exception ex) when (_stopped == 0)
         {
-            Logger.Warn($"Stealth: uplink to {_describe} stopped, {ex.GetType().Name}: {ex.Message}");
+            Logger.Warn($"Stealth: uplink to {_description} stopped, {ex.GetType().Name}: {ex.Message}");
         }
     }
 
@@ -356,7 +355,7 @@ internal sealed class StealthRelay : IAsyncDisposable
                         break;
                     case CloseOpcode:
                         if (_stopped == 0)
-                            Logger.Warn($"Stealth: {_describe} closed the WebSocket");
+                            Logger.Warn($"Stealth: {_description} closed the WebSocket");
                         // Returning ends this pump, which completes Completion.
                         return;
                 }
@@ -367,7 +366,7 @@ internal sealed class StealthRelay : IAsyncDisposable
         }
         catch (Exception ex) when (_stopped == 0)
         {
-            Logger.Warn($"Stealth: downlink from {_describe} stopped, {ex.GetType().Name}: {ex.Message}");
+            Logger.Warn($"Stealth: downlink from {_description} stopped, {ex.GetType().Name}: {ex.Message}");
         }
     }
 
@@ -464,7 +463,7 @@ internal sealed class StealthRelay : IAsyncDisposable
             rest = rest[..colon];
         host = rest;
         // Rejects port 0 and anything above 65535.
-        return host.Length > 0 && port is > 0 and <= BufferSize;
+        return host.Length > 0 && port is > 0 and <= IPEndPoint.MaxPort;
     }
 
     public void Stop()
@@ -489,9 +488,9 @@ internal sealed class StealthRelay : IAsyncDisposable
     {
         // If Stop had already run, the pumps are not awaited, since they were cancelled earlier
         // and only cleanup remains.
-        var selfTerminated = _stopped != 0;
+        var alreadyStopped = _stopped != 0;
         Stop();
-        if (!selfTerminated)
+        if (!alreadyStopped)
         {
             foreach (var pump in new[] { _udpPump, _wsPump })
             {

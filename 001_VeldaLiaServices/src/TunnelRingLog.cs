@@ -54,7 +54,7 @@ internal static class TunnelRingLog
 
     private static List<(long Ns, string Line)> Read(string path)
     {
-        var result = new List<(long, string)>();
+        var result = new List<(long Ns, string Line)>();
         // Opens with ReadWrite sharing because the tunnel service keeps the file open and writes
         // to it.
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -83,7 +83,7 @@ internal static class TunnelRingLog
         }
         // Slots wrap around, so slot order is not time order. Sorting by timestamp puts the oldest
         // entry first.
-        result.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+        result.Sort((a, b) => a.Ns.CompareTo(b.Ns));
         return result;
     }
 }

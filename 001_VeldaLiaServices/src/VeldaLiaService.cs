@@ -36,7 +36,7 @@ internal sealed class ServiceHost
     {
         ServiceDiagnostics.EnsureLogDirectory();
         // Startup recovery: filters a crashed run left behind go before anything else.
-        try { KillSwitchWfp.CleanupStaleSublayer(); }
+        try { KillSwitchWfp.CleanupStaleFilters(); }
         catch (Exception ex) { Logger.Error("Kill switch startup cleanup failed", ex); }
         _session = new TunnelSession();
         _pipe = new PipeServer(_session);

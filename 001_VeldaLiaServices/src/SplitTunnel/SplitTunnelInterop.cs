@@ -130,19 +130,19 @@ internal static class SplitTunnelInterop
         // Lengths are UTF-16 byte counts. For example, paths of 10 and 20 characters give a
         // payload of 60 and a total of 16 + 32 + 60 = 108 bytes, with offsets 0 and 20.
         var payloadSize = devicePaths.Sum(p => p.Length * 2);
-        var totalSize = 16 + 16 * devicePaths.Count + payloadSize;
+        var totalSize = ConfigHeaderSize + ConfigEntrySize * devicePaths.Count + payloadSize;
         var buffer = new byte[totalSize];
 
         // Header: entry count at bytes 0-7 and total buffer size at bytes 8-15.
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(0, 8), (ulong)devicePaths.Count);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(8, 8), (ulong)totalSize);
 
-        var dataOffset = 16 + 16 * devicePaths.Count;
+        var dataOffset = ConfigHeaderSize + ConfigEntrySize * devicePaths.Count;
         ulong cursor = 0;
 
         for (var i = 0; i < devicePaths.Count; i++)
         {
-            var entryOffset = 16 + 16 * i;
+            var entryOffset = ConfigHeaderSize + ConfigEntrySize * i;
             var pathLength = devicePaths[i].Length * 2;
 
             // The offset counts from the start of the string area, not the buffer. The length is
@@ -160,18 +160,18 @@ internal static class SplitTunnelInterop
     public static List<string> DeserializeConfiguration(ReadOnlySpan<byte> buffer)
     {
         var paths = new List<string>();
-        if (buffer.Length < 16)
+        if (buffer.Length < ConfigHeaderSize)
         {
             return paths;
         }
         var appCount = BinaryPrimitives.ReadUInt64LittleEndian(buffer[..8]);
         // Offsets are rebased onto the string area that follows the entry table, mirroring
         // SerializeConfiguration.
-        var dataOffset = 16 + 16 * (int)appCount;
+        var dataOffset = ConfigHeaderSize + ConfigEntrySize * (int)appCount;
 
         for (var i = 0; i < (int)appCount; i++)
         {
-            var entryOffset = 16 + 16 * i;
+            var entryOffset = ConfigHeaderSize + ConfigEntrySize * i;
             var pathOffset = (int)BinaryPrimitives.ReadUInt64LittleEndian(buffer.Slice(entryOffset, 8));
             var pathLength = (int)BinaryPrimitives.ReadUInt16LittleEndian(buffer.Slice(entryOffset + 8, 2));
             paths.Add(Encoding.Unicode.GetString(buffer.Slice(dataOffset + pathOffset, pathLength)));
@@ -199,18 +199,18 @@ internal static class SplitTunnelInterop
         }
 
         var payloadSize = processes.Sum(p => p.DevicePath.Length * 2);
-        var totalSize = 16 + 32 * processes.Count + payloadSize;
+        var totalSize = ProcessHeaderSize + ProcessEntrySize * processes.Count + payloadSize;
         var buffer = new byte[totalSize];
 
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(0, 8), (ulong)processes.Count);
         BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(8, 8), (ulong)totalSize);
 
-        var dataOffset = 16 + 32 * processes.Count;
+        var dataOffset = ProcessHeaderSize + ProcessEntrySize * processes.Count;
         ulong cursor = 0;
 
         for (var i = 0; i < processes.Count; i++)
         {
-            var entryOffset = 16 + 32 * i;
+            var entryOffset = ProcessHeaderSize + ProcessEntrySize * i;
             var process = processes[i];
             var pathLength = process.DevicePath.Length * 2;
 
@@ -239,7 +239,7 @@ internal static class SplitTunnelInterop
 
     public static SplitTunnelEvent? DeserializeEvent(ReadOnlySpan<byte> buffer)
     {
-        if (buffer.Length < 16)
+        if (buffer.Length < EventHeaderSize)
         {
             return null;
         }
@@ -248,11 +248,11 @@ internal static class SplitTunnelInterop
         // Header: event id in bytes 0-3, nothing read from bytes 4-7, payload length in bytes
         // 8-15. A huge 64-bit length turns negative after the cast, so the next check rejects it.
         var payloadLength = (int)BinaryPrimitives.ReadUInt64LittleEndian(buffer.Slice(8, 8));
-        if (payloadLength < 0 || 16 + payloadLength > buffer.Length)
+        if (payloadLength < 0 || EventHeaderSize + payloadLength > buffer.Length)
         {
             return null;
         }
-        var payload = buffer.Slice(16, payloadLength);
+        var payload = buffer.Slice(EventHeaderSize, payloadLength);
 
         switch (id)
         {

@@ -227,8 +227,7 @@ public sealed class SplitTunnelManager : IAsyncDisposable
         {
             // The driver receives the current process tree so that children of excluded programs
             // are covered from the start.
-            var processes = ProcessTree.Snapshot();
-            device.RegisterProcesses(processes);
+            device.RegisterProcesses(ProcessTree.Snapshot());
             state = device.GetState();
         }
 
@@ -377,11 +376,10 @@ public sealed class SplitTunnelManager : IAsyncDisposable
             return 0;
 
         // GetBestInterface wants the address as a network-order DWORD.
-        var bytes = destination.GetAddressBytes();
-        uint nbo = BitConverter.ToUInt32(bytes, 0);
+        uint networkOrderAddress = BitConverter.ToUInt32(destination.GetAddressBytes(), 0);
 
         // A nonzero return is treated as no route, the same as a non-IPv4 destination.
-        return GetBestInterface(nbo, out uint index) == 0 ? index : 0;
+        return GetBestInterface(networkOrderAddress, out uint index) == 0 ? index : 0;
     }
 
     private static uint InterfaceIndex(IPInterfaceProperties properties)
@@ -449,11 +447,11 @@ public sealed class SplitTunnelManager : IAsyncDisposable
     {
         // Read into a local so a concurrent detach that nulls the field cannot cause a null
         // dereference here.
-        var t = _addressDebounceTimer;
-        if (t is null)
+        var timer = _addressDebounceTimer;
+        if (timer is null)
             return;
-        t.Stop();
-        t.Start();
+        timer.Stop();
+        timer.Start();
     }
 
     private void ReRegisterAddresses()
