@@ -1,4 +1,4 @@
-namespace VeldaLia.Core.Services;
+namespace VeldaLia.Core;
 
 /// <summary>
 /// SHA-256 hashes (base64) of the SubjectPublicKeyInfo of the API's certificates, checked by

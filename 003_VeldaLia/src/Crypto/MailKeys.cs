@@ -36,6 +36,7 @@ public static class MailKeys
     private const int GcmIvBytes = 12;
     private const int GcmTagBytes = 16;
     private const int EntropyBytes = 16; // 128 bits -> a 12-word recovery phrase
+    private const int MnemonicWords = 12;
     private const int MlkemPublicKeyBytes = 1_568;
     private const int MlkemPrivateKeyBytes = 3_168;
     private const int MlkemPolyBytes = 1_536; // byteEncode12 body: 4 polys x 384 bytes
@@ -67,9 +68,9 @@ public static class MailKeys
 
         var vaultKey = VaultKey(email, password);
 
-        var dhKeyPair = new X25519PrivateKeyParameters(random);
-        var dhSk = dhKeyPair.GetEncoded();
-        var dhPk = dhKeyPair.GeneratePublicKey().GetEncoded();
+        var dhPrivate = new X25519PrivateKeyParameters(random);
+        var dhSk = dhPrivate.GetEncoded();
+        var dhPk = dhPrivate.GeneratePublicKey().GetEncoded();
 
         var generator = new MLKemKeyPairGenerator();
         generator.Init(new MLKemKeyGenerationParameters(random, MLKemParameters.ml_kem_1024));
@@ -204,15 +205,15 @@ public static class MailKeys
         var shared = new byte[agreement.AgreementSize];
         agreement.CalculateAgreement(new X25519PublicKeyParameters(ephPub, 0), shared, 0);
 
-        var ikm = new byte[32];
-        var hkdf2 = new HkdfBytesGenerator(new Sha256Digest());
+        var proofKey = new byte[32];
+        var hkdf = new HkdfBytesGenerator(new Sha256Digest());
         // The info "recovery-proof" differs from RecoveryKey's "recovery-key", so the proof key
         // and the wrapping key differ even with the same salt.
-        hkdf2.Init(new HkdfParameters(shared, Encoding.UTF8.GetBytes("dravetra-recovery"),
+        hkdf.Init(new HkdfParameters(shared, Encoding.UTF8.GetBytes("dravetra-recovery"),
             Encoding.UTF8.GetBytes("recovery-proof")));
-        hkdf2.GenerateBytes(ikm, 0, ikm.Length);
+        hkdf.GenerateBytes(proofKey, 0, proofKey.Length);
 
-        using var hmac = new HMACSHA256(ikm);
+        using var hmac = new HMACSHA256(proofKey);
         // The HMAC covers the token's UTF-8 bytes, so the verifier must encode the same text
         // identically.
         return hmac.ComputeHash(Encoding.UTF8.GetBytes(token));
@@ -226,7 +227,7 @@ public static class MailKeys
     public static byte[] EntropyFromMnemonic(IReadOnlyList<string> mnemonic)
     {
         // Exactly 12 words are required; any other count throws before the wordlist is loaded.
-        if (mnemonic.Count != GcmIvBytes)
+        if (mnemonic.Count != MnemonicWords)
         {
             throw new ArgumentException("expected 12 words", nameof(mnemonic));
         }
@@ -240,7 +241,7 @@ public static class MailKeys
             index[words[i]] = i;
         }
 
-        var bits = new StringBuilder(GcmIvBytes * 11);
+        var bits = new StringBuilder(MnemonicWords * 11);
         foreach (var word in mnemonic)
         {
             // Words are trimmed and lower-cased before lookup, so " Abandon" matches the same
@@ -330,8 +331,8 @@ public static class MailKeys
         // would fail to recover.
         bits.Append(Convert.ToString(Sha256(entropy)[0] >> 4, 2).PadLeft(4, '0'));
 
-        var phrase = new List<string>(GcmIvBytes);
-        for (var i = 0; i < GcmIvBytes; i++)
+        var phrase = new List<string>(MnemonicWords);
+        for (var i = 0; i < MnemonicWords; i++)
         {
             // Word i takes bits i*11 .. i*11+10. The last word holds the final 7 entropy bits and
             // the 4 checksum bits.
@@ -406,8 +407,7 @@ public static class MailKeys
     private static byte[] Concat(params byte[][] parts)
     {
         // The output length is the sum of the inputs; the parts are copied in argument order.
-        var total = parts.Sum(p => p.Length);
-        var joined = new byte[total];
+        var joined = new byte[parts.Sum(p => p.Length)];
         var offset = 0;
         foreach (var part in parts)
         {
@@ -511,8 +511,8 @@ public static class MailKeys
         }
 
         // The embedded copy is what encapsulation uses.
-        var kemDkEk = EmbeddedEncapsulationKey(kemDk);
-        if (kemDkEk is null || !FixedTimeEquals(kemDkEk, kemEk))
+        var embeddedEk = EmbeddedEncapsulationKey(kemDk);
+        if (embeddedEk is null || !FixedTimeEquals(embeddedEk, kemEk))
         {
             throw new IntegrityException();
         }

@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 namespace VeldaLia.Models;
 
 /// <summary>
-/// Payload sent by the client to <c>/forgot-password/complete</c>.
+/// Payload sent by the client to <c>/api/v1/auth/recovery/complete</c>.
 ///
 /// Contains the new password PLUS newly-generated sk material.
 /// </summary>
 /// <param name="RecoveryProof">
-/// base64(hex_string_bytes) same cross-platform convention as <c>KeyExport.KxProof</c>.
+/// base64 of the HMAC bytes from <c>MailKeys.RecoveryProof</c>.
 /// </param>
 public record RecoveryCompleteRequest(
     [property: JsonPropertyName("email")] string Email,

@@ -13,8 +13,8 @@ public class SplitTunnelOptions
     public bool Enabled { get; init; }
 
     /// <summary>
-    /// "exclude" = tout passe par le tunnel SAUF les IPs listées.
-    /// "include" = SEULES les IPs listées passent par le tunnel.
+    /// "exclude" = everything goes through the tunnel EXCEPT the listed IPs.
+    /// "include" = ONLY the listed IPs go through the tunnel.
     /// </summary>
     public string Mode { get; init; } = "exclude";
 

@@ -9,9 +9,9 @@ namespace VeldaLia.Services;
 /// Builds the wg-quick configuration files handed to a TunnelProvider.
 /// The private key (generated locally) is injected here — it never comes from the server.
 /// 
-/// S2 : Validation stricte de TOUT le contenu retourné par le serveur avant injection
-///      dans la config. Un serveur malveillant ou compromis ne peut plus injecter
-///      de directives arbitraires (DNS, PostUp, etc.).
+/// Everything the server returns is strictly validated before it goes into the
+/// configuration, so a malicious or compromised server cannot inject arbitrary
+/// directives (DNS, PostUp, etc.).
 /// </summary>
 public static class WireGuardConfig
 {
@@ -19,7 +19,7 @@ public static class WireGuardConfig
 
     public static string SingleHop(string privateKey, ConnectResponse response, SplitTunnelOptions? splitTunnel = null)
     {
-        // S2 : valider tous les champs avant injection
+        // Validate every field before it goes into the configuration.
         AssertNoInjection(response.TunnelIp, response.Dns, response.ServerPublicKey, response.ServerEndpoint);
         AssertServerPublicKey(response.ServerPublicKey);
         AssertServerAddrs(response.TunnelIp, response.Dns);
@@ -43,7 +43,7 @@ public static class WireGuardConfig
 
     public static string MultiHop(string privateKey, MultiHopResponse response, SplitTunnelOptions? splitTunnel = null)
     {
-        // S2 : valider tous les champs avant injection
+        // Validate every field before it goes into the configuration.
         AssertNoInjection(
             response.TunnelIp, response.Dns, response.ServerPublicKey, response.ServerEndpoint,
             response.EntryCountry, response.RelayCountry, response.ExitCountry);
@@ -70,10 +70,10 @@ public static class WireGuardConfig
     }
 
     /// <summary>
-    /// S2 : Rejette tout champ serveur dont le contenu pourrait briser la structure
-    /// du fichier de config WireGuard — strings contenant \n, \r, \0 ou tout caractère de
-    /// contrôle. Un seul \n injecté dans un champ comme Dns permettrait d'ouvrir
-    /// une nouvelle section (ex: [RogueSection]) ou d'injecter des commandes.
+    /// Rejects any server field whose content could break the structure of the WireGuard
+    /// configuration file: strings containing \n, \r, \0 or any other control character. A
+    /// single \n injected into a field such as Dns could open a new section (e.g.
+    /// [RogueSection]) or inject commands.
     /// </summary>
     private static void AssertNoInjection(params string?[] fields)
     {
@@ -87,20 +87,20 @@ public static class WireGuardConfig
     }
 
     /// <summary>
-    /// S2 : Valide que DNS et TunnelIp sont bien des adresses IP (ou listes d'IPs
-    /// séparées par des virgules). Rejette tout autre format que WireGuard n'accepterait
-    /// pas ou qui pourrait être exploité pour des injections plus subtiles.
+    /// Checks that DNS and TunnelIp really are IP addresses (or comma-separated lists of
+    /// addresses). Rejects any other format, which WireGuard would not accept or which could be
+    /// used for subtler injections.
     /// </summary>
     private static void AssertServerAddrs(string tunnelIp, string? dns)
     {
-        // TunnelIp doit être un CIDR IP valide
+        // TunnelIp must be a valid IP CIDR
         if (!IsIpOrCidr(tunnelIp))
         {
             throw new TunnelException(
                 "Server returned an invalid tunnel address, refusing to build the tunnel");
         }
 
-        // DNS peut être vide ou une liste d'IPs séparées par virgule
+        // DNS may be empty or a comma-separated list of IPs
         if (!string.IsNullOrEmpty(dns))
         {
             foreach (var d in dns.Split(','))
@@ -226,31 +226,29 @@ public static class WireGuardConfig
             }
         }
 
-        var parts_out = new List<string>();
+        var allowedIps = new List<string>();
 
         // A family with no exclusions keeps its whole address space, so excluding only IPv4 ranges
         // still tunnels all IPv6.
         if (v4Exclusions.Count > 0)
         {
-            var v4Subtracted = SubtractCidrs(v4All, v4Exclusions);
-            parts_out.AddRange(v4Subtracted);
+            allowedIps.AddRange(SubtractCidrs(v4All, v4Exclusions));
         }
         else
         {
-            parts_out.Add(v4All);
+            allowedIps.Add(v4All);
         }
 
         if (v6Exclusions.Count > 0)
         {
-            var v6Subtracted = SubtractCidrs(v6All, v6Exclusions);
-            parts_out.AddRange(v6Subtracted);
+            allowedIps.AddRange(SubtractCidrs(v6All, v6Exclusions));
         }
         else
         {
-            parts_out.Add(v6All);
+            allowedIps.Add(v6All);
         }
 
-        return string.Join(", ", parts_out);
+        return string.Join(", ", allowedIps);
     }
 
     /// <summary>
@@ -304,11 +302,10 @@ public static class WireGuardConfig
         var results = new List<string>();
 
         // Lower half (first half of the range at the same prefix level)
-        var lowerAddr = baseAddr;
-        var lowerCidr = $"{lowerAddr}/{newPrefix}";
+        var lowerCidr = $"{baseAddr}/{newPrefix}";
 
         // Upper half (set the bit at position new_prefix-1)
-        var upperBytes = (byte[])baseAddr.GetAddressBytes().Clone();
+        var upperBytes = baseAddr.GetAddressBytes();
         var bitIndex = basePrefix; // this bit transitions from network to host
         upperBytes[bitIndex / 8] |= (byte)(0x80 >> (bitIndex % 8));
         var upperAddr = new IPAddress(upperBytes);

@@ -86,7 +86,7 @@ public static class PinnedHttp
             // failure.
             bool accepted = chainOk && nameOk && pinOk;
             if (!accepted)
-                VeldaLia.Services.Logger.Warn(
+                Logger.Warn(
                     $"TLS validation failed (chainOk={chainOk} nameOk={nameOk} pinOk={pinOk} leafPin={leafPin})");
             return accepted;
         },
