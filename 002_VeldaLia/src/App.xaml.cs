@@ -15,11 +15,7 @@ using System.Threading.Tasks;
 using H.NotifyIcon;
 using H.NotifyIcon.Core;
 using System.Windows.Interop;
-using IoPath = System.IO.Path;
-using IoDirectory = System.IO.Directory;
-using IoFile = System.IO.File;
 using Microsoft.Win32;
-using WpfApplication = System.Windows.Application;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Shapes;
@@ -144,7 +140,7 @@ namespace VeldaLia
 
             var showItem = new System.Windows.Controls.MenuItem { Header = "Show" };
             showItem.Click += (_, _) => ShowMainWindow();
-            var (connectItem, disconnectItem) = CreateTrayConnectionItems(
+            var (primaryActionItem, disconnectItem) = CreateTrayConnectionItems(
                 (MainViewModel)mainWindow.DataContext);
             var separator = new System.Windows.Controls.Separator();
             var quitItem = new System.Windows.Controls.MenuItem { Header = "Quit" };
@@ -152,7 +148,7 @@ namespace VeldaLia
 
             var menu = new System.Windows.Controls.ContextMenu();
             menu.Items.Add(showItem);
-            menu.Items.Add(connectItem);
+            menu.Items.Add(primaryActionItem);
             menu.Items.Add(disconnectItem);
             menu.Items.Add(separator);
             menu.Items.Add(quitItem);
@@ -175,12 +171,11 @@ namespace VeldaLia
 
             // Wire the tray icon flyout + status binding. Done via Dispatcher
             // so the MainViewModel is fully constructed before we hook to it.
-            _ = ((DispatcherObject)Current)?.Dispatcher.BeginInvoke(new Action(SetupTrayDynamics),
+            _ = Current?.Dispatcher.BeginInvoke(new Action(SetupTrayDynamics),
                 System.Windows.Threading.DispatcherPriority.Loaded);
 
-            var vmStartup = GetViewModel();
             // Not awaited; startup carries on without waiting for the biometric check.
-            vmStartup?.CheckBiometricAvailabilityAsync();
+            GetViewModel()?.CheckBiometricAvailabilityAsync();
 
             // Auto-connect on startup is behind a feature flag.
             if (MainViewModel.AutoConnectFeatureEnabled)
@@ -188,7 +183,7 @@ namespace VeldaLia
                 var autoConnectVm = GetViewModel();
                 // These checks use state from before LoadDataAsync; AutoConnectAsync reads the
                 // mode again after loading.
-                if (autoConnectVm is not null && autoConnectVm.AutoConnectMode != "Off"
+                if (autoConnectVm is not null && autoConnectVm.AutoConnectMode != TrayAutoConnect.Off
                     && autoConnectVm.IsLoggedIn && !autoConnectVm.IsLocked
                     && autoConnectVm.VpnStatus == VeldaLia.Models.VpnStatus.Disconnected)
                 {
@@ -200,15 +195,15 @@ namespace VeldaLia
         }
 
         /// <summary>Test seam: the same tray menu items used by OnStartup, bound without a TaskbarIcon.</summary>
-        internal static (MenuItem Header, MenuItem Disconnect) CreateTrayConnectionItems(
+        internal static (MenuItem PrimaryAction, MenuItem Disconnect) CreateTrayConnectionItems(
             MainViewModel viewModel)
         {
-            var headerItem = new MenuItem();
+            var primaryActionItem = new MenuItem();
             // The header text, command and enabled state all follow the view model, so one item
             // serves both connect and the other primary actions.
-            headerItem.SetBinding(HeaderedItemsControl.HeaderProperty, new Binding(nameof(MainViewModel.PrimaryActionTitle)) { Source = viewModel });
-            headerItem.SetBinding(MenuItem.CommandProperty, new Binding(nameof(MainViewModel.PrimaryActionCommand)) { Source = viewModel });
-            headerItem.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(MainViewModel.CanUsePrimaryAction)) { Source = viewModel });
+            primaryActionItem.SetBinding(HeaderedItemsControl.HeaderProperty, new Binding(nameof(MainViewModel.PrimaryActionTitle)) { Source = viewModel });
+            primaryActionItem.SetBinding(MenuItem.CommandProperty, new Binding(nameof(MainViewModel.PrimaryActionCommand)) { Source = viewModel });
+            primaryActionItem.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(MainViewModel.CanUsePrimaryAction)) { Source = viewModel });
 
             var disconnectItem = new MenuItem { Header = "Disconnect" };
             disconnectItem.SetBinding(MenuItem.CommandProperty, new Binding(nameof(MainViewModel.DisconnectCommand)) { Source = viewModel });
@@ -229,7 +224,7 @@ namespace VeldaLia
                 } }
             };
             disconnectItem.Style = disconnectStyle;
-            return (headerItem, disconnectItem);
+            return (primaryActionItem, disconnectItem);
         }
 
         private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
@@ -516,7 +511,7 @@ namespace VeldaLia
                 // Background priority means something is very wrong; bail rather
                 // than burning CPU on a hopeless loop forever.
                 if (_traySetupRetries++ > 50) return;
-                _ = ((DispatcherObject)Current)?.Dispatcher.BeginInvoke(
+                _ = Current?.Dispatcher.BeginInvoke(
                     new Action(SetupTrayDynamics),
                     System.Windows.Threading.DispatcherPriority.Background);
                 return;
@@ -544,7 +539,7 @@ namespace VeldaLia
                 _miniWindow.Closed += (_, _) => _miniWindow = null;
                 // _miniWindow is already assigned at this point, which is what lets SetTheme merge
                 // the override into the new popover's resources.
-                if (GetViewModel() is MainViewModel themeViewModel && themeViewModel.ThemeMode is string themeMode)
+                if (vm.ThemeMode is string themeMode)
                     SetTheme(themeMode);
             }
 
@@ -615,7 +610,7 @@ namespace VeldaLia
 
                 // Read again after loading; the mode checked at startup came from before
                 // LoadDataAsync.
-                if (vm.AutoConnectMode == "Off")
+                if (vm.AutoConnectMode == TrayAutoConnect.Off)
                     return;
 
                 // Wi-Fi-trusted mode: don't connect when on any of the user's

@@ -323,14 +323,12 @@ namespace VeldaLia.Controls
             {
                 case Phase.Idle:
                 {
-                    var w = WorldCam();
-                    (_camX, _camY, _camS) = w;
+                    (_camX, _camY, _camS) = WorldCam();
                     break;
                 }
                 case Phase.Landed when WorldGeo.Instance.Find(_landedCode) is { } c:
                 {
-                    var f = FitCam(c);
-                    (_camX, _camY, _camS) = f;
+                    (_camX, _camY, _camS) = FitCam(c);
                     break;
                 }
             }
@@ -409,7 +407,7 @@ namespace VeldaLia.Controls
                 _landedDanger = fallback;
                 var dest = WorldGeo.Instance.Find(target);
 
-                if (_phase == Phase.Idle) { var w = WorldCam(); (_camX, _camY, _camS) = w; }
+                if (_phase == Phase.Idle) (_camX, _camY, _camS) = WorldCam();
                 _fromX = _camX; _fromY = _camY; _fromS = _camS;
                 (_toX, _toY, _toS) = FitCam(dest);
 
@@ -520,20 +518,20 @@ namespace VeldaLia.Controls
 
         Scene CaptureScene(double w, double h)
         {
-            var ok = (ConnectedBrush as SolidColorBrush)?.Color ?? DefaultConnected;
-            var ing = (ConnectingBrush as SolidColorBrush)?.Color ?? DefaultConnecting;
+            var connected = (ConnectedBrush as SolidColorBrush)?.Color ?? DefaultConnected;
+            var connecting = (ConnectingBrush as SolidColorBrush)?.Color ?? DefaultConnecting;
             var danger = (DangerBrush as SolidColorBrush)?.Color ?? DefaultDanger;
             double t = SettleK();
             // The highlight uses the connecting colour until the tunnel is up, then blends to the connected colour.
             var hi = _landedDanger ? danger
-                  : IsConnected && !IsConnecting ? (t >= 1 ? ok : Lerp(ing, ok, t))
-                  : ing;
+                  : IsConnected && !IsConnecting ? (t >= 1 ? connected : Lerp(connecting, connected, t))
+                  : connecting;
             return new Scene(w, h, ResolveAnchor(), _camX, _camY, _camS, _zoomK, _progress, _veilK,
                 _phase, _landedCode ?? CountryCode,
                 (LineBrush as SolidColorBrush)?.Color ?? DefaultLine,
                 (LandBrush as SolidColorBrush)?.Color ?? DefaultLand,
                 (VeilBrush as SolidColorBrush)?.Color ?? DefaultVeil,
-                hi, _landedDanger ? danger : (IsConnected && !IsConnecting ? (HighlightBrush as SolidColorBrush)?.Color ?? DefaultHighlight : ing));
+                hi, _landedDanger ? danger : (IsConnected && !IsConnecting ? (HighlightBrush as SolidColorBrush)?.Color ?? DefaultHighlight : connecting));
         }
 
         protected override void OnRender(DrawingContext drawingContext)
@@ -840,13 +838,13 @@ namespace VeldaLia.Controls
 
         static float[] Shifted(float[] ring, double dx)
         {
-            var done = new float[ring.Length];
+            var shifted = new float[ring.Length];
             for (int i = 0; i < ring.Length; i += 2)
             {
-                done[i] = (float)(ring[i] + dx);
-                done[i + 1] = ring[i + 1];
+                shifted[i] = (float)(ring[i] + dx);
+                shifted[i + 1] = ring[i + 1];
             }
-            return done;
+            return shifted;
         }
 
         static Rect Bounds(float[] ring)

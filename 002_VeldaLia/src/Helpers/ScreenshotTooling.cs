@@ -123,7 +123,7 @@ public static class ScreenshotTooling
                 catch { /* ignore */ }
             }
             catch { /* swallow all errors to prevent automated crashes */ }
-        }, System.Array.Empty<object>());
+        });
     }
 
     /// <summary>

@@ -208,8 +208,7 @@ public class ApiClient : IDisposable
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json")
         };
-        var raw = await SendRawAsync(request, ct);
-        return raw;
+        return await SendRawAsync(request, ct);
     }
 
     public async Task<TokenPair> WebAuthnFinishAsync(string tempToken, string assertionJson,
@@ -861,7 +860,7 @@ public class ApiClient : IDisposable
             if (!_tokens.TrySave(generation, result.AccessToken, result.RefreshToken, preserveRefreshTokenIfAbsent: true))
                 throw new OperationCanceledException("The sign-in session changed.");
 
-            return new string(result.AccessToken.AsSpan());
+            return result.AccessToken;
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)

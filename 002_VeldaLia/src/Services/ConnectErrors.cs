@@ -26,7 +26,7 @@ public static class ConnectErrors {
                 => NoInternet,
             _ when IsTimeout(ex)
                 => "The connection took too long. Try again or choose another location.",
-            HttpRequestException han when SocketErrorCode(han) is System.Net.Sockets.SocketError.NetworkDown
+            HttpRequestException hre when SocketErrorCode(hre) is System.Net.Sockets.SocketError.NetworkDown
                                               or System.Net.Sockets.SocketError.NetworkUnreachable
                 => NoInternet,
             HttpRequestException hre when hre.HttpRequestError == HttpRequestError.ResponseEnded
@@ -112,7 +112,7 @@ public static class ConnectErrors {
         if (IsOffline()) {
             throw new HttpRequestException(HttpRequestError.ConnectionError,
                 NoInternet,
-                new System.Net.Sockets.SocketException(10050));
+                new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NetworkDown));
         }
     }
 
@@ -125,8 +125,8 @@ public static class ConnectErrors {
         if (ex is TaskCanceledException { InnerException: TimeoutException }) {
             return true;
         }
-        if (ex is HttpRequestException han) {
-            return SocketErrorCode(han) == System.Net.Sockets.SocketError.TimedOut;
+        if (ex is HttpRequestException hre) {
+            return SocketErrorCode(hre) == System.Net.Sockets.SocketError.TimedOut;
         }
         return false;
     }

@@ -202,7 +202,7 @@ public static class PasskeyService
         var options = PublicKeyOptions(optionsJson);
         var rpId = options["rpId"]?.GetValue<string>()
                    ?? throw new PasskeyException("The sign-in options name no relying party.");
-        using var memory = new NativeMemory();
+        using var memory = new UnmanagedBlocks();
         var clientDataJson = ClientDataJson("webauthn.get", options, rpId);
         var clientData = ClientDataFor(clientDataJson, memory);
         var allowed = CredentialsFor(options["allowCredentials"] as JsonArray, memory);
@@ -248,7 +248,7 @@ public static class PasskeyService
         var userNode = options["user"] ?? throw new PasskeyException("The passkey options name no user.");
         var rpId = rpNode["id"]?.GetValue<string>()
                    ?? throw new PasskeyException("The passkey options name no relying party.");
-        using var memory = new NativeMemory();
+        using var memory = new UnmanagedBlocks();
 
         var rp = new RpEntityInformation { dwVersion = 1, pwszId = rpId, pwszName = rpNode["name"]?.GetValue<string>() ?? rpId };
         var userId = FromBase64Url(userNode["id"]?.GetValue<string>() ?? "");
@@ -347,7 +347,7 @@ public static class PasskeyService
         return Encoding.UTF8.GetBytes(clientData.ToJsonString());
     }
 
-    private static ClientData ClientDataFor(byte[] json, NativeMemory memory) => new()
+    private static ClientData ClientDataFor(byte[] json, UnmanagedBlocks memory) => new()
     {
         dwVersion = 1,
         cbClientDataJSON = json.Length,
@@ -355,7 +355,7 @@ public static class PasskeyService
         pwszHashAlgId = HashSha256,
     };
 
-    private static Credentials CredentialsFor(JsonArray? list, NativeMemory memory)
+    private static Credentials CredentialsFor(JsonArray? list, UnmanagedBlocks memory)
     {
         var ids = (list ?? new JsonArray())
             .Select(c => c?["id"]?.GetValue<string>())
@@ -416,7 +416,7 @@ public static class PasskeyService
     }
 
     /// <summary>Unmanaged blocks the call's structures point into, freed together after it.</summary>
-    private sealed class NativeMemory : IDisposable
+    private sealed class UnmanagedBlocks : IDisposable
     {
         private readonly List<IntPtr> _blocks = new();
         private readonly List<(IntPtr, Type)> _structures = new();

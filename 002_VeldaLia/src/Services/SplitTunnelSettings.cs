@@ -7,5 +7,5 @@ public static class SplitTunnelSettings
     /// The mode chosen apps work in: everything goes through the tunnel except what is listed,
     /// the service's own default.
     /// </summary>
-    public const string ModeByApp = "exclude";
+    public const string ModeExclude = "exclude";
 }

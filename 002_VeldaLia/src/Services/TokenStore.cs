@@ -116,11 +116,11 @@ public sealed class TokenStore
     }
 
     /// <summary>Records the account's email, unless the session that read it has ended.</summary>
-    public void AdoptAccountEmail(long session, string? email)
+    public void AdoptAccountEmail(long generation, string? email)
     {
         lock (_lock)
         {
-            if (session != _generation || string.IsNullOrWhiteSpace(email)) return;
+            if (generation != _generation || string.IsNullOrWhiteSpace(email)) return;
             _state.Email = email;
             Persist();
         }

@@ -452,7 +452,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     /// With no phrase this yields an empty list. Numbering is one-based, for example "1. word".
     /// </summary>
     public IReadOnlyList<string> RecoveryPhraseNumbered =>
-        (RecoveryPhrase ?? (IReadOnlyList<string>)new string[0])
+        (RecoveryPhrase ?? Array.Empty<string>())
         .Select((w, i) => $"{i + 1}. {w}").ToList();
 
     // Inline settings card swap. Controlled by phrase state, not a Window.
@@ -538,17 +538,17 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             // Add only the recovery envelope by wrapping that same identity
             // with the phrase-derived recovery key. Replacing the whole bundle
             // here would make previously encrypted mail unreadable.
-            var sealed_ = await LoadSealedMailKeysAsync();
+            var sealedKeys = await LoadSealedMailKeysAsync();
             if (!OwnsAccountData(generation)) return;
             IReadOnlyList<string> mnemonic;
             // Whether keys were fetched decides which path confirmation later takes. The rotation
             // path and the generate path each store their result in a separate pending field.
-            if (sealed_ != null)
+            if (sealedKeys != null)
             {
                 // Key derivation runs on the thread pool to keep the UI responsive. Its result is
                 // discarded if the session changed while it ran.
                 var rotation = await Task.Run(() =>
-                    Crypto.MailKeys.RegenerateRecovery(email, password, sealed_));
+                    Crypto.MailKeys.RegenerateRecovery(email, password, sealedKeys));
                 if (!OwnsAccountData(generation)) return;
                 _pendingRecoveryRotation = rotation;
                 mnemonic = rotation.Mnemonic;
@@ -668,9 +668,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             }
             else
             {
-                var generated = keys!;
                 // The bundle's JSON leaves the phrase out.
-                await _api.InitializeMailKeysAsync(generated);
+                await _api.InitializeMailKeysAsync(keys!);
             }
             // The phrase and pending keys are cleared only after the upload succeeds. If it fails,
             // the user can retry the confirmation without generating a new phrase.

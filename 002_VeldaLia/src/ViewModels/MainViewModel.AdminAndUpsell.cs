@@ -493,8 +493,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             CancelAutoReconnect();
             StopStatsTimer();
             StopLatencyTimer();
-            _statusPollTimer?.Stop();
-            _statusPollTimer?.Dispose();
+            _statsTimer?.Stop();
+            _statsTimer?.Dispose();
             _exportMessageTimer?.Stop();
             _exportMessageTimer?.Dispose();
             _twoFAMessageTimer?.Stop();

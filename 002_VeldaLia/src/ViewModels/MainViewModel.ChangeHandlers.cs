@@ -119,7 +119,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     partial void OnSelectedServerChanged(ServerInfo? value)
     {
         OnPropertyChanged(nameof(ServerName));
-        OnPropertyChanged(nameof(ServerCity));
+        OnPropertyChanged(nameof(ServerCountry));
         OnPropertyChanged(nameof(ServerFlag));
         OnPropertyChanged(nameof(ServerLocation));
         OnPropertyChanged(nameof(ServerLocationDisplay));
@@ -396,8 +396,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         if (!AutoConnectFeatureEnabled) return;
         // The account gets a flag plus a lowercase key. For example, "Always" becomes AutoConnect
         // true with "always", and "Off" becomes false with "".
-        var enabled = value != "Off";
-        var modeKey = value == "Off" ? "" : value.ToLowerInvariant();
+        var enabled = value != TrayAutoConnect.Off;
+        var modeKey = value == TrayAutoConnect.Off ? "" : value.ToLowerInvariant();
         _ = UpdateSetting(s => { s.AutoConnect = enabled; s.AutoConnectMode = modeKey; });
         try
         {
@@ -414,7 +414,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         try
         {
             // On failure the property keeps the requested value. The failure is only logged.
-            if (value) AutoConnectService.Enable(); else AutoConnectService.Disable();
+            if (value) LaunchAtLoginEntry.Enable(); else LaunchAtLoginEntry.Disable();
         }
         catch (Exception ex)
         {
@@ -544,7 +544,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             // When auto-connect is on, any mode other than "always", including null, maps to WiFi.
             var mode = s.AutoConnect
                 ? (s.AutoConnectMode?.ToLowerInvariant() == "always" ? "Always" : "WiFi")
-                : "Off";
+                : TrayAutoConnect.Off;
             if (mode != AutoConnectMode)
             {
                 // Account values are taken as the source of truth. They are stored locally but not
@@ -605,7 +605,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 
     partial void OnEgressIPChanged(string? value)
     {
-        OnPropertyChanged(nameof(EgressIPDisplay));
+        OnPropertyChanged(nameof(UnmaskedEgressIpDisplay));
         OnPropertyChanged(nameof(EgressIpDisplay));
         OnPropertyChanged(nameof(IpRowValue));
     }

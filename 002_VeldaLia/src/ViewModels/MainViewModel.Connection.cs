@@ -63,7 +63,7 @@ public partial class MainViewModel
         StopLatencyTimer();
         try
         {
-            await ReleaseServerConnectionAsync("disconnect", leaveFirewallForConnectingTunnel: true);
+            await ReleaseServerConnectionAsync("disconnect", releaseKillSwitch: true);
         }
         finally
         {
@@ -350,13 +350,13 @@ public partial class MainViewModel
 
     /// <summary>
     /// Stops the tunnel and releases its server session. The kill switch is released only when
-    /// <paramref name="leaveFirewallForConnectingTunnel"/> is true (callers pass
+    /// <paramref name="releaseKillSwitch"/> is true (callers pass
     /// !KillSwitchEnabled when a reconnect follows, so a chosen kill switch keeps holding).
     /// </summary>
-    private async Task ReleaseServerConnectionAsync(string reason, bool leaveFirewallForConnectingTunnel)
+    private async Task ReleaseServerConnectionAsync(string reason, bool releaseKillSwitch)
     {
         Logger.Info($"Releasing the server connection ({reason})");
-        try { await _tunnel.StopAsync(releaseKillSwitch: leaveFirewallForConnectingTunnel); }
+        try { await _tunnel.StopAsync(releaseKillSwitch: releaseKillSwitch); }
         catch (Exception ex) { Logger.Warn($"Tunnel stop ({reason}) failed: {ex.Message}"); }
         KillSwitchActive = _tunnel.KillSwitchActive;
         var connectionId = _currentConnectionId;
@@ -366,7 +366,7 @@ public partial class MainViewModel
 
     /// <summary>After a cancelled connect: what the attempt set up is let go, as for any release.</summary>
     private Task ReleaseAfterCancelAsync() =>
-        ReleaseServerConnectionAsync("cancel", leaveFirewallForConnectingTunnel: !KillSwitchEnabled);
+        ReleaseServerConnectionAsync("cancel", releaseKillSwitch: !KillSwitchEnabled);
 
     /// <summary>Reads the kill switch back from the service; it may be called off the UI thread.</summary>
     private async Task RefreshKillSwitchStateAsync()
@@ -439,14 +439,14 @@ public partial class MainViewModel
         _statsTicks = 0;
         var timer = new System.Timers.Timer(1000) { AutoReset = true };
         timer.Elapsed += (_, _) => System.Windows.Application.Current?.Dispatcher.BeginInvoke(OnStatsTick);
-        _statusPollTimer = timer;
+        _statsTimer = timer;
         timer.Start();
     }
 
     private void StopStatsTimer()
     {
-        var timer = _statusPollTimer;
-        _statusPollTimer = null;
+        var timer = _statsTimer;
+        _statsTimer = null;
         timer?.Stop();
         timer?.Dispose();
         ConnectionDuration = "";
@@ -472,7 +472,7 @@ public partial class MainViewModel
 
     private void OnStatsTick()
     {
-        if (_disposed || _statusPollTimer is null || VpnStatus != VpnStatus.Connected) return;
+        if (_disposed || _statsTimer is null || VpnStatus != VpnStatus.Connected) return;
         ConnectionDuration = (DateTime.UtcNow - _connectedAt).ToString(@"hh\:mm\:ss");
         ShowTransfer();
         if (++_statsTicks % 5 == 0) _ = PollTunnelStatusAsync();
@@ -505,7 +505,7 @@ public partial class MainViewModel
     {
         StopLatencyTimer();
         _latencyTicks = 0;
-        _wdStallCount = 0;
+        _watchdogStallCount = 0;
         _heartbeatNotFoundStreak = 0;
         _latencyTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         _latencyTimer.Tick += OnLatencyTick;
@@ -555,22 +555,22 @@ public partial class MainViewModel
         if (VpnStatus != VpnStatus.Connected || IsConnectionBusy) return;
         if (age is not > StaleHandshakeSeconds)
         {
-            _wdStallCount = 0;
+            _watchdogStallCount = 0;
             IsStealthHolding = false;
             return;
         }
         // An offline underlay holds traffic; that is the network's outage, not the tunnel's.
         if (IsNetworkUnavailable) return;
-        _wdStallCount++;
-        Logger.Warn($"Tunnel handshake is {age} s old (stall {_wdStallCount})");
-        if (_activeObfuscation && _wdStallCount == 1)
+        _watchdogStallCount++;
+        Logger.Warn($"Tunnel handshake is {age} s old (stall {_watchdogStallCount})");
+        if (_activeObfuscation && _watchdogStallCount == 1)
         {
             IsStealthHolding = KillSwitchActive;
             await HandleObfuscationNetworkChangeAsync();
             return;
         }
-        if (_wdStallCount < WatchdogStallLimit) return;
-        _wdStallCount = 0;
+        if (_watchdogStallCount < WatchdogStallLimit) return;
+        _watchdogStallCount = 0;
         await RecoverDeadTunnelAsync();
     }
 

@@ -95,7 +95,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         ObfuscationEnabled = false;
         DnsBlockingEnabled = false;
         _dnsProviderChoice = null;
-        AutoConnectMode = "Off";
+        AutoConnectMode = TrayAutoConnect.Off;
         TrustedSSIDs.Clear();
         OnPropertyChanged(nameof(RecentServers));
         OnPropertyChanged(nameof(RecentServersTop3));
@@ -452,7 +452,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     private void SelectPlanType(string type) => SelectedPlanType = type;
 
     [RelayCommand]
-    private void SetBilling(string yearly) => IsYearlyBilling = yearly == "yearly";
+    private void SetBilling(string period) => IsYearlyBilling = period == "yearly";
 
     [RelayCommand]
     private async Task SubscribeAsync(string plan)

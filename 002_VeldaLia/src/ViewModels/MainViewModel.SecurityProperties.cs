@@ -15,7 +15,7 @@ public partial class MainViewModel : ObservableObject, System.IDisposable, IUpse
     /// it.
     /// </summary>
     [ObservableProperty]
-    private int _passkeyLimit = VpnEngine.PasskeyMaxKeysFallback;
+    private int _passkeyLimit = ClientLimits.PasskeyMaxKeysFallback;
 
     [ObservableProperty]
     private bool _isPasskeysExpanded;

@@ -71,7 +71,7 @@ public partial class MainViewModel
     // Hide the "trusted networks" block entirely when auto-connect is off, it
     // has no effect then, so showing a list of SSIDs would just confuse the
     // user.
-    public bool ShowTrustedNetworksSection => AutoConnectMode != "Off";
+    public bool ShowTrustedNetworksSection => AutoConnectMode != TrayAutoConnect.Off;
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     private void AddTrustedSSID()

@@ -64,7 +64,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     /// rather than a literal.
     /// </summary>
     [ObservableProperty]
-    private string _splitTunnelMode = SplitTunnelSettings.ModeByApp;
+    private string _splitTunnelMode = SplitTunnelSettings.ModeExclude;
 
     [ObservableProperty]
     private string _splitTunnelCidrInput = string.Empty;

@@ -20,8 +20,8 @@ namespace VeldaLia.ViewModels
         [RelayCommand]
         private void SignInWithPassword()
         {
-            // Sair do modo biométrico explicitamente: a próxima entrada volta a
-            // exigir e-mail + senha.
+            // Leaves biometric mode explicitly: the next sign-in asks for email and
+            // password again.
             _tokens.Clear();
             IsLocked = false;
             IsLoggedIn = false;
@@ -110,7 +110,7 @@ namespace VeldaLia.ViewModels
                 using var key = Registry.CurrentUser.CreateSubKey(LocalSettings.KeyPath);
                 key?.SetValue("HasSeenWelcome", 1, RegistryValueKind.DWord);
             }
-            catch { /* falha ao persistir não deve travar */ }
+            catch { /* a failure to persist must not block */ }
         }
 
         // ---- RECOVERY EMAIL ----
@@ -222,8 +222,8 @@ namespace VeldaLia.ViewModels
 
         private void InvalidateEditedAuthentication()
         {
-            // A sessão temporária pode enviar um código real. Se a pessoa mudar
-            // e-mail/modo antes do desafio terminar, descarta antes de aceitar outra entrada.
+            // The temporary session may send a real code. If the user changes the
+            // email or mode before the challenge ends, it is dropped before other input is taken.
             var pending = _pendingAuthentication;
             // Once logged in, field edits no longer relate to a challenge, so nothing is
             // abandoned.
@@ -240,9 +240,9 @@ namespace VeldaLia.ViewModels
 
         public string FullEmail => $"{Email.Trim()}{EmailDomain}";
 
-        /// <summary>Inverso de <see cref="FullEmail"/>: "fulano@dravetra.me" ->
-        /// "fulano". E-mails de outro domínio (não deverão acontecer, já que a
-        /// API só cria contas @dravetra.me) voltam para o campo por inteiro.</summary>
+        /// <summary>Inverse of <see cref="FullEmail"/>: "fulano@dravetra.me" ->
+        /// "fulano". Emails on another domain (which shouldn't happen, since the
+        /// API only creates @dravetra.me accounts) go back into the field whole.</summary>
         private static string UsernameFromEmail(string email) =>
             email.EndsWith(EmailDomain, StringComparison.OrdinalIgnoreCase)
                 ? email[..^EmailDomain.Length]
@@ -270,12 +270,12 @@ namespace VeldaLia.ViewModels
                 ? IsEmailValid && Password.Length >= 8 && Password == ConfirmPassword && AgreedToTerms
                 : IsEmailValid && !string.IsNullOrEmpty(Password));
 
-        public bool IsEmailValid => UsernameRegex.IsMatch(Email);   // só usuário (sem @)
+        public bool IsEmailValid => UsernameRegex.IsMatch(Email);   // username only (no @)
 
         public bool CanVerify2FA => !IsAuthLoading && !IsPasskeyBusy &&
             !NeedsLostFactorRecovery && IsSixDigitCode(TotpCode);
 
-        private void BeginTwoFactor(LoginResponse response, string prompt = "Enter the 6-digit code from your authenticator app")
+        private void BeginTwoFactor(LoginResponse response, string prompt = DefaultTwoFactorPrompt)
         {
             // Without a temp token neither TOTP nor passkey verification can proceed, so this is
             // treated as a failed sign-in rather than opening an empty challenge.
@@ -361,12 +361,12 @@ namespace VeldaLia.ViewModels
             }
             catch (PasskeyException ex) when (ex.Cancelled)
             {
-                // Cancelar o diálogo do Windows Hello não é um erro: a pessoa pode usar
-                // o código do app ou tentar outra passkey sem abandonar a sessão.
+                // Cancelling the Windows Hello dialog is not an error: the user can use
+                // the app's code or try another passkey without leaving the session.
             }
             catch (OperationCanceledException) when (work.CancellationToken.IsCancellationRequested)
             {
-                // Sair ou mudar o e-mail cancelou uma verificação obsoleta.
+                // Signing out or changing the email cancelled a stale verification.
             }
             catch (ApiException ex) when (IsExpiredTwoFactor(ex))
             {
@@ -385,8 +385,8 @@ namespace VeldaLia.ViewModels
             }
         }
 
-        /// <summary>O diálogo da passkey é associado à janela principal, para não
-        /// aparecer como um prompt solto fora do fluxo.</summary>
+        /// <summary>The passkey dialog is owned by the main window, so it doesn't
+        /// appear as a loose prompt outside the flow.</summary>
         private static nint MainWindowHandle() =>
             Application.Current?.MainWindow is { } main
                 ? new System.Windows.Interop.WindowInteropHelper(main).Handle : nint.Zero;
@@ -401,10 +401,10 @@ namespace VeldaLia.ViewModels
                 if (string.IsNullOrEmpty(Password)) return PasswordStrengthLevel.Empty;
                 var score = 0;
                 if (Password.Length >= 8) score++;
-                // The length bonus reuses RecoveryPhraseWords as its threshold. Score ranges 0 to
+                // A length of 12 or more earns a bonus. Score ranges 0 to
                 // 5: "abcdefgh" scores 1 (Weak), "Abcdefg1" scores 3 (Strong), and all five
                 // criteria give Excellent.
-                if (Password.Length >= RecoveryPhraseWords) score++;
+                if (Password.Length >= 12) score++;
                 if (Password.Any(char.IsUpper)) score++;
                 if (Password.Any(char.IsDigit)) score++;
                 if (Password.Any(c => !char.IsLetterOrDigit(c))) score++;
@@ -467,9 +467,9 @@ namespace VeldaLia.ViewModels
                 ? null
                 : string.Join(" → ", new[] { MultiHopInfo.EntryCountry, MultiHopInfo.RelayCountry, MultiHopInfo.ExitCountry }.Select(CountryName));
 
-        /// <summary>Saída efetiva: pin do picker ou, se nenhum estiver fixado, uma
-        /// saída "Auto" no país de saída do preflight. Só existe enquanto o
-        /// encadeamento está ativo.</summary>
+        /// <summary>The effective exit: the picker's pin or, if none is pinned, an
+        /// "Auto" exit in the preflight's exit country. Exists only while
+        /// chaining is active.</summary>
         private ServerInfo? MultiHopExit
         {
             get
@@ -489,8 +489,8 @@ namespace VeldaLia.ViewModels
             }
         }
 
-        /// <summary>Nome da saída do encadeamento: a cidade do pin ou, sem pin, o país
-        /// de saída do preflight. Sem encadeamento, a cidade do servidor conectado.</summary>
+        /// <summary>Name of the chain's exit: the pin's city or, without a pin, the
+        /// preflight's exit country. Without chaining, the connected server's city.</summary>
         private string? LiveLocationName
         {
             get
@@ -662,8 +662,8 @@ namespace VeldaLia.ViewModels
             PushSplitTunnelApps();
         }
 
-        /// <summary>Lista de apps do split tunnel: grava no perfil, envia ao servidor
-        /// e aplica no service, sem esperar resposta.</summary>
+        /// <summary>The split-tunnel app list: saves it to the profile, sends it to the server
+        /// and applies it in the service, without waiting for a reply.</summary>
         private void PushSplitTunnelApps()
         {
             var list = SplitTunnelApps.ToList();

@@ -328,7 +328,7 @@ public partial class MainViewModel
 
     public string ServerName => SelectedServer?.City ?? "Select Server";
 
-    public string ServerCity => SelectedServer?.Location ?? "Tap to choose";
+    public string ServerCountry => SelectedServer?.Location ?? "Tap to choose";
 
     public string ServerFlag => SelectedServer?.Flag ?? "🌐";
     public string ServerLocation => SelectedServer?.Location ?? "";
@@ -681,7 +681,7 @@ public partial class MainViewModel
     /// Exit IP, or a clear state for multi-hop (chained tunnels have one
     /// exit per core and a single number would be a guess) and idle.
     /// </summary>
-    public string EgressIPDisplay => IsMultiHopConnected ? "multi-hop" : EgressIP ?? "—";
+    public string UnmaskedEgressIpDisplay => IsMultiHopConnected ? "multi-hop" : EgressIP ?? "—";
 
     /// <summary>
     /// What the Details window and the Map card should SAY about encryption.

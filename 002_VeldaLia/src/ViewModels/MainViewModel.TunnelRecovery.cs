@@ -24,8 +24,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 {
     private async Task RecoverDeadTunnelAsync()
     {
-        var slotLost = await FreeSlotLostAsync();
-        if (slotLost)
+        if (await FreeSlotLostAsync())
         {
             return;
         }
@@ -133,8 +132,8 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             try
             {
                 StopLatencyTimer();
-                await ReleaseServerConnectionAsync("reconnect", leaveFirewallForConnectingTunnel: !KillSwitchEnabled);
-                if (!EndsForCurrentReconnect())
+                await ReleaseServerConnectionAsync("reconnect", releaseKillSwitch: !KillSwitchEnabled);
+                if (!StillOwnsReconnect())
                 {
                     return;
                 }
@@ -144,7 +143,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
                     await Task.Delay(delayMs, cts.Token);
                 }
 
-                if (!EndsForCurrentReconnect())
+                if (!StillOwnsReconnect())
                 {
                     return;
                 }
@@ -169,7 +168,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 
             // This is re-evaluated after every await, because the user, session end or another
             // recovery can take over during any of them.
-            bool EndsForCurrentReconnect() => ReferenceEquals(_recoveryCts, cts) &&
+            bool StillOwnsReconnect() => ReferenceEquals(_recoveryCts, cts) &&
                                               !cts.IsCancellationRequested &&
                                               VpnStatus == VpnStatus.Connected &&
                                               !IsEndingSession &&
@@ -194,7 +193,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         try { recovery?.Cancel(); }
         catch (ObjectDisposedException) { }
         IsRecovering = false;
-        _wdStallCount = 0;
+        _watchdogStallCount = 0;
     }
 
     private void OnTunnelDied()
@@ -291,8 +290,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
 
                 // A free session whose slot is gone must not be renegotiated, so the check runs
                 // before every attempt, not only the first.
-                var slotLost = await FreeSlotLostAsync();
-                if (slotLost)
+                if (await FreeSlotLostAsync())
                 {
                     return;
                 }
@@ -500,7 +498,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         // Re-apply the auto-connect mode gates, so the "network up" path can't
         // reconnect when the user has selected Off or when we're still on a trusted
         // SSID under WiFi mode.
-        if (AutoConnectMode == "Off") return;
+        if (AutoConnectMode == TrayAutoConnect.Off) return;
         // In WiFi mode, being on a trusted SSID suppresses auto-connect.
         if (AutoConnectMode == "WiFi" && WiFiService.IsOnTrustedNetwork(TrustedSSIDs)) return;
 
@@ -547,10 +545,10 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
         {
             // A connect that starts while servers load replaces _connectTask. If that happens,
             // this quick connect yields to it.
-            var reload = _connectTask;
+            var connectTaskBeforeLoad = _connectTask;
             await LoadServersAsync(isRefresh: false);
             if (!OwnsAccountData(generation) || intent != Volatile.Read(ref _quickConnectGeneration) ||
-                !IsConnected || IsConnectionBusy || !ReferenceEquals(reload, _connectTask))
+                !IsConnected || IsConnectionBusy || !ReferenceEquals(connectTaskBeforeLoad, _connectTask))
                 return;
         }
 

@@ -110,7 +110,7 @@ public partial class MainViewModel
     private int _sessionExitDepth;
     private int _powerResumeInFlight;
     private int _heartbeatNotFoundStreak;
-    private int _wdStallCount;
+    private int _watchdogStallCount;
     private int _visibleServerLists;
     private bool _switchInFlight;
     private bool _originConfirmed;
@@ -137,7 +137,7 @@ public partial class MainViewModel
     private CancellationTokenSource? _serverProbeCts;
     private Task? _connectTask;
     private Task? _latencySweepTask;
-    private System.Timers.Timer? _statusPollTimer;
+    private System.Timers.Timer? _statsTimer;
     private System.Timers.Timer? _exportMessageTimer;
     private System.Timers.Timer? _twoFAMessageTimer;
 
@@ -214,7 +214,7 @@ public partial class MainViewModel
 
     /// <summary>
     /// Reads back every value the other parts write under LocalSettings.KeyPath, and the
-    /// launch-at-login entry AutoConnectService writes under the Run key. Backing fields
+    /// entry LaunchAtLoginEntry writes under the Run key. Backing fields
     /// are set directly, as OnAccountChanged does for the auto-connect mode, so restoring a value
     /// neither echoes it to the account nor re-runs what its handler does for a user's change.
     /// </summary>
@@ -255,7 +255,7 @@ public partial class MainViewModel
             _splitTunnelAppsOffForMissingDriver = Flag("SplitTunnelAppsEnabled", false);
             if (Text("AutoConnectMode") is { Length: > 0 } autoConnect) _autoConnectMode = autoConnect;
             _biometricLoginEnabled = Flag("BiometricLoginEnabled", false);
-            _launchAtLogin = AutoConnectService.IsEnabled();
+            _launchAtLogin = LaunchAtLoginEntry.IsEnabled();
             _startMinimized = Flag("StartMinimized", false);
             _notificationsEnabled = Flag("NotificationsEnabled", true);
             _alertThroughFocusAssist = Flag("AlertThroughFocusAssist", false);

@@ -37,7 +37,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
     {
         if (sender is not MainViewModel vm) return;
 
-        // Очистка полей при сбросе
+        // Clears the fields when they are reset
         if (e.PropertyName == nameof(MainViewModel.Password) && string.IsNullOrEmpty(vm.Password))
         {
             // Each clear is wrapped separately so that if one fails the other still runs.
@@ -51,7 +51,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
             try { ConfirmPasswordTextBox.Clear(); } catch { }
         }
         
-        // Очистка TOTP полей (2FA код) — только при входе, не при восстановлении
+        // Clears the TOTP fields (2FA code), only at sign-in, not during recovery
         if (e.PropertyName == nameof(MainViewModel.Needs2FA) && vm.Needs2FA && !vm.NeedsLostFactorRecovery)
         {
             // The 2FA code boxes are cleared only on the sign-in path; during lost-factor recovery
@@ -62,11 +62,11 @@ public partial class LoginView : System.Windows.Controls.UserControl
         // A failed 2FA attempt also clears the boxes so the next code starts empty.
         if (e.PropertyName == nameof(MainViewModel.AuthError) && vm.AuthError != null && vm.Needs2FA && !vm.NeedsLostFactorRecovery)
         {
-            // Ошибка 2FA - очищаем поля для нового ввода
+            // 2FA error: clear the fields for a new entry
             TotpBoxes.Clear(true);
         }
 
-        // Фокусировка полей восстановления
+        // Focus on the recovery fields
         if (e.PropertyName == nameof(MainViewModel.NeedsRecoveryEmail) && vm.NeedsRecoveryEmail)
         {
             FocusWhenVisible(RecoveryEmailBox);
@@ -80,7 +80,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
             FocusWhenVisible(LostFactorCodeBox);
         }
         
-        // Фокус на поле TOTP при возврате из восстановления к вводу 2FA
+        // Focus on the TOTP field when returning from recovery to 2FA entry
         if (e.PropertyName == nameof(MainViewModel.NeedsLostFactorRecovery) && !vm.NeedsLostFactorRecovery && vm.Needs2FA)
         {
             // Returning from lost-factor recovery while 2FA is still pending puts focus back on
@@ -89,7 +89,7 @@ public partial class LoginView : System.Windows.Controls.UserControl
         }
     }
 
-    /// <summary>Откладываем фокус до обработки ввода; ставим его, если элемент видим и активен.</summary>
+    /// <summary>Defers focus until input is processed; sets it if the control is visible and enabled.</summary>
     private void FocusWhenVisible(Control control)
     {
         // Input priority runs this after pending input and the layout pass that applies the new

@@ -62,14 +62,14 @@ public partial class ServerListView
             vm.Servers.Count > 0 && count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
         // "Clean" means only a Favorites/Recent/All filter is active. With a search term or P2P
-        // on, f is blank, so the message falls through to the generic "No servers found".
+        // on, activeFilter is blank, so the message falls through to the generic "No servers found".
         bool clean = string.IsNullOrEmpty(SearchBox.Text) && !vm.ServerP2POnly;
-        string f = clean ? vm.ServerFilterOption : "";
+        string activeFilter = clean ? vm.ServerFilterOption : "";
         // Saved ids exist but none of them passed the filter (offline, for example). That case
         // needs a different message from an empty favorites or recent list.
         bool hasStored =
-            (f == "Favorites" && vm.FavoriteServerIds.Count > 0) ||
-            (f == "Recent" && vm.RecentServerIds.Count > 0);
+            (activeFilter == "Favorites" && vm.FavoriteServerIds.Count > 0) ||
+            (activeFilter == "Recent" && vm.RecentServerIds.Count > 0);
 
         if (hasStored)
         {
@@ -78,7 +78,7 @@ public partial class ServerListView
         }
         else
         {
-            var (title, hint) = f switch
+            var (title, hint) = activeFilter switch
             {
                 "Favorites" => ("No favorites yet", "Use the star beside a location to save it here."),
                 "Recent" => ("No recent connections", "Locations you connect to will appear here."),

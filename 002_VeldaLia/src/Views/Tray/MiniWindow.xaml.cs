@@ -78,7 +78,7 @@ public partial class MiniWindow : Window
         var main = Application.Current?.MainWindow;
         // Read this before focus moves or Hide runs, since either can change the main window's
         // state.
-        var wasMain = main is not null
+        var mainWasMinimized = main is not null
                       && main.IsVisible
                       && main.WindowState == WindowState.Minimized;
 
@@ -98,7 +98,7 @@ public partial class MiniWindow : Window
 
         Hide();
 
-        if (wasMain is not true)
+        if (!mainWasMinimized)
         {
             return;
         }

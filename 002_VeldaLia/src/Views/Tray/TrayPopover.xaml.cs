@@ -431,9 +431,9 @@ public partial class TrayPopover : UserControl
 
     private void FavStar_Loaded(object sender, RoutedEventArgs e)
     {
-        if (sender is not Path { Tag: string serverId }) return;
+        if (sender is not Path { Tag: string serverId } star) return;
         if (DataContext is not MainViewModel vm) return;
-        ((Path)sender).Fill = vm.FavoriteServerIds.Contains(serverId)
+        star.Fill = vm.FavoriteServerIds.Contains(serverId)
             ? (TryFindResource("AccentWarningBrush") as Brush ?? Brushes.Goldenrod)
             : (TryFindResource("WidgetStarIdleBrush") as Brush ?? Brushes.Gray);
     }
