@@ -566,7 +566,7 @@ public partial class MainViewModel
         if (_activeObfuscation && _watchdogStallCount == 1)
         {
             IsStealthHolding = KillSwitchActive;
-            await HandleObfuscationNetworkChangeAsync();
+            await RebindStealthAsync();
             return;
         }
         if (_watchdogStallCount < WatchdogStallLimit) return;

@@ -80,7 +80,7 @@ namespace VeldaLia.ViewModels
                 && operation.generation == Volatile.Read(ref _connectionGeneration);
         }
 
-        private async Task HandleObfuscationNetworkChangeAsync()
+        private async Task RebindStealthAsync()
         {
             try
             {

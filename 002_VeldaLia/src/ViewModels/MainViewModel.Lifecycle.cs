@@ -65,7 +65,7 @@ public partial class MainViewModel
         OnPropertyChanged(nameof(ShowMainContent));
     }
 
-    private static void Log(string message) => Logger.Warn(message);
+    private static void LogWarning(string message) => Logger.Warn(message);
 
     /// <summary>
     /// Called by the app before it quits or Windows ends the session: the whole session is torn

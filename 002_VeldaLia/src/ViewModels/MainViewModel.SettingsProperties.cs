@@ -60,7 +60,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
     private bool _splitTunnelEnabled;
 
     /// <summary>
-    /// Split tunnelling starts in the by-app mode, using the constant from SplitTunnelSettings
+    /// Split tunnelling starts in exclude mode, using the constant from SplitTunnelSettings
     /// rather than a literal.
     /// </summary>
     [ObservableProperty]

@@ -21,7 +21,7 @@ public partial class MainViewModel : ObservableObject, IDisposable, IUpsellHost
             var msg = ex.Message;
             // ConfigureAwait(false) lets this catch run off the UI thread, so logging goes through
             // the dispatcher. It is skipped when there is no current Application.
-            Application.Current?.Dispatcher.Invoke(() => Log(msg));
+            Application.Current?.Dispatcher.Invoke(() => LogWarning(msg));
         }
     }
 

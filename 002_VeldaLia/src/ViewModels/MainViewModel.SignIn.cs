@@ -110,7 +110,7 @@ namespace VeldaLia.ViewModels
                 using var key = Registry.CurrentUser.CreateSubKey(LocalSettings.KeyPath);
                 key?.SetValue("HasSeenWelcome", 1, RegistryValueKind.DWord);
             }
-            catch { /* a failure to persist must not block */ }
+            catch { /* a failure to persist must not crash */ }
         }
 
         // ---- RECOVERY EMAIL ----

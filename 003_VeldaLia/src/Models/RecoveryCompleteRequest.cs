@@ -5,7 +5,7 @@ namespace VeldaLia.Models;
 /// <summary>
 /// Payload sent by the client to <c>/api/v1/auth/recovery/complete</c>.
 ///
-/// Contains the new password PLUS newly-generated sk material.
+/// Carries the new password with the same secret keys, wrapped anew.
 /// </summary>
 /// <param name="RecoveryProof">
 /// base64 of the HMAC bytes from <c>MailKeys.RecoveryProof</c>.
