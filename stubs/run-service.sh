@@ -9,7 +9,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 export VELDALIA_STUB_DIR=${VELDALIA_STUB_DIR:-/tmp/veldalia-stubs}
 mkdir -p "$VELDALIA_STUB_DIR"
 bash "$root/stubs/build.sh"
-dotnet build "$root/001_VeldaLiaServices/VeldaLia.Service.csproj" -o "$root/stubs/out/service" -nologo -v q "-clp:ErrorsOnly;NoSummary"
+dotnet build "$root/VeldaLia.Service/VeldaLia.Service.csproj" -o "$root/stubs/out/service" -nologo -v q "-clp:ErrorsOnly;NoSummary"
 mkdir -p "$root/stubs/out/service/driver"
 cp "$root/stubs/driver/VeldaLiaSplitTunnel.sys" "$root/stubs/out/service/driver/"
 
