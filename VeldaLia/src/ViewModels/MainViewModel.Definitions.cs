@@ -84,7 +84,7 @@ namespace VeldaLia.ViewModels
         {
             try
             {
-                // A failed restart is only logged, so a network change never ends in an unobserved
+                // A failed restart is only logged, so a rebind never ends in an unobserved
                 // exception.
                 await _tunnel.RestartObfuscationAsync();
             }
