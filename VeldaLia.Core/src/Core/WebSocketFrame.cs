@@ -92,8 +92,7 @@ public static class WebSocketFrame
 
         int headerLength = WriteHeader(scratch, opcode, payload.Length);
         payload.CopyTo(scratch.AsMemory(headerLength));
-        for (int i = 0; i < payload.Length; i++)
-            scratch[headerLength + i] ^= scratch[headerLength - 4 + i % 4];
+        ApplyMask(scratch.AsSpan(headerLength, payload.Length), scratch.AsSpan(headerLength - 4, 4));
 
         await stream.WriteAsync(scratch.AsMemory(0, headerLength + payload.Length), ct);
     }
@@ -146,13 +145,16 @@ public static class WebSocketFrame
             await stream.ReadExactlyAsync(payload.AsMemory(0, count), ct);
 
         if (masked)
-        {
-            // The mask key bytes repeat every four payload bytes.
-            for (int i = 0; i < count; i++)
-                payload[i] ^= maskKey[i % 4];
-        }
+            ApplyMask(payload.AsSpan(0, count), maskKey);
 
         return new FrameRead(opcode, count);
+    }
+
+    /// <summary>Masks or unmasks <paramref name="data"/>: the mask key bytes repeat every four bytes.</summary>
+    private static void ApplyMask(Span<byte> data, ReadOnlySpan<byte> maskKey)
+    {
+        for (int i = 0; i < data.Length; i++)
+            data[i] ^= maskKey[i % 4];
     }
 
     public readonly record struct FrameRead(byte Opcode, int Length);
