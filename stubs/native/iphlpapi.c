@@ -74,7 +74,6 @@ static uint64_t read_u64(const char *dir, const char *name)
     return read_line(p, v, sizeof v) == 0 ? strtoull(v, NULL, 10) : 0;
 }
 
-/* The stand-in tunnel's adapter, from the state file the wireguard.exe stand-in keeps; 0 when down. */
 /* A process lives while /proc has it and it is no zombie: an orphan here may go unreaped. */
 static int process_alive(long pid)
 {
@@ -89,6 +88,7 @@ static int process_alive(long pid)
     return close && close[1] == ' ' && close[2] != 'Z' && close[2] != 'X';
 }
 
+/* The stand-in tunnel's adapter, from the state file the wireguard.exe stand-in keeps; 0 when down. */
 static int tunnel_iface(const char *file, iface *t)
 {
     char path[512], line[600];
